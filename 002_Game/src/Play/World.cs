@@ -350,11 +350,11 @@ public partial class World : Node3D
 			var me = PosOf(fx.Owner);
 			foreach (var pl in Players())
 				if (pl.Life == LifeState.Alive && pl.Pos.DistanceTo(me) <= fx.Radius)
-					All(MethodName.H_Grant, pl.Slot, (int)Fighter.Fx.Regen, fx.Amount);
+					All(MethodName.H_Grant, pl.Slot, (int)Fighter.Fx.Shield, fx.Amount);
 			break;
 		}
 		case FxKind.CritBurst:
-			All(MethodName.H_Grant, fx.Owner, (int)Fighter.Fx.CritBurst, fx.Amount);
+			All(MethodName.H_Grant, fx.Owner, (int)Fighter.Fx.Heal, fx.Amount);
 			break;
 		case FxKind.PollenWeakPointReveal:
 			All(MethodName.H_Fx, (int)Fx.Reveal, at, Vector3.Zero, from.BodyRadius);

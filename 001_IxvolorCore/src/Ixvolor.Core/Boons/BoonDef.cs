@@ -25,7 +25,7 @@ public sealed class BoonDef
     /// <summary>Offered only in co-op.</summary>
     public bool CoopOnly { get; init; }
 
-    public bool Special => Slot is Slot.anyart2 or Slot.duoart2 or Slot.master2;
+    public bool Special => Slot is Slot.Duo or Slot.Duet or Slot.Legendary;
 
-    public bool IsSlotted => Slot is Slot.magic or Slot.Class or Slot.item or Slot.icon;
+    public bool IsSlotted => Slot is Slot.Shot or Slot.Alt or Slot.Knack or Slot.Skedaddle;
 }

@@ -23,7 +23,7 @@ public sealed class CombatRules
     public static EnemyState NewEnemy(int id, EnemyKind kind, float hp, bool elite = false, bool boss = false) => new()
     {
         Id = id, Kind = kind, MaxHp = hp, Hp = hp, Elite = elite, Boss = boss,
-        Iron = kind is EnemyKind.Toad or EnemyKind.ToadHammer or EnemyKind.ToadBanner,
+        Iron = kind is EnemyKind.Beetle or EnemyKind.Kettle or EnemyKind.Chopper,
     };
 
     // ---- one hit ---------------------------------------------------------
@@ -101,7 +101,7 @@ public sealed class CombatRules
         var f = F(e.FreezeOwner) ?? F(attacker);
         float burst = MathF.Min(e.MaxHp * 0.5f, 250f);
         if (f is not null && f.Has("brittle")) burst *= 1f + f.V("brittle") / 100f;
-        e.Frozen = 0f; e.Chill = 0; o.Shattered = true;
+        e.Frozen = 0f; e.Chill = 0; e.ChillOwners = 0; o.Shattered = true;
         o.Fx.Add(new() { Kind = FxKind.Shatter, Owner = attacker, From = e.Id });
         Deal(attacker, e, burst, o);
         if (f is not null && f.Has("brittle"))
@@ -349,7 +349,7 @@ public sealed class CombatRules
         if (e.Frozen > 0f)
         {
             e.Frozen -= dt;
-            if (e.Frozen <= 0f) { e.Frozen = 0f; e.Chill = 0; e.DeepFreeze = 0f; }
+            if (e.Frozen <= 0f) { e.Frozen = 0f; e.Chill = 0; e.ChillOwners = 0; e.DeepFreeze = 0f; }
         }
         else if (e.Chill > 0 && (e.ChillTimer -= dt) <= 0f)
         {

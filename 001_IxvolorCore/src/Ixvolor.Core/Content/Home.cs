@@ -139,3 +139,22 @@ public static class Home
         new AlmanacGoal("sootless", "Sootless", "Pop 1000 Smudge.", "kills", 1000, "staring_portrait"),
     ];
 }
+
+/// <summary>Two talents on one branch of the track; you deepen the side you chose.</summary>
+public sealed record TalentPair(int Index, TalentSide A, TalentSide B)
+{
+    /// <summary>Glimmer for the first, second and third rank.</summary>
+    public static readonly int[] RankCosts = [20, 45, 90];
+}
+
+/// <summary>One talent; its Line has a {0} slot for the value at the current rank.</summary>
+public sealed record TalentSide(string Id, string Name, string Line, float[] PerRank);
+
+public sealed record DishDef(string Id, string Name, string Line, int ScrapCost);
+
+public sealed record RenovationDef(string Id, string Name, string Line, int ScrapCost, string? Requires = null, string? Unlock = null);
+
+public sealed record CosmeticDef(string Id, string Name, CosmeticKind Kind, Flavor Flavor, int ScrapCost);
+
+/// <summary>A lifetime counter's goal; Reward is a cosmetic id.</summary>
+public sealed record AlmanacGoal(string Id, string Name, string Line, string Stat, long Target, string Reward);

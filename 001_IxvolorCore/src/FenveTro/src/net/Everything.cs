@@ -7,6 +7,8 @@ namespace Ixvolor.Core.Run;
 // ---------- The run's shape ----------
 // One run walks the full Reel, end to end.
 
+public sealed record Spawn(EnemyKind Kind, bool Elite = false);
+
 public sealed class DoorOption
 {
 public RoomKind Next { get; set; }

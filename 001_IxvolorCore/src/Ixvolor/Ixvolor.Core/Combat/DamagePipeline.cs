@@ -6,6 +6,9 @@ namespace Ixvolor.Core.Combat;
 
 public sealed class Fighter
 {
+    /// <summary>What the host grants a fighter: 0 a shield, 1 a heal.</summary>
+    public enum Fx { Shield, Heal }
+
     public int Slot { get; set; }
     public string Name { get; set; } = "";
     public Kin Kin { get; set; }

@@ -130,3 +130,9 @@ public static class Weapons
     public static NotchDef? Notch(string id) =>
         All.SelectMany(w => w.Notches).FirstOrDefault(n => n.Id == id);
 }
+
+/// <summary>A weapon's variety; the first is free.</summary>
+public sealed record VarietyDef(string Id, string Name, string Line, int SeedCost);
+
+/// <summary>A notch the Whittler carves into a weapon.</summary>
+public sealed record NotchDef(string Id, string Name, string Line);

@@ -50,3 +50,10 @@ public sealed class OfferContext
     public Patron Forced { get; init; } = Patron.None;
     public IReadOnlyList<AllyInfo> Allies { get; init; } = Array.Empty<AllyInfo>();
 }
+
+public static partial class Offers
+{
+    /// <summary>Whose bloom this is: the favoured patron when Old Friend forces one, else a patron with a shrine.</summary>
+    public static Patron ChoosePatron(OfferContext ctx, Rng rng) =>
+        ctx.Forced != Patron.None ? ctx.Forced : rng.Pick(ctx.Shrines.ToList());
+}

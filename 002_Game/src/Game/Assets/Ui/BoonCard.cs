@@ -46,7 +46,7 @@ public partial class BoonCard : Control
         if (on == ShowDetail) return;
         ShowDetail = on;
         var d = Card.Def;
-        _line.Text = on ? BoonMath.Detail(d, Card.Rarity, System.Math.Max(1, Card.Tags.HasFlag(CardTags.Sap) ? Level + 1 : Level)) : d.Line;
+        _line.Text = on ? BoonMath.Detail(d, Card.Rarity, System.Math.Max(1, Card.Tags.HasFlag(CardTags.LevelsUp) ? Level + 1 : Level)) : d.Line;
     }
 
     float _slideIn, _baseY;

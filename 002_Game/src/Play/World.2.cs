@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using Ixvolor.Core;
 using Ixvolor.Core.Combat;
-using Ixvolor.Core.Data;
 using Ixvolor.Core.Meta;
 using Ixvolor.Core.Run;
 using Ixvolor.Game.Art;

@@ -9,11 +9,9 @@ using Ixvolor.Core.Meta;
 using Ixvolor.Core.Run;
 using Ixvolor.Game.Art;
 using Ixvolor.Game.Audio;
-using Ixvolor.Game.Input;
 using Ixvolor.Game.Net;
 using Ixvolor.Game.Scenery;
 using Ixvolor.Game.Ui;
-using Ixvolor.Game.Walk;
 
 namespace Ixvolor.Game.Play;
 

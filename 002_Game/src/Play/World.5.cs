@@ -10,7 +10,6 @@ using Ixvolor.Core.Meta;
 using Ixvolor.Core.Run;
 using Ixvolor.Game.Art;
 using Ixvolor.Game.Audio;
-using Ixvolor.Game.Input;
 using Ixvolor.Game.Net;
 using Ixvolor.Game.Ui;
 using System.Text.Json;

@@ -7,6 +7,7 @@ using Ixvolor.Core;
 using Ixvolor.Core.Boons;
 using Ixvolor.Core.Combat;
 using Ixvolor.Core.Content;
+using Ixvolor.Core.Meta;
 using Ixvolor.Core.Run;
 using Ixvolor.Game.Art;
 using Ixvolor.Game.Audio;
@@ -49,6 +50,44 @@ public partial class World : Node3D
 	int _aliveWas;
 
 	float _statSendT;
+
+	public readonly Dictionary<int, Avatar> Avatars = new();
+	public readonly Dictionary<int, Enemy> Enemies = new();
+	public readonly List<Interactable> Interactables = new();
+	public readonly List<Door> Doors = new();
+	public readonly CombatRules Rules = new();
+	public ReelMetrics Metrics = new();
+	public Satchel Satchel = new();
+	public HollowInfo HollowInfo = new();
+	public List<string> Shop = new();
+	public List<string> WhittlerNotches = new();
+	public DoorOption Via = new();
+	public int PartySize = 1;
+	public string ReviveName = "";
+
+	Rng _localRng = new(1), _hostRng = new(1);
+	readonly List<Puddle> _puddles = new();
+	readonly HashSet<string> _potluck = new();
+	readonly List<Bee> _bees = new();
+	readonly Dictionary<int, Node3D> _beeNodes = new();
+	readonly List<Pickup> _pickups = new();
+	readonly List<(Vector3 pos, EnemyKind kind, bool elite, float t)> _pendingSpawns = new();
+	readonly List<HostEffect> _effects = new();
+	readonly List<(Vector3 pos, float r, float dmg, float delay, string by, bool iron)> _strikes = new();
+	readonly Dictionary<Offer, double> _offerBorn = new();
+	List<List<Spawn>> _waves = new();
+	readonly Dictionary<int, Dictionary<string, long>> _statQueue = new();
+	readonly Dictionary<int, LocalEffect> _localFx = new();
+	List<DoorOption> _doorsOut = new();
+	readonly Dictionary<int, Label3D> _stragglerTags = new();
+	readonly HashSet<int> _shopsOpen = new();
+	readonly SphereShape3D _spotShape = new();
+	float _unlockT, _goT;
+	int _pendingDoor, _reviveTarget, _nextFx, _nextId;
+	double _clearedAt, _saveAt;
+
+	/// <summary>The door clock's label.</summary>
+	public string TempoWord() => $"Door clock: {Session.I.Tempo} ({KnockVote.TempoSeconds(Session.I.Tempo):0} s)";
 
 	/// <summary>Called whenever a player connects, leaves, or re-kits. Keeps the CombatRules
 	/// roster in step with the players in the session.</summary>

@@ -1,6 +1,5 @@
 using Godot;
 using Ixvolor.Game.Art;
-using static Ixvolor.Game.SceneLib;
 
 namespace Ixvolor.Game.Ui;
 

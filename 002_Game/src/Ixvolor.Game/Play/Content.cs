@@ -32,3 +32,41 @@ public enum FxEvent : byte
     Arc, Shatter, Crush, Discharge, ChillBurst, SnagBurst, VentPuff,
     BossEntrance, Word, Heal, Burst, RodArc, Freeze, Pull,
 }
+
+/// <summary>A knack or boon effect the host runs: decoys, traps, clouds, rings.</summary>
+public sealed class HostEffect
+{
+    public int Id, Owner, Uses;
+    public EffectKind Kind;
+    public Godot.Vector3 Pos, Dir;
+    public float Life, Radius, Amount, Age, Tick;
+    public readonly System.Collections.Generic.Dictionary<int, float> Cooldowns = new();
+}
+
+/// <summary>What every peer shows of a HostEffect.</summary>
+public sealed class LocalEffect
+{
+    public int Id, Owner;
+    public EffectKind Kind;
+    public Godot.Node3D Node = null!;
+    public Godot.Vector3 Pos, Dir;
+    public float Life, Age;
+}
+
+/// <summary>One bee, flown by the host.</summary>
+public sealed class Bee
+{
+    public int Id, Owner, Target = -1, Stings;
+    public Godot.Vector3 Pos, Vel;
+    public float Life, Damage;
+    public bool Queen, AllySnag;
+}
+
+/// <summary>An oil puddle; Burn while it is alight.</summary>
+public sealed class Puddle
+{
+    public int Owner;
+    public Godot.Vector3 Pos;
+    public float Radius, Life, Burn, FlameT;
+    public Godot.MeshInstance3D Mesh = null!;
+}

@@ -83,3 +83,5 @@ public partial class DirInk : Control
         }
     }
 }
+/// <summary>The door-hook burst.</summary>
+public partial class HookArt : Control { public float T; }

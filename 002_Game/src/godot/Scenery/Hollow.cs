@@ -1,6 +1,5 @@
 using Godot;
 using System.Collections.Generic;
-using Ixvolor.Gameplay;
 
 namespace Ixvolor.Game.Scenery;
 

@@ -1,5 +1,4 @@
 using Godot;
-using Ixvolor.Gameplay;
 
 namespace Ixvolor.Game.Ui;
 

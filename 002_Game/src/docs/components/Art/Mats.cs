@@ -148,3 +148,5 @@ public static class Paint
         return g;
     }
 }
+
+public record struct FaceStyle { public Color Skin; public Vector2 EyePos, EyeSize; public float PupilScale, MouthY, MouthW, Nose, GlowEyes, SkinDanger; public static FaceStyle Hero(float grey) => new(); public static FaceStyle Smudge(float g = 1f) => new(); }

@@ -1,0 +1,7 @@
+using Godot;
+
+namespace Ixvolor.Game.Ui;
+
+public partial class PauseMenu : Control
+{
+}

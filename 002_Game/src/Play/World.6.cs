@@ -1,8 +1,0 @@
-using Godot;
-
-namespace Ixvolor.Game.Play
-{
-    public partial class World : Node3D
-    {
-    }
-}

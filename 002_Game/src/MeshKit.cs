@@ -89,7 +89,7 @@ namespace Ixvolor.Game.Art
             return mb;
         }
 
-        public static ArrayMesh Lathe(IList<Vector2> profile, int sides = 24,
+        public static ArrayMesh Lathe(List<Vector2> profile, int sides = 24,
             float squashX = 1f, float squashZ = 1f)
             => Cached($"lathe{Key(profile)}/{sides}/{squashX:0.###}/{squashZ:0.###}",
                 () => LatheB(profile, sides, squashX, squashZ).Build());

@@ -20,6 +20,12 @@ public partial class Fx : Node3D {
 
     public static Fx I { get; private set; }
 
+    /// <summary>H_Fx ids that World's RunFx sends, on FxEvent's numbering (H_Fx casts to it).</summary>
+    public const int Zap = (int)Play.FxEvent.Arc, Sparkle = (int)Play.FxEvent.Burst, Shockwave = (int)Play.FxEvent.ChillBurst,
+        Bonk = (int)Play.FxEvent.Pull, DustBurst = (int)Play.FxEvent.SnagBurst, Reveal = (int)Play.FxEvent.Shatter, Splat = (int)Play.FxEvent.Crush;
+    /// <summary>Burst shape: the plain star pop.</summary>
+    public const int Star = 0;
+
     public override void _Ready() {
         I = this;
         _puffMat = new ShaderMaterial { Shader = Mats.Load("puff") };
@@ -46,28 +52,31 @@ public partial class Fx : Node3D {
         return nb;
     }
 
-    public static void Puff(Vector3 pos, float size = 1f, int kind = 0, int tint = 0,
-        float life = 0.6f, Vector3 vel = default, float grav = 0f) {
+    // Puffs and bursts: radius is how far the quad reaches, size how big its bits are within it.
+    public static void Puff(Vector3 pos, float radius = 1f, int kind = 0, int tint = 0,
+        float life = 0.6f, Vector3 vel = default, float grav = 0f, float size = 0.3f) {
         if (I == null) return;
         var b = I.Take(true);
         b.Age = 0; b.Life = life; b.Vel = vel; b.Grav = grav; b.Drag = 2f; b.Grow = 0.6f;
-        b.BaseScale = size; b.Label = false;
+        b.BaseScale = radius; b.Label = false;
         b.Node.Position = pos;
-        b.Node.Scale = Vector3.One * size;
+        b.Node.Scale = Vector3.One * radius;
         b.Node.SetInstanceShaderParameter("age", 0f);
+        b.Node.SetInstanceShaderParameter("size", size);
         b.Node.SetInstanceShaderParameter("seed", I._rng.Randf() * 100f);
         b.Node.SetInstanceShaderParameter("kind", (float)kind);
         b.Node.SetInstanceShaderParameter("tinted", (float)tint);
     }
 
-    public static void Burst(Vector3 pos, float size = 1f, int shape = 0, int tint = 0, float life = 0.25f) {
+    public static void Burst(Vector3 pos, float radius = 1f, int shape = 0, int tint = 0, float life = 0.25f, float size = 0.3f) {
         if (I == null) return;
         var b = I.Take(false);
         b.Age = 0; b.Life = life; b.Vel = Vector3.Zero; b.Grav = 0f; b.Drag = 0f; b.Grow = 0f;
-        b.BaseScale = size; b.Label = false;
+        b.BaseScale = radius; b.Label = false;
         b.Node.Position = pos;
-        b.Node.Scale = Vector3.One * size;
+        b.Node.Scale = Vector3.One * radius;
         b.Node.SetInstanceShaderParameter("age", 0f);
+        b.Node.SetInstanceShaderParameter("size", size);
         b.Node.SetInstanceShaderParameter("seed", I._rng.Randf() * 10f);
         b.Node.SetInstanceShaderParameter("shape", (float)shape);
         b.Node.SetInstanceShaderParameter("tinted", (float)tint);

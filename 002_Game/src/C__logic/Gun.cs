@@ -169,7 +169,7 @@ public partial class Gun : Node
             {
                 Kind = rosePod ? ShotKind.SeedPod : ShotKind.Thorn,
                 Damage = rosePod ? 60 : dmg, Speed = def.Speed,
-                HitKind = Core.HitKind.Point,
+                HitKind = Core.HitKind.Primary,
                 Ricochet = Variety == "briar" ? 1 : 0,
                 Splinter = Has("splinter")
             };
@@ -202,7 +202,7 @@ public partial class Gun : Node
                 var spec = new ShotSpec
                 {
                     Kind = ShotKind.Thorn, Damage = dmg, Speed = def.Speed * 1.1f,
-                    HitKind = Core.HitKind.Heavy, Heavy = true,
+                    HitKind = Core.HitKind.Alt, Heavy = true,
                     Ricochet = Variety == "briar" ? 1 : 0,
                     Big = true
                 };
@@ -244,7 +244,7 @@ public partial class Gun : Node
                 var spec = new ShotSpec
                 {
                     Kind = ShotKind.Seed, Damage = def.Damage * DamageMult, Speed = def.Speed,
-                    HitKind = Core.HitKind.Point,
+                    HitKind = Core.HitKind.Primary,
                     Falloff = Has("choke") ? 24f : 12f,
                     Pierce = clock ? 3 : 0,
                     Sticky = Variety == "thistledown"
@@ -290,7 +290,7 @@ public partial class Gun : Node
             var spec = new ShotSpec
             {
                 Kind = ShotKind.Acorn, Damage = def.Damage * DamageMult, Speed = def.Speed,
-                HitKind = Core.HitKind.Point,
+                HitKind = Core.HitKind.Primary,
                 Gravity = 16f,
                 Bounces = 2 + (Has("bouncy_castle") ? 3 : 0),
                 BounceGrow = Has("bouncy_castle") ? 0.1f : 0f,

@@ -49,7 +49,7 @@ public partial class Chopper : BossEnemy
         _boiler.RotationDegrees = new Vector3(-90, 0, 0);
         for (int i = 0; i < 5; i++)
         {                           // iron circlets around the barrel
-            var band = Part(MeshKit.Lathe(new() { new(2.02f, 0), new(2.12f, .05f), new(2.12f, .25f), new(2.02f, .3f) }, 24), Mats.Toon(1.6f, outline: 0.55f), 0.6f, _boiler, new(0, 0.6f + i * 1.1f, 0));
+            var band = Part(MeshKit.Lathe(new() { new(2.02f, 0), new(2.12f, .05f), new(2.12f, .25f), new(2.02f, .3f) }, 24), Mats.Toon(1.6f, hatch: 0.55f), 0.6f, _boiler, new(0, 0.6f + i * 1.1f, 0));
             _plates.Add(band);
         }
         // Cab with grille face.
@@ -59,14 +59,14 @@ public partial class Chopper : BossEnemy
         style.EyeSize = new(.17f, .15f);
         style.MouthY = -.22f;
         style.MouthW = .55f;
-        _face = Part(new SphereMesh { Radius = 2f, Height = 2.6f }, Mats.Face(style, dither: 2.6f), 0.16f, Vis, new(0, 2.6f, -2.85f));
+        _face = Part(new SphereMesh { Radius = 2f, Height = 2.6f }, Mats.Face(style, outlinePx: 2.6f), 0.16f, Vis, new(0, 2.6f, -2.85f));
         _face.SetInstanceShaderParameter(Paint.Mood, 5f);
         _face.Scale = new Vector3(1, 1, 0.45f);
         FaceMesh = _face;
         _stack = Part(MeshKit.Lathe(new() { new(0, 0), new(0.7f, 0.01f), new(.6f, 2.6f), new(1.1f, 3.4f), new(0.9f, 3.6f), new(0, 3.55f) }, 16), panel, 0.18f, Vis, new(0, 4.4f, -1.6f));
         Part(new BoxMesh { Size = new(3.8f, 3.2f, 2.6f) }, Mats.Toon(), 0.42f, Vis, new(0, 3.2f, 4.2f));
-        Part(new BoxMesh { Size = new(4.4f, 0.3f, 3.2f) }, Mats.Toon(outline: 0.55f), 0.15f, Vis, new(0, 4.95f, 4.2f));
-        _core = Part(new SphereMesh { Radius = 1.2f, Height = 1.8f }, Mats.Toon(2f, glow: 1.3f, outline: 0.55f), 0.3f, Vis, new(0, 4.7f, 1.6f));
+        Part(new BoxMesh { Size = new(4.4f, 0.3f, 3.2f) }, Mats.Toon(hatch: 0.55f), 0.15f, Vis, new(0, 4.95f, 4.2f));
+        _core = Part(new SphereMesh { Radius = 1.2f, Height = 1.8f }, Mats.Toon(2f, glow: 1.3f, hatch: 0.55f), 0.3f, Vis, new(0, 4.7f, 1.6f));
         Paint.Dangerous(_core, 1f);
         _core.Visible = false;
         // Blade wheels.
@@ -76,28 +76,28 @@ public partial class Chopper : BossEnemy
             float side = i % 2 == 0 ? -1 : 1; float z = i < 2 ? -1.6f : 3.6f; float y = i < 2 ? 1f : 1.6f;
             var wheel = new Node3D { Position = new(side * 2.2f, y, z) };
             Vis.AddChild(wheel);
-            var hub = Part(bladeMesh, Mats.Toon(2f, outline: 0.8f), 0.12f, wheel);
+            var hub = Part(bladeMesh, Mats.Toon(2f, hatch: 0.8f), 0.12f, wheel);
             hub.Scale = Vector3.One * (y / 1.75f);
             hub.RotationDegrees = new(0, 90, 0);
             for (int s = 0; s < 6; s++)
-                Part(new BoxMesh { Size = new(0.18f, y * 1.9f, 0.18f) }, Mats.Toon(outline: 0.55f), 0.6f, wheel).RotationDegrees = new(s * 30, 0, 0);
+                Part(new BoxMesh { Size = new(0.18f, y * 1.9f, 0.18f) }, Mats.Toon(hatch: 0.55f), 0.6f, wheel).RotationDegrees = new(s * 30, 0, 0);
             _wheels.Add(wheel);
         }
         // Saw arm.
         _arm = new Node3D { Position = new(2.4f, 2.6f, -2.2f) };
         Vis.AddChild(_arm);
-        Part(new BoxMesh { Size = new(0.6f, 0.6f, 4.5f) }, Mats.Toon(outline: 0.8f), 0.35f, _arm, new(0, 0, -2.2f));
+        Part(new BoxMesh { Size = new(0.6f, 0.6f, 4.5f) }, Mats.Toon(hatch: 0.8f), 0.35f, _arm, new(0, 0, -2.2f));
         _saw = new Node3D { Position = new(0, 0, -4.5f) };
         _arm.AddChild(_saw);
         var sawMesh = MeshKit.Extrude(MeshKit.Teeth(24, 2f, 2.5f, 0.5f), 0.15f);
-        var blade = Part(sawMesh, Mats.Toon(2.4f, glow: 0.4f, outline: 0.55f), 0.85f, _saw);
+        var blade = Part(sawMesh, Mats.Toon(2.4f, glow: 0.4f, hatch: 0.55f), 0.85f, _saw);
         blade.RotationDegrees = new(0, 90, 0);
         Paint.Dangerous(blade, 0.55f);
     }
 
     protected override void Think(float dt, float slow)
     {
-        var (tp, _) = Target();
+        var (tp, _, _) = Target();
         _cd -= dt;
         float pm = 1f + (Phase - 1) * .2f;
         switch (State)
@@ -183,7 +183,7 @@ public partial class Chopper : BossEnemy
                 Broadcast(3, new Vector3(Mathf.Cos(ang) * r, .03f, Mathf.Sin(ang) * r), Vector3.Zero, Rng.RandfRange(1.6f, 2.8f));
             }
             for (int i = 0; i < 4 + Extra * 2; i++)
-                World.I?.HostSpawn(EnemyKind.Bubble, GlobalPosition + new Vector3(Rng.RandfRange(-4, 4), 1, Rng.RandfRange(-4, 4)));
+                World.I?.HostSpawn(EnemyKind.Sootling, GlobalPosition + new Vector3(Rng.RandfRange(-4, 4), 1, Rng.RandfRange(-4, 4)), false);
         }
         else if (Phase == 2 && S.Hp < S.MaxHp * .33f)
         {
@@ -207,8 +207,8 @@ public partial class Chopper : BossEnemy
                 if (f >= 3f)
                 {
                     Phase = 3;
-                    foreach (var p in _plates) { var pp = (Node3D)p; Fx.Puff(pp.GlobalPosition, 2f, cone: 0, outline: .8f); pp.Visible = false; }
-                    Fx.Word(GlobalPosition + Vector3.Up * 7, "CLANG-CLANG-CLANG!", 1.5f, dur: 0.7f);
+                    foreach (var p in _plates) { var pp = (Node3D)p; Fx.Puff(pp.GlobalPosition, 2f, kind: 0, life: .8f); pp.Visible = false; }
+                    Fx.Word(GlobalPosition + Vector3.Up * 7, "CLANG-CLANG-CLANG!", 1.5f, life: 0.7f);
                     Sfx.At("plates_fall", GlobalPosition, 4f); Bark("You'll pay for that paintwork!");
                 }
                 else { Phase = 2; for (int i = 0; i < 8; i++) Fx.Puff(GlobalPosition + Vector3.Up * 4 + new Vector3(Rng.RandfRange(-2, 2), 0, Rng.RandfRange(-2, 2)), 3f, 0, 1, 1.2f, Vector3.Up * 4f); Bark("Oh, I'm leaking. I'm LEAKING!"); Sfx.At("leak", GlobalPosition, 4f); }

@@ -136,7 +136,7 @@ public abstract partial class Enemy : CharacterBody3D
         var m = new MeshInstance3D
         {
             Mesh = MeshKit.Tube(8, 8, 3),
-            MaterialOverride = Mats.Hose(new Color(grey, grey, grey), danger: danger, glow: 2.4f),
+            MaterialOverride = Mats.Hose(new Color(grey, grey, grey), dangerBody: danger, outlinePx: 2.4f),
             CustomAabb = new Aabb(-Vector3.One * 4, Vector3.One * 8),
         };
         m.SetInstanceShaderParameter(new StringName("radius"), radius);

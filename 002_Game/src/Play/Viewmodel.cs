@@ -69,22 +69,22 @@ public partial class Viewmodel : Node3D
     Node3D Glove(bool right)
     {
         var n = new Node3D();
-        var m = Mats.Toon(2.2f, true, outline: 0, rim: 0.4f);
+        var m = Mats.Toon(2.2f, true, hatch: 0, rim: 0.4f);
         float s = right ? 1 : -1;
         var palm = new MeshInstance3D { Mesh = MeshKit.Blob(0.07f, 0.06f, right ? 21 : 22, 2, new(1.1f, 0.8f, 1.15f)), MaterialOverride = m, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
-        Paint.Grey(palm);
+        Paint.Grey(palm, 0.96f);
         n.AddChild(palm);
         var fingerMesh = MeshKit.Cached("vmfinger", () => MeshKit.Lathe(new() { new(0, -0.002f), new(0.022f, 0.004f), new(0.024f, 0.05f), new(0.02f, 0.075f), new(0f, 0.085f) }, 10));
         for (int i = 0; i < 4; i++)
         {
             var f = new MeshInstance3D { Mesh = fingerMesh, MaterialOverride = m, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
-            Paint.Grey(f);
+            Paint.Grey(f, 0.96f);
             f.Position = new Vector3(-s * 0.04f, -0.02f, -0.045f + i * 0.03f);
             f.RotationDegrees = new Vector3(0, 0, s * (110 + i * 4));
             n.AddChild(f);
         }
         var thumb = new MeshInstance3D { Mesh = fingerMesh, MaterialOverride = m, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
-        Paint.Grey(thumb);
+        Paint.Grey(thumb, 0.92f);
         thumb.Position = new Vector3(s * 0.03f, 0.04f, -0.05f);
         thumb.RotationDegrees = new Vector3(-60, 0, -s * 30);
         n.AddChild(thumb);
@@ -127,7 +127,7 @@ public partial class Viewmodel : Node3D
         float dt = (float)delta;
         _swayVel += -_sway * 90f * dt; _swayVel *= 1f / (1f + 10f * dt);
         _sway += _swayVel * dt * 60f;
-        _sway = _sway.Clamp(new(-0.06f, -0.06f), new(0.06f, 0.06f));
+        _sway = _sway.Clamp(new Vector2(-0.06f, -0.06f), new Vector2(0.06f, 0.06f));
         _kick = Mathf.MoveToward(_kick, 0, dt * 0.6f);
         _kickRot = Mathf.MoveToward(_kickRot, 0, dt * 90);
         _squash = Mathf.MoveToward(_squash, 0, dt * 2.2f);

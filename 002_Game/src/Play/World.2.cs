@@ -238,18 +238,18 @@ namespace Ixvolor.Game.Play
             Vector3 center = pos;
             switch (pi.Kin)
             {
-                case Kin.Pelters:         // a decoy
+                case Kin.Gnome:           // a decoy
                     AddEffect(EffectKind.Decoy, slot, pos, dir, 5f, 3.5f, 80f); break;
-                case Kin.Nightglint:      // sleeping gas
+                case Kin.Capkin:          // sleeping gas
                     AddEffect(EffectKind.Spore, slot, pos, dir, 5f, 5f, 6f);
                     foreach (var e in EnemiesNear(pos, 5f)) if (e.S != null) e.S.Drowsy = 3f;
                     break;
-                case Kin.Snowmoles:       // dusts whatever lies along the throw
+                case Kin.Fairy:           // dusts whatever lies along the throw
                     var lpos = pos + dir;
                     center = lpos;
                     foreach (var e in Enemies.Values.Where(e => !e.Dead))
                         if (SegDist(pos, lpos, e.GlobalPosition) < 2.2f && e.S != null)
-                        { e.S.Dusted = 6f; All(nameof(H_Fx), (int)FxKind.Dust, e.AimPoint, Vector3.Zero, 5f); }
+                        { e.S.Dusted = 6f; All(nameof(H_Fx), (int)FxEvent.Burst, e.AimPoint, Vector3.Zero, 5f); }
                     break;
                 default:                  // Gloom: a snare. Laid down with a reach; set off from where it landed.
                     var trap = AddEffect(EffectKind.Trap, slot, pos, dir, 20f, 1.7f, 30f);
@@ -259,7 +259,7 @@ namespace Ixvolor.Game.Play
 
             if (fighter == null) return;
             // Dress
-            if (fighter.Has("static") && pi.Kin != Kin.Pelters) StaticRing(slot, center, fighter.V("static"));
+            if (fighter.Has("static") && pi.Kin != Kin.Gnome) StaticRing(slot, center, fighter.V("static"));
             if (fighter.Has("snow_angel")) AddEffect(EffectKind.SnowPatch, slot, center, Vector3.Zero, fighter.V2("snow_angel"), 4.5f, fighter.V("snow_angel"));
             if (fighter.Has("hedge_ring")) AddEffect(EffectKind.HedgeRing, slot, center, Vector3.Zero, fighter.V2("hedge_ring"), 5f, fighter.V("hedge_ring"));
             if (fighter.Has("hive_mind"))
@@ -270,12 +270,12 @@ namespace Ixvolor.Game.Play
         /// <summary>A ring of static: shocks everything within reach of where it goes off.</summary>
         void StaticRing(int slot, Vector3 at, float dmg)
         {
-            All(nameof(H_Fx), (int)FxKind.Storm, at + Vector3.Up * 0.5f, Vector3.Zero, 6f);
+            All(nameof(H_Fx), (int)FxEvent.Discharge, at + Vector3.Up * 0.5f, Vector3.Zero, 6f);
             foreach (var e in EnemiesNear(at, 6f).ToList())
             {
-                All(nameof(H_Fx), (int)FxKind.Shock, at + Vector3.Up, e.AimPoint, 0f);
+                All(nameof(H_Fx), (int)FxEvent.Arc, at + Vector3.Up, e.AimPoint, 0f);
                 var h = HitIn.Of(HitKind.Knack, dmg); h.JoltPips = 2;
-                ApplyHit(slot, e, h, Vector3.Zero, cause: 1);
+                ApplyHit(slot, e, h, Vector3.Zero, depth: 1);
             }
         }
 
@@ -286,9 +286,9 @@ namespace Ixvolor.Game.Play
             if (fighter.Has("storm_zip"))
                 foreach (var e in Enemies.Values.Where(e => !e.Dead && SegDist(from, to, e.GlobalPosition) < e.BodyRadius + 1.2f).ToList())
                 {
-                    All(nameof(H_Fx), (int)FxKind.Shock, from + Vector3.Up, e.AimPoint, 0f);
-                    var h = HitIn.Of(HitKind.Snow, fighter.V("storm_zip")); h.JoltPips = 2;
-                    ApplyHit(slot, e, h, Vector3.Zero, cause: 1);
+                    All(nameof(H_Fx), (int)FxEvent.Arc, from + Vector3.Up, e.AimPoint, 0f);
+                    var h = HitIn.Of(HitKind.Dash, fighter.V("storm_zip")); h.JoltPips = 2;
+                    ApplyHit(slot, e, h, Vector3.Zero, depth: 1);
                 }
             if (fighter.Has("black_ice"))
                 AddEffect(EffectKind.IceSlick, slot, from, to - from, fighter.V2("black_ice"), 1.6f, 0f);
@@ -326,11 +326,11 @@ namespace Ixvolor.Game.Play
                         if (fx.Age >= fx.Life || fx.Amount <= 0)
                         {
                             // At the end it bursts and flings everything close.
-                            All(nameof(H_Fx), (int)FxKind.Burst, fx.Pos + Vector3.Up, Vector3.Zero, 1.2f);
+                            All(nameof(H_Fx), (int)FxEvent.Burst, fx.Pos + Vector3.Up, Vector3.Zero, 1.2f);
                             foreach (var e in EnemiesNear(fx.Pos, 3.5f).ToList())
                             {
                                 var at = e.GlobalPosition - fx.Pos; at.Y = 0;
-                                ApplyHit(fx.Owner, e, HitIn.Of(HitKind.Lunge, 40f, true), at.Normalized() * 8 + Vector3.Up * 4, cause: 1);
+                                ApplyHit(fx.Owner, e, HitIn.Of(HitKind.Decoy, 40f, true), at.Normalized() * 8 + Vector3.Up * 4, depth: 1);
                             }
                             if (owner != null && owner.Has("static")) StaticRing(fx.Owner, fx.Pos, owner.V("static"));
                             fx.Life = 0;
@@ -343,9 +343,9 @@ namespace Ixvolor.Game.Play
                         if (tgt != null)
                         {
                             fx.Cooldowns[tgt.Id] = 99;                                          // this one's done with it
-                            All(nameof(H_Fx), (int)FxKind.Pop, fx.Pos + Vector3.Up * 2, Vector3.Zero, 1f);
+                            All(nameof(H_Fx), (int)FxEvent.Word, fx.Pos + Vector3.Up * 2, Vector3.Zero, 1f);
                             if (tgt.S != null) tgt.S.Stun = 2f;
-                            ApplyHit(fx.Owner, tgt, HitIn.Of(HitKind.Snare, fx.Amount, true), Vector3.Up * 11f, cause: 1);
+                            ApplyHit(fx.Owner, tgt, HitIn.Of(HitKind.Trap, fx.Amount, true), Vector3.Up * 11f, depth: 1);
                             if (--fx.Uses <= 0) fx.Life = 0;
                         }
                         break;
@@ -357,14 +357,14 @@ namespace Ixvolor.Game.Play
                     // A patch of cold snow: one splash, then a chill each half-second it is under you.
                     case EffectKind.SnowPatch:
                         if (fx.Age < 0.05f && fx.Amount > 0)
-                        { foreach (var e in EnemiesNear(fx.Pos, fx.Radius).ToList()) ApplyHit(fx.Owner, e, HitIn.Of(HitKind.Knack, fx.Amount), Vector3.Zero, cause: 1); fx.Amount = 0; }
+                        { foreach (var e in EnemiesNear(fx.Pos, fx.Radius).ToList()) ApplyHit(fx.Owner, e, HitIn.Of(HitKind.Knack, fx.Amount), Vector3.Zero, depth: 1); fx.Amount = 0; }
                         if (beat) foreach (var e in EnemiesNear(fx.Pos, fx.Radius).ToList())
-                        { var h = HitIn.Of(HitKind.Knack, 0); h.ChillStacks = 1; ApplyHit(fx.Owner, e, h, Vector3.Zero, cause: 1); }
+                        { var h = HitIn.Of(HitKind.Knack, 0); h.ChillStacks = 1; ApplyHit(fx.Owner, e, h, Vector3.Zero, depth: 1); }
                         break;
                     // Black ice, where you went: a long ribbon, and it burns off.
                     case EffectKind.IceSlick:
                         if (beat) foreach (var e in Enemies.Values.Where(e => !e.Dead && !e.Flying && SegDist(fx.Pos, fx.Pos + fx.Dir, e.GlobalPosition) < fx.Radius).ToList())
-                        { var h = HitIn.Of(HitKind.Snow, 0); h.ChillStacks = 1; ApplyHit(fx.Owner, e, h, RandomFlat() * 2.5f, cause: 1); }
+                        { var h = HitIn.Of(HitKind.Dash, 0); h.ChillStacks = 1; ApplyHit(fx.Owner, e, h, RandomFlat() * 2.5f, depth: 1); }
                         break;
                     // Thorns along a dash or a hedge ring: whatever crosses them takes them, each
                     // thing at most once a second.
@@ -378,16 +378,16 @@ namespace Ixvolor.Game.Play
                             if (!hit || (fx.Cooldowns.TryGetValue(e.Id, out float it) && it > 0)) continue;
                             fx.Cooldowns[e.Id] = 1f;
                             var h = HitIn.Of(HitKind.Snag, fx.Amount); h.SnagStacks = 2;
-                            ApplyHit(fx.Owner, e, h, Vector3.Zero, cause: 1);
+                            ApplyHit(fx.Owner, e, h, Vector3.Zero, depth: 1);
                         }
                         break;
                     // A flung ball of hedge rolls on out and jolts what's near it every half-second.
                     case EffectKind.Ball:
                         fx.Pos += fx.Dir * 2.2f * dt;
                         if (beat) foreach (var e in EnemiesNear(fx.Pos, 2.4f).ToList())
-                        { All(nameof(H_Fx), (int)FxKind.Shock, fx.Pos, e.AimPoint, 0f);
-                          var h = HitIn.Of(HitKind.Impact, fx.Amount); h.JoltPips = 1;
-                          ApplyHit(fx.Owner, e, h, Vector3.Zero, cause: 2); }
+                        { All(nameof(H_Fx), (int)FxEvent.Arc, fx.Pos, e.AimPoint, 0f);
+                          var h = HitIn.Of(HitKind.Ball, fx.Amount); h.JoltPips = 1;
+                          ApplyHit(fx.Owner, e, h, Vector3.Zero, depth: 2); }
                         break;
                 }
                 if (fx.Age >= fx.Life) { _effects.RemoveAt(i); All(nameof(H_EffectEnd), fx.Id); }
@@ -403,11 +403,11 @@ namespace Ixvolor.Game.Play
                     var me = PosOf(f.Slot);
                     foreach (var (slot, place, state) in Players())
                     {
-                        if (slot == f.Slot || (int)state != (int)LifeState.Active || place.DistanceTo(me) > 10f) continue;
-                        All(nameof(H_Fx), (int)FxKind.Arc, me, place, 0.4f);
+                        if (slot == f.Slot || (int)state != (int)LifeState.Alive || place.DistanceTo(me) > 10f) continue;
+                        All(nameof(H_Fx), (int)FxEvent.RodArc, me, place, 0.4f);
                         foreach (var e in Enemies.Values.Where(e => !e.Dead && SegDist(me, place, e.AimPoint) < e.BodyRadius + 0.6f).ToList())
-                        { var h = HitIn.Of(HitKind.Shock, f.V("lightning_rod")); h.JoltPips = 1;
-                          ApplyHit(f.Slot, e, h, Vector3.Zero, cause: 2); }
+                        { var h = HitIn.Of(HitKind.Bolt, f.V("lightning_rod")); h.JoltPips = 1;
+                          ApplyHit(f.Slot, e, h, Vector3.Zero, depth: 2); }
                     }
                 }
             }

@@ -31,7 +31,7 @@ public partial class World : Node3D
                     Mats.Toon(1.6f), 0.95f, _blanket);
                 m.Position = new Vector3((i % 3 - 1) * 1.4f, 0.08f, i / 3 * 1.3f - 0.6f);
                 var food = Props.Mesh(DishMesh(d),
-                    Mats.Toon(1.8f, detail: 0.8f), DishGrey(d), m);
+                    Mats.Toon(1.8f, hatch: 0.8f), DishGrey(d), m);
                 food.Position = Vector3.Up * 0.08f;
                 Paint.TrueColor(food, DishColor(d));
                 var lb = new Label3D { Text = Home.Dish(d).Name, Font = Kit.Hand, FontSize = 36, PixelSize = 0.006f, OutlineSize = 10,
@@ -59,21 +59,21 @@ public partial class World : Node3D
         Node3D n = new();
         switch (p)
         {
-            case Patron.Warden: // shield + stars
+            case Patron.Thunder: // shield + stars
                 Props.Mesh(MeshKit.Blob(0.8f, .25f, 5, 2, new Vector3(1.4f, .8f, 1f)), Mats.Toon(2), 0.45f, n).Position = Vector3.Up;
                 var st = Props.Mesh(MeshKit.Extrude(new Vector2[] { new(.1f, .6f), new(-.25f, 0), new(0, 0), new(-.15f, -.6f), new(.3f, .1f), new(.05f, .1f) }, 0.1f),
-                    Mats.Toon(1.6f, emission: 0.4f), 0.97f, n); st.Position = Vector3.Up * 0.35f; Paint.TrueColor(st, new(1, .9f, .3f));
+                    Mats.Toon(1.6f, glow: 0.4f), 0.97f, n); st.Position = Vector3.Up * 0.35f; Paint.TrueColor(st, new(1, .9f, .3f));
                 break;
-            case Patron.Swift:  // wind swirl (three rings)
-                for (int i = 0; i < 3; i++) { var r = Props.Mesh(MeshKit.Lathe(new() { new(0,0), new(0.18f,0.3f), new(0.15f,1f), new(0,1.3f) }, 6), Mats.Toon(1.8f, detail: 0.2f), 0.95f, n);
+            case Patron.Frost:  // wind swirl (three rings)
+                for (int i = 0; i < 3; i++) { var r = Props.Mesh(MeshKit.Lathe(new() { new(0,0), new(0.18f,0.3f), new(0.15f,1f), new(0,1.3f) }, 6), Mats.Toon(1.8f, hatch: 0.2f), 0.95f, n);
                     r.Rotation = new Vector3(0, i * 2.1f, (i - 1) * 0.4f); Paint.TrueColor(r, new(0.75f, 0.9f, 1f)); }
                 break;
-            case Patron.Loud:   // megaphone + puff
+            case Patron.Bramble: // megaphone + puff
                 Props.Mesh(MeshKit.Lathe(new() { new(.08f, 0), new(.06f, 1.2f), new(0, 1.25f) }, 8), Mats.Toon(1.6f), 0.3f, n);
-                var ph = Props.Mesh(MeshKit.Blob(0.35f, .3f, 9, 2), Mats.Toon(2, detail: 1f), 0.25f, n); ph.Position = Vector3.Up * 1.3f; Paint.TrueColor(ph, new(.75f, .12f, .2f));
+                var ph = Props.Mesh(MeshKit.Blob(0.35f, .3f, 9, 2), Mats.Toon(2, hatch: 1f), 0.25f, n); ph.Position = Vector3.Up * 1.3f; Paint.TrueColor(ph, new(.75f, .12f, .2f));
                 break;
             default:            // loaf
-                Paint.TrueColor(Props.Mesh(MeshKit.Lathe(new() { new(0,0), new(0.7f,0), new(0.72f,0.4f), new(0.6f,0.8f), new(0.35f,1.1f), new(0,1.2f) }, 18), Mats.Toon(2, detail: 1f), 0.7f, n), new(0.85f, 0.7f, 0.35f));
+                Paint.TrueColor(Props.Mesh(MeshKit.Lathe(new() { new(0,0), new(0.7f,0), new(0.72f,0.4f), new(0.6f,0.8f), new(0.35f,1.1f), new(0,1.2f) }, 18), Mats.Toon(2, hatch: 1f), 0.7f, n), new(0.85f, 0.7f, 0.35f));
                 break;
         }
         return n;
@@ -88,7 +88,7 @@ public partial class World : Node3D
         root.AddChild(t); t.GlobalPosition = at; t.GlobalBasis = facing;
         var body = new Node3D(); t.Body = body; t.AddChild(body);
         // Rounder toad: belly ball first (reads as under the glaze), then a head sphere with eyes on it.
-        var belly = Props.Mesh(MeshKit.Blob(1.1f, 0.12f, 14, 2, new Vector3(1.2f,0.8f,1.1f)), Mats.Toon(2.4f, detail: 1f), 0.45f, body);
+        var belly = Props.Mesh(MeshKit.Blob(1.1f, 0.12f, 14, 2, new Vector3(1.2f,0.8f,1.1f)), Mats.Toon(2.4f, hatch: 1f), 0.45f, body);
         belly.Position = Vector3.Up * 0.9f; Paint.TrueColor(belly, new(0.45f, 0.55f, 0.3f));
         var head = new SphereMesh { Radius = 0.85f, Height = 1.3f };
         var style = FaceStyle.Hero(0.55f);
@@ -111,7 +111,7 @@ public partial class World : Node3D
     {
         var g = new Critter { Name = "Gaffer", Who = "Gaffer Gearwhistle", Voice = "gaffer" };
         root.AddChild(g); g.GlobalPosition = at; g.GlobalBasis = facing;
-        var rig = new Rig(); g.AddChild(rig); rig.Build(Kin.Hedgehog, "checks", "", false); rig.Armed = false;
+        var rig = new Rig(); g.AddChild(rig); rig.Build(Kin.Gnome, "checks", "", false); rig.Armed = false;
         g.Body = rig;
         // visor and apron
         var visor = Props.Mesh(MeshKit.Lathe(new() { new(.12f,-.02f), new(.15f,0), new(.12f,.02f) }, 14), Mats.Toon(1.2f),0.1f, rig);
@@ -176,8 +176,8 @@ public partial class World : Node3D
     public System.Nullable<Vector3> OtherTarget(Enemy e, Vector3 not)
     {
         var c = new List<Vector3>();
-        if (Local != null && Local.Life == Actor.LifeState.Alive && Local.GlobalPosition.DistanceTo(not) > 2f) c.Add(Local.GlobalPosition);
-        foreach (Avatar o in Avatars.Values) if (o.Life == Actor.LifeState.Alive && o.GlobalPosition.DistanceTo(not) > 2f) c.Add(o.GlobalPosition);
+        if (Local != null && Local.Life == LifeState.Alive && Local.GlobalPosition.DistanceTo(not) > 2f) c.Add(Local.GlobalPosition);
+        foreach (Avatar o in Avatars.Values) if (o.Life == LifeState.Alive && o.GlobalPosition.DistanceTo(not) > 2f) c.Add(o.GlobalPosition);
         if (c.Count == 0) return null;
         // Rotate through the candidates once a second.
         return c[(int)(Time.GetTicksMsec() / 1000 % (ulong)c.Count)];
@@ -207,7 +207,7 @@ public partial class World : Node3D
         }
         All(nameof(H_StartReel), (long)ReelSeed, JsonSerializer.Serialize(dishes, Session.Json), (int)Session.I.Tempo, cp != null);
         if (cp != null && cp.Room > 1) { HostStartRoom(cp.Room, cp.Via); return; }
-        HostStartRoom(1, new DoorOption { Next = RoomKind.Combat, Sign = DoorSign.Start });
+        HostStartRoom(1, new DoorOption { Next = RoomKind.Combat, Sign = DoorSign.Clearing });
     }
 
     private void HostStartRoom(int index, DoorOption via)
@@ -222,8 +222,8 @@ public partial class World : Node3D
         _unlockT = -1; _goT = -1; _pendingDoor = -1;
         _shopsOpen.Clear(); _pendingSpawns.Clear();
         _ending = false; Boss = null;
-        _vote = new KnockVote(_doorsOut.Any(d => d.Sign == DoorSign.Hollow) ? 20f : KnockVote.TempoSeconds(Session.I.Tempo));
-        _waves = Reel.IsCombat(kind) ? Reel.Waves(index, kind == RoomKind.Elite, players, R.Of((long)ReelSeed, index, 13)) : new List<List<Spawn>>();
+        _vote = new KnockVote(_doorsOut.Any(d => d.Sign == DoorSign.Boss) ? 20f : KnockVote.TempoSeconds(Session.I.Tempo));
+        _waves = Reel.IsCombat(kind) ? Reel.Waves(index, kind == RoomKind.ThickSmog, players, R.Of((long)ReelSeed, index, 13)) : new List<List<Spawn>>();
         All(nameof(H_EnterRoom), index, (int)kind, (long)seed, JsonSerializer.Serialize(via, Session.Json), JsonSerializer.Serialize(_doorsOut, Session.Json), players);
         if (index == 1) All(nameof(H_Radio), Lines.PickMurk(Main.Profile, "reel_start", _hostRng));
         if (kind == RoomKind.Boss) All(nameof(H_Radio), Lines.PickMurk(Main.Profile, "boss", _hostRng));

@@ -20,7 +20,7 @@ public partial class World
 {
     private void IdleBark(float dt)
     {
-        bool idle = Local is { Life: LifeState.Up } && (InHollow || RoomClear) && Enemies.Count == 0;
+        bool idle = Local is { Life: LifeState.Alive } && (InHollow || RoomClear) && Enemies.Count == 0;
         _idleT = idle ? _idleT + dt : 0f;
         if (_idleT > 24f) { _idleT = 0; Bark("idle", 0.6f); }   // the grass quiets between rooms; say something
     }
@@ -41,7 +41,7 @@ public partial class World
         string text = barks[_localRng.Next(barks.Length)];
         Main.I.Hud?.Subtitle(Weapons.Get(Local.Gun.Id).Name, text, 2.2f);
         Local.View.Talk(Mathf.Min(2f, text.Length * 0.05f));
-        string voice = Local.Gun.Id switch { WeaponId.Rose => "rose", WeaponId.Dandelion => "dandy", _ => "acorn" };
+        string voice = Local.Gun.Id switch { WeaponId.Thornspitter => "rose", WeaponId.Blunderbuss => "dandy", _ => "acorn" };
         Voice.Speak(voice, text);
     }
 
@@ -59,25 +59,25 @@ public partial class World
         SpawnLocal(spawn, Layout.EntranceYaw);
         foreach (var av in Avatars.Values) av.Snap(Layout.Spawns.ElementAtOrDefault(av.Slot), 0f);
         var me = Local!;
-        if (me.Life != LifeState.Up) me.Resprout(spawn, Layout.EntranceYaw);
+        if (me.Life != LifeState.Alive) me.Resprout(spawn, Layout.EntranceYaw);
         me.ResetRoomState();
 
         Main.I.Film.IrisSnap(false);
         Main.I.Film.IrisIn(null);
         Main.I.Hud?.RoomTitle(index, kind, via);
-        Music.I?.Play(kind == RoomKind.Boss ? "boss" : kind == RoomKind.Kettle ? "kettle" : kind == RoomKind.Peddler ? "peddler" : "hedgerow", kind == RoomKind.Boss ? 150 : kind == RoomKind.Kettle ? 138 : kind == RoomKind.Peddler ? 100 : 132);
-        Music.I?.SetIntensity(Reel.IsCombat(kind) || kind is RoomKind.Kettle or RoomKind.Boss ? 1f : 0f);
+        Music.I?.Play(kind == RoomKind.Boss ? "boss" : kind == RoomKind.MiniBoss ? "kettle" : kind == RoomKind.Peddler ? "peddler" : "hedgerow", kind == RoomKind.Boss ? 150 : kind == RoomKind.MiniBoss ? 138 : kind == RoomKind.Peddler ? 100 : 132);
+        Music.I?.SetIntensity(Reel.IsCombat(kind) || kind is RoomKind.MiniBoss or RoomKind.Boss ? 1f : 0f);
 
         _localRng = Rng.Of((long)seed, MySlot + 100);
         SaveCheckpoint(index);
-        if (kind == RoomKind.Bloom) SpawnBloom(Layout.Feature, opening: true);
+        if (kind == RoomKind.Clearing) SpawnBloom(Layout.Feature, opening: true);
         if (kind == RoomKind.Peddler) { BuildShop(); Peddler.Place(this, Layout.Feature); }
         if (kind == RoomKind.Spring) Spring.Place(this, Layout.Feature);
         if (index == 1) { Main.I.Hud?.ReelCard("REEL ONE", "The Hedgerow"); Main.I.Hud?.Hint("bloom", "A free bloom! Walk into the flower, then pick a boon card with 1, 2 or 3 (or F to let the Wood decide). The game never pauses for it."); }
         if (index == 2) Main.I.Hud?.Hint("moves", "Shift to Skedaddle (two charges), Q for your Knack, V to Bonk with your mallet, right mouse for alt fire. The Smudge pops into soot.");
         if (kind == RoomKind.Peddler) Main.I.Hud?.Hint("peddler", "Hob's cart. His stock is yours alone, so spend your Dew. Doors wait while anyone's shopping.");
         if (kind == RoomKind.Spring) Main.I.Hud?.Hint("spring", "The Spring: drink to heal right up. Ghosts sprout back in every new room.");
-        if (kind == RoomKind.Kettle) Main.I.Hud?.Hint("kettle", "When the Kettle whistles, it vents rings of steam along the ground. Jump them! Its lid pops off afterwards: hit what's inside.");
+        if (kind == RoomKind.MiniBoss) Main.I.Hud?.Hint("kettle", "When the Kettle whistles, it vents rings of steam along the ground. Jump them! Its lid pops off afterwards: hit what's inside.");
 
     }
 
@@ -104,7 +104,7 @@ public partial class World
         if (Reel.IsCombat(RoomKind)) { Main.Profile.Bump("rooms"); if (!_hurtThisRoom) Main.Profile.Bump("clean_rooms"); Main.I.Hud?.Toast(_hurtThisRoom ? "Room clear!" : "Room clear, and not a scratch!"); Sfx.Play("room_clear", -2, 1f, 0.05f); }
         GiveRoomReward();
 
-        if (RoomKind == RoomKind.Kettle)
+        if (RoomKind == RoomKind.MiniBoss)
         {
             Whittler.Place(this, Layout.Feature + new Vector3(0, 0, 6));
             Main.I.Hud?.Hint("whittler", "The Whittler will carve one Notch into your weapon for the rest of the reel. He takes payment in compliments.");
@@ -120,15 +120,15 @@ public partial class World
         switch (RoomKind)
         {
             case RoomKind.Combat:
-            case RoomKind.Elite:
-                if (Via.Sign == DoorSign.Round)
+            case RoomKind.ThickSmog:
+                if (Via.Sign == DoorSign.Power)
                 {
                     bool packFull = Satchel.Build.EmptySlots() == 0; // no room for that notch? no free bloom, then
                     if (!packFull || smog) SpawnBloom(p, false, smog ? 1 : 0);
                     if (packFull || smog) SpawnPickup(PickupKind.Sap, p + new Vector3(2.5f, 0, 0), 1);
                     if (Local.Hp < Local.MaxHp * 0.5f) SpawnPickup(PickupKind.Berry, p + new Vector3(-2.5f, 0, 0), 1);
                 }
-                else if (Via.Sign == DoorSign.Crate)
+                else if (Via.Sign == DoorSign.Haul)
                 {
                     int m = smog ? 2 : 1;
                     switch (Via.Haul)
@@ -142,7 +142,7 @@ public partial class World
                     SpawnPickup(PickupKind.Glimmer, Layout.Feature + new Vector3(_localRng.Range(-8, 8), 0, _localRng.Range(-8, 8)), 1).Magnet = true;
                 break;
 
-            case RoomKind.Kettle:
+            case RoomKind.MiniBoss:
                 SpawnPickup(PickupKind.Sprout, p, 2);
                 SpawnPickup(PickupKind.Scrap, p + Vector3.Right * 2, 20);
                 Main.Profile.Bump("kettle_kills");
@@ -175,7 +175,7 @@ public partial class World
         {
             Pickup p = _pickups[i];
             if (!GodotObject.IsInstanceValid(p)) { _pickups.RemoveAt(i); continue; }
-            if (me.Life != LifeState.Up) continue;
+            if (me.Life != LifeState.Alive) continue;
             float d = p.GlobalPosition.DistanceTo(me.GlobalPosition);
             float range = p.Magnet && RoomClear ? 999 : 9f;
             if (p.Magnet && d < range)
@@ -282,12 +282,12 @@ public partial class World
             .Where(p => p.Peer != Session.MyId)
             .Select(p => new AllyInfo { Name = p.Name, Patrons = p.Patrons }).ToList();
         var min = Rarity.Common;
-        if (_potluck.Contains("honey_cakes") && Satchel.BloomsTaken == 0) min = Rarity.Uncommon;
+        if (_potluck.Contains("honey_cakes") && Satchel.BloomsTaken == 0) min = Rarity.Rare;
         Patron forced = Patron.None;
         if (opening && prof.TalentOn("old_friend"))
         {
             forced = prof.FavoredPatron;
-            if (prof.TalentRankOf("old_friend") >= 3) min = Rarity.Uncommon;
+            if (prof.TalentRankOf("old_friend") >= 3) min = Rarity.Rare;
         }
         int mine = Satchel.Build.Boons.Count;
         bool behind = Session.I.Count > 1 && Session.I.Players.Values.Where(p => p.Peer != Session.MyId).All(p => p.Boons > mine);
@@ -345,7 +345,7 @@ public partial class World
             };
             System.IO.File.AppendAllText(
                 Godot.ProjectSettings.GlobalizePath("user://playtest.jsonl"),
-                System.Text.Json.JsonSerializer.Serialize(entry) + Environment.NewLine);
+                System.Text.Json.JsonSerializer.Serialize(entry) + System.Environment.NewLine);
         }
         catch (System.Exception e) { Godot.GD.PushWarning("Couldn't write the playtest log: " + e.Message); }
     }
@@ -391,7 +391,7 @@ public partial class World
         if (Local is not null)
         {
             Vector3 where = Local.Center + Local.Aim * 1.5f;
-            Fx.Burst(where, 1.4f, card.Def.Patron switch { Patron.Thrash => 2, Patron.Bad => 3, Patron.Green => 4, _ => 5 });
+            Fx.Burst(where, 1.4f, card.Def.Patron switch { Patron.Thunder => 2, Patron.Frost => 3, Patron.Bramble => 4, _ => 5 });
         }
         PublishBuild();
 

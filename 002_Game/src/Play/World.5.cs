@@ -50,7 +50,7 @@ public partial class World : Node3D
     {
         foreach (Door d in Doors) d.SetUnlocked(false);
         if (door >= 0 && door < Doors.Count) Doors[door].Open();
-        Main.I.Hud?.SetKnockClock(-1f);
+        Main.I.Hud?.SetKnockClock(-1f, false);
         Main.I.Hud?.CloseShops();
         if (InRun)
         {
@@ -103,7 +103,7 @@ public partial class World : Node3D
     // "Go home": forfeit the reel and head back to the Hollow.
     public void ReturnHome()
     {
-        if (IsHost) HostEnterHollow(true, true);
+        if (IsHost) HostEnterHollow(true, Metrics.Outcome == "won");
     }
 
     // In the Hollow every knock is on the one door.
@@ -270,7 +270,7 @@ public partial class World : Node3D
                 break;
             case FxEvent.BossEntrance: Local?.Shake(0.5f); break;
             case FxEvent.Word: Fx.Word(a, "BOING!"); Fx.Puff(a + Vector3.Down * 1.5f, 1.5f); Sfx.At("boing", a); break;
-            case FxEvent.Burst: Fx.Burst(a, 1.6f, count: (int)f, size: 0.35f); break;
+            case FxEvent.Burst: Fx.Burst(a, 1.6f, shape: (int)f, size: 0.35f); break;
             case FxEvent.Pull: Fx.Arc(a, b, 0.2f, 0.08f); Fx.Burst(a, 1.2f, 4, size: 0.3f); break;
         }
     }
@@ -299,7 +299,7 @@ public partial class World : Node3D
             }
         }
         // Auto-eat: berry drink at low HP keeps the reel moving.
-        if (Local != null && Local.Life == PlayerController.LifeState.Alive && Satchel.Berries > 0 && Local.Hp < Local.MaxHp * 0.3f)
+        if (Local != null && Local.Life == LifeState.Alive && Satchel.Berries > 0 && Local.Hp < Local.MaxHp * 0.3f)
             EatBerry();
         StragglerTick((float)delta);
         MetricsTick((float)delta);
@@ -387,7 +387,7 @@ public partial class World : Node3D
         long t2 = Stopwatch.GetTimestamp();
         e.GlobalPosition = pos;
         e.Rotation = new Vector3(0f, yaw, 0f);
-        e.Init(id, (EnemyKind)kind, elite, hp, remote: !IsHost, seed: (int)(ReelSeed % 100000));
+        e.Init(id, (EnemyKind)kind, elite, hp, puppet: !IsHost, seed: (int)(ReelSeed % 100000));
         long t3 = Stopwatch.GetTimestamp();
         if (Main.Args.ContainsKey("bot"))
         {

@@ -68,13 +68,13 @@ public partial class World {
       }
       if (_wavesDone && _pendingSpawns.Count == 0 && Enemies.Values.All(x => x.Dead))
         HostClear();
-    } else if (!_clearedSent && RoomKind is RoomKind.Kitchen or RoomKind.Library or RoomKind.Nursery && _roomT > 1.5f) {
+    } else if (!_clearedSent && RoomKind is RoomKind.Clearing or RoomKind.Peddler or RoomKind.Spring && _roomT > 1.5f) {
       HostClear();
-    } else if (!_clearedSent && RoomKind is RoomKind.Office or RoomKind.Boiler) {
+    } else if (!_clearedSent && RoomKind is RoomKind.MiniBoss or RoomKind.Boss) {
       if (Boss == null && _roomT > 3.5f) SpawnBoss();
       else if (Boss != null && (Boss.Dead || !Godot.GodotObject.IsInstanceValid(Boss))) {
         if (Enemies.Values.All(x => x.Dead)) {
-          if (RoomKind == RoomKind.Boiler) {
+          if (RoomKind == RoomKind.Boss) {
             if (!_ending) { _ending = true; _endT = 4.5f;
               All(nameof(H_Radio), Lines.PickMurk(Main.Profile, "boss_down", _hostRng)); }
           } else HostClear();
@@ -126,14 +126,14 @@ public partial class World {
     var center = Local?.GlobalPosition ?? Vector3.Zero;
     var used = vents.OrderByDescending(v => v.DistanceTo(center) + _hostRng.Range(0, 10f)).ToList();
     int vi = 0; float t = _roomT + 1.1f;
-    foreach (var grp in spawns.GroupBy(s => s.Kind == EnemyKind.Buzzer)) {
+    foreach (var grp in spawns.GroupBy(s => s.Kind == EnemyKind.Sootling)) {
       var vent = used[vi++ % used.Count];
       All(nameof(H_Fx), 6, vent, Vector3.Zero, 1.1f);
       int k = 0;
       foreach (var s in grp) {
         var jit = new Vector3(_hostRng.Range(-1.6f, 1.6f), 0, _hostRng.Range(-1.6f, 1.6f));
-        if (s.Kind != EnemyKind.Buzzer) { vent = used[vi++ % used.Count]; All(nameof(H_Fx), 6, vent, Vector3.Zero, 1.1f); }
-        _pendingSpawns.Add((vent + jit + Vector3.Up * (s.Kind == EnemyKind.Moth ? 2.5f : 0.4f), s.Kind, s.Elite, t + k * 0.12f));
+        if (s.Kind != EnemyKind.Sootling) { vent = used[vi++ % used.Count]; All(nameof(H_Fx), 6, vent, Vector3.Zero, 1.1f); }
+        _pendingSpawns.Add((vent + jit + Vector3.Up * (s.Kind == EnemyKind.Puffer ? 2.5f : 0.4f), s.Kind, s.Elite, t + k * 0.12f));
         k++;
       }
     }
@@ -142,7 +142,7 @@ public partial class World {
   public Enemy HostSpawn(EnemyKind kind, Vector3 pos, bool elite) {
     int id = _nextId++;
     var def = Ixvolor.Core.Content.Enemies.Get(kind);
-    bool boss = kind is EnemyKind.BigRanger or EnemyKind.Guardian;
+    bool boss = kind is EnemyKind.Kettle or EnemyKind.Chopper;
     int peers = Math.Max(1, NS.I.Count);
     float hp = def.Hp * (boss ? Scaling.BossHp(peers) : Scaling.Hp(peers)) * (elite ? 2.4f : 1f) * VowHpMult;
     All(nameof(H_Spawn), id, (int)kind, pos, elite, hp, Mathf.Atan2(pos.X, pos.Z));
@@ -155,7 +155,7 @@ public partial class World {
 
   private void SpawnBoss() {
     if (Layout == null) return;
-    var kind = RoomKind == RoomKind.Boiler ? EnemyKind.Guardian : EnemyKind.BigRanger;
+    var kind = RoomKind == RoomKind.Boss ? EnemyKind.Chopper : EnemyKind.Kettle;
     All(nameof(H_Fx), 7, new Vector3(0, 0, -8), Vector3.Zero, 0);
     Boss = HostSpawn(kind, new Vector3(0, 0.2f, -Layout.Radius * 0.45f), false);
   }
@@ -191,7 +191,7 @@ public partial class World {
   // ---- local physics -------------------------------------------------------
   public IReadOnlyCollection<string> Potluck => _potluck;
   public bool FirstBloomTaken => Satchel.BloomsTaken > 0;
-  public float ReviveProgress => _reviveT;
+  public float ReviveProgress => Local?.ReviveProgress ?? 0f;
   public bool WhittlerUsed { get; private set; }
   public bool SpringUsed { get; private set; }
 
@@ -279,20 +279,20 @@ public partial class World {
   private void LocalRevive(float dt) {
     var p = Local;
     _reviveTarget = -1; ReviveName = "";
-    if (p == null || p.Life != LifeState.Alive || InputBlocked) { _reviveT = 0; return; }
+    if (p == null || p.Life != LifeState.Alive || InputBlocked) { if (p != null) p.ReviveProgress = 0; return; }
     Avatar target = null;
     foreach (var av in Avatars.Values) if (av.Life == LifeState.Down && av.GlobalPosition.DistanceTo(p.GlobalPosition) < 2.6f) target = av;
-    if (target == null) { _reviveT = 0; return; }
+    if (target == null) { p.ReviveProgress = 0; return; }
     ReviveName = target.PlayerName;
-    if (!Input.IsActionPressed("hw_interact")) { _reviveT = Mathf.MoveToward(_reviveT, 0, dt); return; }
+    if (!Input.IsActionPressed("hw_interact")) { p.ReviveProgress = Mathf.MoveToward(p.ReviveProgress, 0, dt); return; }
     float fan = 1f;
     if (_potluck.Contains("dandelion_tea")) fan *= 1.3f;
     fan *= 1f + Main.Profile.Talent("stubborn_sprout") / 100f;
-    if (p.Kin == Kin.Painter) fan *= 2f;
-    _reviveT += dt * fan / 3.0f;
+    if (p.Kin == Kin.Capkin) fan *= 2f;
+    p.ReviveProgress += dt * fan / 3.0f;
     _reviveTarget = target.Peer;
-    if (_reviveT >= 1f) {
-      _reviveT = 0;
+    if (p.ReviveProgress >= 1f) {
+      p.ReviveProgress = 0;
       float hp = Main.Profile.TalentOn("stubborn_sprout") ? 0.6f : 0.4f;
       ToAll(nameof(A_Revive), false, target.Peer, hp, NS.I.Me?.Name ?? "");
       Fx.Burst(target.Center, 2f, 0, 2, 0.4f);
@@ -302,7 +302,7 @@ public partial class World {
 
   public float BleedRate(PlayerController p) {
     foreach (var a in Avatars.Values)
-      if (a.Kin == Kin.Painter && a.Life == LifeState.Alive && a.GlobalPosition.DistanceTo(p.GlobalPosition) < 12f) return 0.5f;
+      if (a.Kin == Kin.Capkin && a.Life == LifeState.Alive && a.GlobalPosition.DistanceTo(p.GlobalPosition) < 12f) return 0.5f;
     return 1f;
   }
 
@@ -310,7 +310,7 @@ public partial class World {
     if (e.Dead || Local == null) return;
     bool air = !Local.IsOnFloor();
     float roll = _localRng.Float();
-    bool crit = Local.Kin == Kin.StickFighter && (kind == HitKind.Melee || kind == HitKind.Thrown) && air && roll < 0.25f;
+    bool crit = Local.Kin == Kin.Fairy && (kind == HitKind.Primary || kind == HitKind.Alt) && air && roll < 0.25f;
     if (!quiet && dmg > 0) {
       e.ShowHurt();
       Fx.Burst(point, crit ? 1.1f : 0.6f, Fx.Star, 0, 0.16f);
@@ -321,7 +321,7 @@ public partial class World {
       if (bee != null && bee.ArmourMult(dir) < 1f && _localRng.Float() < 0.3f) {
         Fx.Word(point + Vector3.Up * 0.5f, "PING!", 0.5f, null, 0.7f);
         Sfx.At("ping_metal", point, -6, 1, 0.06f);
-      } else Sfx.Play(kind == HitKind.Thrown ? "bonk" : "hit", -10, 1, 0.1f);
+      } else Sfx.Play(kind == HitKind.Bonk ? "bonk" : "hit", -10, 1, 0.1f);
       Main.I.Hud?.HitMarker(crit);
     }
     if (kind == HitKind.Ghost) Main.Profile.Bump("ghost_damage", (long)dmg);
@@ -337,11 +337,11 @@ public partial class World {
   private void CosmeticFire(Avatar av, WeaponId w, int mode, Vector3 origin, Vector3 dir) {
     var a = Weapons.Get(w); var o = av.Rig.HandR;
     switch (w) {
-      case WeaponId.Thornshot:
+      case WeaponId.Thornspitter:
         if (mode == 0) { Projectiles.FireCosmetic(new ShotSpec { Kind = ShotKind.Thorn, Speed = a.Speed }, o, dir); Sfx.At("thorn_fire", o, -10, minDist: 25); }
         else { for (int i = 0; i < 5; i++) Projectiles.FireCosmetic(new ShotSpec { Kind = ShotKind.Thorn, Speed = a.Speed, Big = true }, o, (dir + new Vector3(_localRng.Range(-0.06f, 0.06f), _localRng.Range(-0.06f, 0.06f), _localRng.Range(-0.06f, 0.06f))).Normalized()); Sfx.At("volley", o, -4, minDist: 25); }
         break;
-      case WeaponId.BlunderbuzzBlunderbuss:
+      case WeaponId.Blunderbuss:
         if (mode == 0) { for (int i = 0; i < 6; i++) Projectiles.FireCosmetic(new ShotSpec { Kind = ShotKind.Seed, Speed = a.Speed }, o, (dir + new Vector3(_localRng.Range(-0.1f, 0.1f), _localRng.Range(-0.1f, 0.1f), _localRng.Range(-0.1f, 0.1f))).Normalized()); Sfx.At("blunder_fire", o, -3, minDist: 25); }
         else { for (int i = 0; i < 5; i++) Fx.Puff(o + dir * (0.5f + i * 1.2f), 0.8f + i * 0.25f, 1, 0, 0.5f, dir * 10); Sfx.At("wish", o, -3, minDist: 25); }
         break;
@@ -367,7 +367,7 @@ public partial class World {
   public void OnLocalHurt(float dmg, Vector3 from) {
     if (dmg > 0) _hurtThisRoom = true;
     Main.I.Hud?.HurtFrom(from);
-    if (dmg > 12 && _localRng.Float() < 0.3f) Bark("hurt");
+    if (dmg > 12 && _localRng.Float() < 0.3f) Bark("hurt", 1f);
   }
   public void OnClover() { Main.I.Hud?.Toast("A Four-Leaf Clover pops! Back on your feet."); }
   public void OnLocalDown() {

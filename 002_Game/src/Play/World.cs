@@ -41,7 +41,7 @@ public partial class World : Node3D
 	public bool ResumeNext;
 	float _secondT, _endT, _knockSendT;
 	bool _forceKnockSend;
-	float _glimmerBonus, _shieldT, _reviveT, _ghostT, _idleT;
+	float _glimmerBonus, _shieldT, _ghostT, _idleT;
 	bool _hurtThisRoom;
 	float _clockSeen, _pickpocketT;
 	int _pickpocketKind;
@@ -175,7 +175,7 @@ public partial class World : Node3D
 				var hp = PosOf(h.Slot);
 				if (Players().Any(p => p.Life == LifeState.Alive && p.Pos.DistanceTo(a) < f + 1.2f && p.Pos.DistanceTo(hp) < 12f) && e.S != null)
 				{
-					var k = HitIn.Of(HitKind.SnagStack, h.V("hedge_kin"), false);
+					var k = HitIn.Of(HitKind.Snag, h.V("hedge_kin"), false);
 					k.SnagStacks = (int)h.V2("hedge_kin");
 					ApplyHit(h.Slot, e, k, Vector3.Zero, 0);
 				}
@@ -207,7 +207,7 @@ public partial class World : Node3D
 		}
 
 		// A BEETLE's armour depends on where it was hit; stings and snag bite through it.
-		if (e is Beetle bt && kind != HitKind.Sting && kind != HitKind.Snag)
+		if (e is Beetle bt && kind != HitKind.Bee && kind != HitKind.Snag)
 			h.Damage *= bt.ArmourMult((e.AimPoint - me).Normalized());
 
 		// A nearby Pollen Cloud holder marks the target.
@@ -230,7 +230,7 @@ public partial class World : Node3D
 	{
 		if (e.S == null || e.Dead) return;
 		var o = Rules.Hit(slot, e.S, h);
-		if (o.Damage > 0) { e.HurtCount++; if (slot == MySlot && h.Kind is not (HitKind.Light or HitKind.Heavy or HitKind.Spin or HitKind.Pulse) && o.Damage >= 1f)
+		if (o.Damage > 0) { e.HurtCount++; if (slot == MySlot && h.Kind is not (HitKind.Primary or HitKind.Alt or HitKind.Bonk or HitKind.Pound) && o.Damage >= 1f)
 					{ Art.Fx.Damage(e.AimPoint + Vector3.Up * 0.4f, o.Damage, o.Crit, true); } }
 		if (knock.LengthSquared() > .01f) e.ApplyKnock(knock);
 		if (o.Froze) Stat(slot, "freezes");
@@ -301,17 +301,17 @@ public partial class World : Node3D
 		case FxKind.Chain:
 		{
 			All(MethodName.H_Fx, (int)Fx.Zap, at + Vector3.Up * 14f, at, 1f);
-			var first = HitIn.Of(HitKind.Jolt, fx.Amount, false); first.JoltPips = fx.Pips;
+			var first = HitIn.Of(HitKind.Chain, fx.Amount, false); first.JoltPips = fx.Pips;
 			ApplyHit(fx.Owner, from, first, Vector3.Zero, depth);
 			foreach (var n in Nearest(at, fx.Radius, fx.Count, from))
 			{
 				All(MethodName.H_Fx, (int)Fx.Zap, at, n.AimPoint, 0f);
-				var h = HitIn.Of(HitKind.Jolt, fx.Amount * 0.6f, false); h.JoltPips = fx.Pips;
+				var h = HitIn.Of(HitKind.Chain, fx.Amount * 0.6f, false); h.JoltPips = fx.Pips;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
 			Ixvolor.Game.Audio.Sfx.At("thunder", at, 0f, 1f, .06f, 40f, 25); break;
 		}
-		case FxKind.Thwack or FxKind.Plant:
+		case FxKind.Bolt or FxKind.Discharge:
 		{
 			var hit = new HashSet<Enemy> { from };
 			var pos = at;
@@ -321,70 +321,70 @@ public partial class World : Node3D
 				if (n == null) break;
 				hit.Add(n);
 				All(MethodName.H_Fx, (int)Fx.Zap, pos, n.AimPoint, 0f);
-				var h = HitIn.Of(HitKind.Chip, fx.Amount, false); h.JoltPips = fx.Pips;
+				var h = HitIn.Of(HitKind.Bolt, fx.Amount, false); h.JoltPips = fx.Pips;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 				pos = n.AimPoint;
 			}
-			if (fx.Kind == FxKind.Plant) All(MethodName.H_Fx, (int)Fx.Sparkle, at, Vector3.Zero, 0f);
+			if (fx.Kind == FxKind.Discharge) All(MethodName.H_Fx, (int)Fx.Sparkle, at, Vector3.Zero, 0f);
 			break;
 		}
-		case FxKind.ToolbeltRing:
+		case FxKind.ChillArea:
 			All(MethodName.H_Fx, (int)Fx.Shockwave, at, Vector3.Zero, fx.Radius);
 			foreach (var n in Nearest(at, fx.Radius, 30, null))
 			{
-				var h = HitIn.Of(HitKind.Chill, n == from ? 0 : fx.Amount, false); h.ChillStacks = fx.Count;
+				var h = HitIn.Of(HitKind.Burst, n == from ? 0 : fx.Amount, false); h.ChillStacks = fx.Count;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
 			break;
-		case FxKind.FreezeRing:
+		case FxKind.FreezeArea:
 			All(MethodName.H_Fx, (int)Fx.Shockwave, at, Vector3.Zero, fx.Radius);
 			foreach (var n in Nearest(at, fx.Radius, 30, except: from))
 				if (n.S != null) Rules.Freeze(fx.Owner, n.S, att?.FreezeSeconds() ?? 2.0f, new HitOut());
 			break;
-		case FxKind.SackSwingRecoil:
+		case FxKind.Pull:
 		{
 			var d = PosOf(fx.Owner) - from.GlobalPosition; d.Y = 0;
 			if (d.LengthSquared() > .5f) from.ApplyKnock(d.Normalized() * fx.Amount * 4.5f + Vector3.Up * 2f);
 			All(MethodName.H_Fx, (int)Fx.Bonk, at, PosOf(fx.Owner), 0f); break;
 		}
-		case FxKind.PollenCloud:
+		case FxKind.SpreadSnag:
 			All(MethodName.H_Fx, (int)Fx.DustBurst, at, Vector3.Zero, fx.Radius);
 			foreach (var n in Nearest(at, fx.Radius, fx.Count, except: from))
 			{
-				var h = HitIn.Of(HitKind.SnagStack, 0f, false); h.SnagStacks = Math.Max(1, (int)fx.Amount);
+				var h = HitIn.Of(HitKind.Snag, 0f, false); h.SnagStacks = Math.Max(1, (int)fx.Amount);
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
 			break;
-		case FxKind.DropBoulder:
+		case FxKind.Burst:
 		{
-			var chill = HitIn.Of(HitKind.Chill, fx.Amount, false);
+			var chill = HitIn.Of(HitKind.Burst, fx.Amount, false);
 			All(MethodName.H_Fx, (int)Fx.DustBurst, at, Vector3.Zero, fx.Radius);
 			ApplyHit(fx.Owner, from, chill, Vector3.Zero, depth);
 			foreach (var n in Nearest(at, fx.Radius, 6, from))
 			{
-				var h = HitIn.Of(HitKind.SnagStack, 0f, false); h.SnagStacks = fx.Count;
+				var h = HitIn.Of(HitKind.Snag, 0f, false); h.SnagStacks = fx.Count;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
 			break;
 		}
-		case FxKind.Swarm:
+		case FxKind.Bees:
 			for (int i = 0; i < fx.Count; i++) SpawnBee(fx.Owner, at + Vector3.Up * 0.3f, fx.Amount, fx.Flag);
 			break;
-		case FxKind.JoltApex:
+		case FxKind.Shrapnel:
 			foreach (var n in Nearest(at, fx.Radius, fx.Count, except: from))
 			{
 				All(MethodName.H_Fx, (int)Fx.Zap, at, n.AimPoint, 2f);
-				var h = HitIn.Of(HitKind.Chill, fx.Amount, false); h.ChillStacks = 2;
+				var h = HitIn.Of(HitKind.Burst, fx.Amount, false); h.ChillStacks = 2;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
 			break;
-		case FxKind.DropCrumb:
+		case FxKind.Ball:
 		{
 			var pos = from.GlobalPosition; pos.Y += 0.6f;
-			AddEffect(EffectKind.Crumb, fx.Owner, pos, RandomFlat(), 5f, 2f, fx.Amount);
+			AddEffect(EffectKind.Ball, fx.Owner, pos, RandomFlat(), 5f, 2f, fx.Amount);
 			break;
 		}
-		case FxKind.BurstMend:
+		case FxKind.ShieldAllies:
 		{
 			var me = PosOf(fx.Owner);
 			foreach (var pl in Players())
@@ -392,13 +392,13 @@ public partial class World : Node3D
 					All(MethodName.H_Grant, pl.Slot, (int)Fighter.Fx.Shield, fx.Amount);
 			break;
 		}
-		case FxKind.CritBurst:
+		case FxKind.Heal:
 			All(MethodName.H_Grant, fx.Owner, (int)Fighter.Fx.Heal, fx.Amount);
 			break;
-		case FxKind.PollenWeakPointReveal:
+		case FxKind.Shatter:
 			All(MethodName.H_Fx, (int)Fx.Reveal, at, Vector3.Zero, from.BodyRadius);
 			break;
-		case FxKind.SpitHit:
+		case FxKind.Crush:
 			All(MethodName.H_Fx, (int)Fx.Splat, at, Vector3.Zero, from.BodyRadius);
 			break;
 		}
@@ -444,7 +444,7 @@ public partial class World : Node3D
 
 			if (t != null && b.Pos.DistanceTo(t.AimPoint) < t.BodyRadius + .3f)
 			{
-				var h = HitIn.Of(HitKind.Sting, b.Damage, false); h.CarriesAllySnag = b.AllySnag;
+				var h = HitIn.Of(HitKind.Bee, b.Damage, false); h.CarriesAllySnag = b.AllySnag;
 				ApplyHit(b.Owner, t, h, Vector3.Zero, 1);
 				Ixvolor.Game.Audio.Sfx.At("sting", b.Pos, -10, 1, .06f, 40f, 25);
 				b.Stings--; b.Target = -1; b.Vel = -b.Vel * .5f + Vector3.Up * 4;

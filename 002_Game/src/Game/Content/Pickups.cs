@@ -39,7 +39,7 @@ public partial class Pickup : Node3D
                 break;
             case PickupKind.Scrap:
                 Part(MeshKit.Cached("gear", () => MeshKit.Extrude(MeshKit.Teeth(8, 0.30f, 0.42f, 0.45f), 0.14f)), 0.6f);
-                if (World.I?.Local?.Kin == Core.Kin.Washer)
+                if (World.I?.Local?.Kin == Core.Kin.Gnome)
                 {
                     AddChild(new Label3D { Text = "scrap", Font = Kit.Body, FontSize = 32, PixelSize = 0.0008f, FixedSize = true,
                         NoDepthTest = true, OutlineSize = 10, OutlineModulate = Kit.Ink,

@@ -29,7 +29,7 @@ namespace Ixvolor.Game.Net
 
         public PlayerInfo? BySlot(int slot) => Players.Values.FirstOrDefault(p => p.Slot == slot);
 
-        public Tempo Tempo { get; set; } = Tempo.Steady;
+        public Tempo Tempo { get; set; } = Tempo.Standard;
         public int SmogLevel { get; set; }
         public string Status { get; private set; } = "";
 

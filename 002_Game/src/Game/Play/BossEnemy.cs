@@ -56,7 +56,7 @@ public abstract partial class BossEnemy : Enemy
                 case 0: // ground ring, expanding
                     float r = h.Age * h.F;
                     if (h.Node != null) h.Node.Scale = new Vector3(r, 1, r);
-                    if (p != null && p.Life == Life.Up && h.Hit <= 0)
+                    if (p != null && p.Life == LifeState.Alive && h.Hit <= 0)
                     {
                         var d = new Vector2(p.GlobalPosition.X - h.A.X, p.GlobalPosition.Z - h.A.Z).Length();
                         if (Mathf.Abs(d - r) < 0.9f && p.GlobalPosition.Y - h.A.Y < 0.85f) hurt = true;
@@ -69,7 +69,7 @@ public abstract partial class BossEnemy : Enemy
                         float ang = Mathf.Lerp(-1.1f, 1.1f, sweepT);
                         var dirv = h.B.Rotated(Vector3.Up, ang);
                         if (h.Node != null) { h.Node.GlobalPosition = h.A + dirv * h.F * 0.5f + Vector3.Up * 0.6f; h.Node.LookAt(h.A + dirv * h.F + Vector3.Up * 0.6f, Vector3.Up); }
-                        if (p != null && p.Life == Life.Up && h.Hit <= 0 && sweepT < 1)
+                        if (p != null && p.Life == LifeState.Alive && h.Hit <= 0 && sweepT < 1)
                         {
                             var d = p.GlobalPosition - h.A; d.Y = 0;
                             float ana = Mathf.Atan2(d.Cross(h.B).Y, d.Dot(h.B));
@@ -82,7 +82,7 @@ public abstract partial class BossEnemy : Enemy
                     {
                         var pos = h.A + h.B * (h.Age * 9f);
                         if (h.Node != null) { h.Node.GlobalPosition = pos + Vector3.Up * 0.8f; h.Node.Rotation = new Vector3(0, Mathf.Atan2(h.B.X, h.B.Z), 0); h.Node.GetChild<Node3D>(0).Rotation = new Vector3(h.Age * 9f / 0.8f, 0, 0); }
-                        if (p != null && p.Life == Life.Up && h.Hit <= 0)
+                        if (p != null && p.Life == LifeState.Alive && h.Hit <= 0)
                         {
                             var d = p.GlobalPosition - pos; d.Y = 0;
                             var perp = h.B.Cross(Vector3.Up);
@@ -95,7 +95,7 @@ public abstract partial class BossEnemy : Enemy
                     if (h.Age < h.F)
                     {
                         if (Rng.Randf() < 0.6f) Fx.Puff(h.A + h.B * Rng.RandfRange(1, 7) + Vector3.Up * Rng.RandfRange(-0.4f, 0.4f), 1.4f, 2, 1, 0.5f, h.B * 6f);
-                        if (p != null && p.Life == Life.Up && h.Hit <= 0)
+                        if (p != null && p.Life == LifeState.Alive && h.Hit <= 0)
                         {
                             var d = p.Center - h.A;
                             if (d.Length() < 8f && Mathf.RadToDeg(d.AngleTo(h.B)) < 22f) hurt = true;
@@ -113,7 +113,7 @@ public abstract partial class BossEnemy : Enemy
                             Fx.Puff(h.A, 5, 1, 0, 0.7f, default);
                             Sfx.At("slam", h.A, 4f);
                             p?.Shake(0.6f);
-                            if (p != null && p.Life == Life.Up && p.GlobalPosition.DistanceTo(h.A) < 5.5f && p.GlobalPosition.Y - h.A.Y < 1) p.Hurt(h.Dmg, h.A, Core.Names.Of(Kind), Iron);
+                            if (p != null && p.Life == LifeState.Alive && p.GlobalPosition.DistanceTo(h.A) < 5.5f && p.GlobalPosition.Y - h.A.Y < 1) p.Hurt(h.Dmg, h.A, Core.Names.Of(Kind), Iron);
                             h.Life = 0;
                         }
                         break;
@@ -124,6 +124,9 @@ public abstract partial class BossEnemy : Enemy
         }
     }
 
+    /// <summary>Hazard kinds for the steam attacks: a rising column rings out, a spray is a fog cone, a hop's landing pool is a slam mark.</summary>
+    protected static class Hz { public const int SteamColumn = 0, SteamCone = 3, SteamPool = 4; }
+
     protected Hazard AddHazard(int kind, Vector3 a, Vector3 b, float f, float dmg)
     {
         var h = new Hazard { Kind = kind, A = a, B = b, F = f, Life = 1f, Dmg = dmg };
@@ -131,14 +134,14 @@ public abstract partial class BossEnemy : Enemy
         switch (kind)
         {
             case 0: // ground ring
-                var ringMi = new MeshInstance3D { Mesh = Art.MeshKit.Cached("steamring", () => Art.MeshKit.Lathe(new() { new(0.92f, 0), new(1f, 0), new(1.02f, 0.4f), new(0.99f, 0.8f), new(0.95f, 0.8f), new(0.94f, 0.4f) }, 48)), MaterialOverride = Art.Mats.Toon(2.6f, fresnel: 0.4f, rim: 0.3f) };
+                var ringMi = new MeshInstance3D { Mesh = Art.MeshKit.Cached("steamring", () => Art.MeshKit.Lathe(new() { new(0.92f, 0), new(1f, 0), new(1.02f, 0.4f), new(0.99f, 0.8f), new(0.95f, 0.8f), new(0.94f, 0.4f) }, 48)), MaterialOverride = Art.Mats.Toon(2.6f, glow: 0.4f, rim: 0.3f) };
                 Art.Paint.Dangerous(Art.Paint.Grey(ringMi, 0.92f), 0.45f);
                 h.Node = new Node3D(); h.Node.AddChild(ringMi);
                 root?.AddChild(h.Node); h.Node.GlobalPosition = a;
                 break;
             case 1: // steam arc around a (centre of arc region) pointing b
                 h.Node = new Node3D();
-                var arcMi = new MeshInstance3D { Mesh = Art.MeshKit.Extrude(Art.MeshKit.Teeth(20, 1f, 1.3f, 0.5f), 0.12f), MaterialOverride = Art.Mats.Toon(2.4f, fresnel: 0.5f, rim: 0.55f) };
+                var arcMi = new MeshInstance3D { Mesh = Art.MeshKit.Extrude(Art.MeshKit.Teeth(20, 1f, 1.3f, 0.5f), 0.12f), MaterialOverride = Art.Mats.Toon(2.4f, glow: 0.5f, rim: 0.55f) };
                 Art.Paint.Dangerous(Art.Paint.Grey(arcMi, 0.85f), 0.6f); arcMi.RotationDegrees = new Vector3(90, 0, 0);
                 h.Node.AddChild(arcMi);
                 root?.AddChild(h.Node);
@@ -152,7 +155,7 @@ public abstract partial class BossEnemy : Enemy
                 root?.AddChild(h.Node);
                 break;
             case 4: // hand-spread target mark (under a player)
-                var markMi = new MeshInstance3D { Mesh = Art.MeshKit.Cached("slammark", () => Art.MeshKit.Lathe(new() { new(0.85f, 0), new(1f, 0), new(1f, 0.02f), new(0.85f, 0.02f) }, 32)), MaterialOverride = Art.Mats.Toon(0, fresnel: 0.8f, rim: 0.55f) };
+                var markMi = new MeshInstance3D { Mesh = Art.MeshKit.Cached("slammark", () => Art.MeshKit.Lathe(new() { new(0.85f, 0), new(1f, 0), new(1f, 0.02f), new(0.85f, 0.02f) }, 32)), MaterialOverride = Art.Mats.Toon(0, glow: 0.8f, rim: 0.55f) };
                 Art.Paint.Dangerous(Art.Paint.Grey(markMi, 0.1f), 0.9f); h.Node = new Node3D(); h.Node.AddChild(markMi);
                 root?.AddChild(h.Node); h.Node.GlobalPosition = a + Vector3.Up * 0.05f; h.Hit = 0; // re-hit gap starts post-fall
                 break;
@@ -173,12 +176,12 @@ public abstract partial class BossEnemy : Enemy
         // ten puffs scattered around the body, drifting upward
         for (int i = 0; i < 10; i++) Fx.Puff(AimPoint + new Vector3(Rng.RandfRange(-3, 3), Rng.RandfRange(-1, 3), Rng.RandfRange(-3, 3)), Rng.RandfRange(3, 5), 0, i % 2, 1.2f, Vector3.Up * 3f);
         Fx.Burst(AimPoint, 12);
-        Fx.Word(AimPoint + Vector3.Up * 3, Kind == Core.EnemyKind.BogMimic ? "TIMBER!" : "PFFFFT!", 2.4f);
+        Fx.Word(AimPoint + Vector3.Up * 3, Kind == Core.EnemyKind.Chopper ? "TIMBER!" : "PFFFFT!", 2.4f);
         Sfx.At("boss_pop", AimPoint, 6f); World.I?.Local?.Shake(0.8f);
         var tw = CreateTween();
         tw.TweenProperty(Vis, "scale", new Vector3(1.3f, 0.05f, 1.3f) * BodyScale, 0.6).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.In);
         tw.TweenCallback(Callable.From(QueueFree));
     }
 
-    protected void Bark(string line) { Main.I.Hud?.Subtitle(Core.Names.Of(Kind), line, 2.6f); Voice.Speak(Kind == Core.EnemyKind.BogMimic ? "murk" : "gaffer", line); }
+    protected void Bark(string line) { Main.I.Hud?.Subtitle(Core.Names.Of(Kind), line, 2.6f); Voice.Speak(Kind == Core.EnemyKind.Chopper ? "murk" : "gaffer", line); }
 }

@@ -18,27 +18,27 @@ public partial class Kettle : BossEnemy
     protected override void BuildVisual()
     {
         Vis.Scale=Vector3.One*1.4f;
-        ShaderMaterial m=Mats.Toon(tint:3,outline:.3f,rim:.8f);
+        ShaderMaterial m=Mats.Toon(outlinePx:3,hatch:.3f,rim:.8f);
         var domeP=new List<Vector2>{new(0,1),new(2,1.05f),new(2.6f,1.8f),new(2.7f,2.8f),new(2.3f,3.8f),new(1.2f,4.3f),new(0,4.35f)};
         var f=FaceStyle.Smudge(); f.Skin=new Color(.5f,.5f,.52f); f.EyePos=new Vector2(.28f,.05f); f.MouthY=-.3f; f.MouthW=.5f; f.SkinDanger=.2f;
-        _body=Part(MeshKit.Lathe(domeP,28),Mats.Face(f,wob:2.6f),.5f); _body.SetInstanceShaderParameter(Paint.Mood,5f); FaceMesh=_body;
+        _body=Part(MeshKit.Lathe(domeP,28),Mats.Face(f,outlinePx:2.6f),.5f,Vis); _body.SetInstanceShaderParameter(Paint.Mood,5f); FaceMesh=_body;
         var lidP=new List<Vector2>{new(0,0),new(1.3f,0),new(1.2f,.3f),new(.3f,.45f),new(.35f,.75f),new(0,.8f)};
-        _lid=Part(MeshKit.Lathe(lidP,20),m,.4f); _lid.Position=new Vector3(0,4.3f,0);
-        _core=Part(new SphereMesh{Radius=.9f,Height=1.2f},Mats.Toon(emit:1.2f,gloss:.55f),.4f);
+        _lid=Part(MeshKit.Lathe(lidP,20),m,.4f,Vis); _lid.Position=new Vector3(0,4.3f,0);
+        _core=Part(new SphereMesh{Radius=.9f,Height=1.2f},Mats.Toon(glow:1.2f,hatch:.55f),.4f,Vis);
         Paint.Dangerous(_core); _core.Visible=false; _core.Position=new Vector3(0,4.2f,0);
         var spoutP=new List<Vector2>{new(0,0),new(.55f,0),new(.35f,1.6f),new(.42f,2.2f),new(0,2.25f)};
-        _spout=Part(MeshKit.Lathe(spoutP,14),m,.45f); _spout.Position=new Vector3(0,2.4f,-2.2f); _spout.RotationDegrees=new Vector3(-55,0,0);
+        _spout=Part(MeshKit.Lathe(spoutP,14),m,.45f,Vis); _spout.Position=new Vector3(0,2.4f,-2.2f); _spout.RotationDegrees=new Vector3(-55,0,0);
         var ringP=new List<Vector2>{new(1.7f,0),new(1.9f,.2f),new(1.7f,.4f)};
-        var ring=Part(MeshKit.Lathe(ringP,24,1f,.15f),m,.25f); ring.Position=new Vector3(0,4f,.5f); ring.RotationDegrees=new Vector3(90,0,0);
+        var ring=Part(MeshKit.Lathe(ringP,24,1f,.15f),m,.25f,Vis); ring.Position=new Vector3(0,4f,.5f); ring.RotationDegrees=new Vector3(90,0,0);
         for(int k=0;k<2;k++)
-        { _legs[k]=Hose(Vis,.28f,.06f,.2f); _boots[k]=Part(MeshKit.Blob(.7f,.05f,30+k,2,dims:new Vector3(.9f,.55f,1.4f)),Mats.Toon(tint:2.4f),.08f); }
+        { _legs[k]=Hose(Vis,.28f,.06f,.2f); _boots[k]=Part(MeshKit.Blob(.7f,.05f,30+k,2,squash:new Vector3(.9f,.55f,1.4f)),Mats.Toon(outlinePx:2.4f),.08f,Vis); }
         // Handle on side
         var hP=new List<Vector2>{new(0,0),new(.4f,0),new(.45f,.1f),new(0,.12f)};
-        var h=Part(MeshKit.Lathe(hP,16),Mats.Toon(tint:1.8f),.9f); h.Position=new Vector3(1.9f,3.2f,-1.2f); h.RotationDegrees=new Vector3(0,-55,90);
+        var h=Part(MeshKit.Lathe(hP,16),Mats.Toon(outlinePx:1.8f),.9f,Vis); h.Position=new Vector3(1.9f,3.2f,-1.2f); h.RotationDegrees=new Vector3(0,-55,90);
     }
     protected override void Think(float dt,float slow)
     {
-        var (tgt,d)=Target(); _cd-=dt; float hop=Phase>=2?1.35f:1f;
+        var (tgt,_,_)=Target(); _cd-=dt; float hop=Phase>=2?1.35f:1f;
         switch(State)
         {
             case Walk:
@@ -46,7 +46,7 @@ public partial class Kettle : BossEnemy
                 _pressure+=dt*.1f*hop;
                 if(_cd<=0)
                 {
-                    d=GlobalPosition.DistanceTo(tgt);
+                    float d=GlobalPosition.DistanceTo(tgt);
                     if(_pressure>=1f)   SetState(Building);
                     else if(d<9f)       SetState(SprayWind); else SetState(HopWind);
                 }
@@ -60,7 +60,7 @@ public partial class Kettle : BossEnemy
                 if(T>.65f||_rings==1+(Phase>=2?2:0)+(Extra>=1?1:0))   // the first ring goes off at once
                 {
                     if(_rings>0){ Vector3 ap=GlobalPosition; ap.Y=World.I?.FloorHeight(GlobalPosition,2)??0f; Broadcast(Attack_Vent,ap,Vector3.Zero,9f+Phase*1.5f); _rings--; T=0;
-                        if(Extra>=3&&_rings==0) for(int e=0;e<3;e++) World.I?.HostSpawn(EnemyKind.TeaMonster,GlobalPosition+new Vector3(Rng.RandfRange(-3f,3f),.5f,-3f)); }
+                        if(Extra>=3&&_rings==0) for(int e=0;e<3;e++) World.I?.HostSpawn(EnemyKind.Sootling,GlobalPosition+new Vector3(Rng.RandfRange(-3f,3f),.5f,-3f),false); }
                     else { _pressure=0; SetState(LidOpen); }
                 }
                 break;
@@ -83,7 +83,7 @@ public partial class Kettle : BossEnemy
                 if(T>.3f&&IsOnFloor()) { _cd=Rng.RandfRange(1.4f,2.4f); SetState(Walk); }
                 break;
         }
-        if(Phase==1&&S!=null&&S.Hp<S.MaxHp*.5f) { Phase=2; World.I?.BossPhase(2,"Boiling Over!"); Broadcast(Attack_Phase,GlobalPosition); }
+        if(Phase==1&&S!=null&&S.Hp<S.MaxHp*.5f) { Phase=2; World.I?.BossPhase(2,"Boiling Over!"); Broadcast(Attack_Phase,GlobalPosition,Vector3.Zero); }
     }
     private Vector3 SpoutTip=>_spout.GlobalPosition+_spout.GlobalBasis.Y*2.2f;
     public override void Attack(byte attack,Vector3 a,Vector3 b,float f)

@@ -20,7 +20,7 @@ public partial class Puffer : Enemy
 
     protected override void BuildVisual()
     {
-        var fur = Mats.Toon(2.6f, emis: 0.9f, emisMul: 0.8f);
+        var fur = Mats.Toon(2.6f, glow: 0.9f, rim: 0.8f);
         for (int i = 0; i < 6; i++)
         {
             float a = i * Mathf.Tau / 6;
@@ -29,7 +29,7 @@ public partial class Puffer : Enemy
             Paint.Dangerous(p, 0.12f);
             _puffs.Add(p);
         }
-        _face = Part(MeshKit.Sphere(0.62f, 1.24f), Mats.Face(FaceStyle.Smudge() with { Skin = new Color(0.32f, 0.32f, 0.32f), EyePos = new Vector2(0.24f, 0.1f), MouthW = 0.3f }, glow: 2.6f),
+        _face = Part(MeshKit.Sphere(0.62f, 1.24f), Mats.Face(FaceStyle.Smudge() with { Skin = new Color(0.32f, 0.32f, 0.32f), EyePos = new Vector2(0.24f, 0.1f), MouthW = 0.3f }, outlinePx: 2.6f),
                      0.3f, Vis, new Vector3(0, 0.15f, -0.2f));
         _face.SetInstanceShaderParameter(Paint.Mood, 5f); FaceMesh = _face;
         _hover = Rng.RandfRange(4.2f, 6f); _strafe = Rng.Randf() < 0.5f ? -1 : 1;
@@ -43,7 +43,7 @@ public partial class Puffer : Enemy
 
     protected override void Think(float dt, float slow)
     {
-        var (targetPos, atTower) = Target();
+        var (targetPos, _, atTower) = Target();
         _cd -= dt;
         // Flying: hover above the floor, drift near but not on top, strafe
         Vector3 to = targetPos - GlobalPosition; to.Y = 0; float dist = to.Length();

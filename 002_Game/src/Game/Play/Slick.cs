@@ -19,19 +19,19 @@ public partial class Slick : Enemy
 
     protected override void BuildVisual()
     {
-        _body = Part(MeshKit.Blob(0.9f, 0.15f, 61, 2, new Vector3(1.15f, 0.42f, 1.3f)), Mats.Face(FaceStyle.Smudge() with { EyeSize = new Vector2(0.001f, 0.001f), MouthY = 0.25f, MouthW = 0.55f }, glow: 2.6f),
+        _body = Part(MeshKit.Blob(0.9f, 0.15f, 61, 2, new Vector3(1.15f, 0.42f, 1.3f)), Mats.Face(FaceStyle.Smudge() with { EyeSize = new Vector2(0.001f, 0.001f), MouthY = 0.25f, MouthW = 0.55f }, outlinePx: 2.6f),
                      0.05f, Vis, new Vector3(0, 0.3f, 0)); // flat, wide
         _body.SetInstanceShaderParameter(Paint.Mood, 5f);
         FaceMesh = _body;
-        _stalkL = Hose(Vis); _stalkR = Hose(Vis);
+        _stalkL = Hose(Vis, 0.07f); _stalkR = Hose(Vis, 0.07f);
         var hero = FaceStyle.Hero(0.95f) with { EyePos = new Vector2(0, 0), EyeSize = new Vector2(0.38f, 0.42f), MouthY = -2f, PupilScale = 0.5f };
-        _eyeL = Part(MeshKit.Sphere(0.2f, 0.4f), Mats.Face(hero, glow: 2.6f), 0.95f, Vis, default);
-        _eyeR = Part(MeshKit.Sphere(0.2f, 0.4f), Mats.Face(hero, glow: 2.6f), 0.95f, Vis, default);
+        _eyeL = Part(MeshKit.Sphere(0.2f, 0.4f), Mats.Face(hero, outlinePx: 2.6f), 0.95f, Vis, default);
+        _eyeR = Part(MeshKit.Sphere(0.2f, 0.4f), Mats.Face(hero, outlinePx: 2.6f), 0.95f, Vis, default);
     }
 
     protected override void Think(float dt, float slow)
     {
-        var (targetPos, atTower) = Target();
+        var (targetPos, _, atTower) = Target();
         _igniteCd -= dt;
         switch (State)
         {

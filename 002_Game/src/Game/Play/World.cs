@@ -35,12 +35,12 @@ public partial class World
             var dir = flat.LengthSquared() > 0.01f ? flat.Normalized() : aim;
             LocalHit(e, dmg, kind, heavy, e.AimPoint, dir, knock);
             struck = true;
-            if (e.Elite && Local?.Kin == Kin.Sleightwork) Pickpocket();
+            if (e.Elite && Local?.Kin == Kin.Goblin) Pickpocket();
         }
         if (!struck) return;
         Sfx.Play("bonk");
         Fx.Word(eye + aim * 2f, "BONK!");
-        Local?.Shake();
+        Local?.Shake(0.2f);
     }
 
     /// <summary>The flap: anything caught in the wind takes the hit and
@@ -53,8 +53,8 @@ public partial class World
             var to = e.AimPoint - eye;
             if (Mathf.RadToDeg(aim.AngleTo(to)) > 35f) continue;
             var dir = to.Normalized();
-            var mult = e.Kind == EnemyKind.Flyer ? 3f : 1f;  // the wind is at their height, naturally
-            LocalHit(e, dmg * mult, HitKind.Wind, true, e.AimPoint, dir, 13f * force, 3f);
+            var mult = e.Kind == EnemyKind.Puffer ? 3f : 1f;  // the wind is at their height, naturally
+            LocalHit(e, dmg * mult, HitKind.Alt, true, e.AimPoint, dir, 13f * force, 3f);
         }
         // The magic behaves too: smog in front of you thins and lets you see.
         ClearSmogNear(eye + aim * 5f, 6f);
@@ -87,6 +87,7 @@ public partial class World
     public void HostEnterHollow(bool afterRun, bool won)
     {
         if (!IsHost) return;
+        Session.I.SmogLevel = Main.Profile.Vows;
         Session.I.SetInRun(false);
         _hollowVote = new KnockVote(12f);
         All(nameof(H_EnterHollow), JsonSerializer.Serialize(MyHollowInfo(), Session.Json), afterRun, won);
@@ -128,7 +129,7 @@ public partial class World
         Local!.Hp = Local.MaxHp;
         SyncAvatars();
 
-        Main.I.Film.IrisSnap();
+        Main.I.Film.IrisSnap(false);
         Main.I.Film.IrisIn(null, 1f);
         Music.I?.Play("hollow", 96f);
         Music.I?.SetIntensity(0f);
@@ -158,7 +159,7 @@ public partial class World
         _hollow.Root.AddChild(door);
         door.GlobalTransform = new Transform3D(spot["door"].Basis.Rotated(Vector3.Up, Mathf.Pi),
             spot["door"].Origin);
-        door.Build(0, new DoorOption { Sign = DoorSign.Hedgerow, Next = RoomKind.Folly });
+        door.Build(0, new DoorOption { Sign = DoorSign.Clearing, Next = RoomKind.Clearing });
         door.SetUnlocked(true);
         Doors.Add(door);
         var doorSign = new Label3D
@@ -188,9 +189,9 @@ public partial class World
             if (!IsHost) { Main.I.Hud?.Toast("Only the host sets the door clock."); return; }
             Session.I.Tempo = Session.I.Tempo switch
             {
-                Tempo.Leisurely => Tempo.Snug,
-                Tempo.Snug      => Tempo.Pressing,
-                _               => Tempo.Leisurely,
+                Tempo.Relaxed   => Tempo.Standard,
+                Tempo.Standard  => Tempo.HotJazz,
+                _               => Tempo.Relaxed,
             };
             Session.I.BroadcastRoster();
             clock!.Text = TempoWord();
@@ -227,7 +228,7 @@ public partial class World
             mound.TrueColor(new Color(.45f, .3f, .18f));
             if (Main.Profile.HasWeapon(weapon))
             {
-                var model = WeaponModels.Build(weapon, Main.Profile.VarietyOf(weapon));
+                var model = WeaponModels.Build(weapon, Main.Profile.VarietyOf(weapon), false);
                 _hollow.Root.AddChild(model.Root);
                 model.Root.GlobalPosition = pl + Vector3.Up * 1.6f;
                 model.Root.Rotation = new Vector3(-Mathf.Pi / 2, 0, 0);
@@ -324,7 +325,7 @@ public partial class World
 
         // The shrines.
         var shrines = spot["shrines"];
-        var patrons = new[] { Patron.Moss, Patron.Ember, Patron.Bramble, Patron.Hive };
+        var patrons = new[] { Patron.Thunder, Patron.Frost, Patron.Bramble, Patron.Hive };
         for (var i = 0; i < 4; i++)
         {
             var at = shrines.Origin + shrines.Basis * new Vector3((i - 1.5f) * 2.2f, 0, 0);
@@ -332,7 +333,7 @@ public partial class World
                 new(0, 0), new(.8f, 0), new(.6f, .3f), new(.5f, 1.2f), new(.7f, 1.4f), new(0, 1.42f)], 12, 1, 1),
                 Mats.Toon(2f, false, 0, 0, 0, .8f), .6f, _hollow.Root);
             plinth.GlobalPosition = at;
-            var fx = patrons[i] is Patron.Moss or Patron.Ember
+            var fx = patrons[i] is Patron.Thunder or Patron.Frost
                 || info.Built.Contains(patrons[i] == Patron.Bramble ? "bramble_shrine" : "hive_shrine");
             var pyre = info.Built.Contains($"gild_{patrons[i].ToString().ToLowerInvariant()}");
             if (fx)

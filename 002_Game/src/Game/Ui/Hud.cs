@@ -238,7 +238,7 @@ public partial class Hud : CanvasLayer
 
         var gun = l.Gun;
         _weapon.Text = gun.Def.Name + (gun.Notches.Count > 0 ? $"  ({gun.Notches.Count} notch{(gun.Notches.Count > 1 ? "es" : "")})" : "")
-            + (gun.Id == WeaponId.Tickler ? $"   Wish " + new string('o', gun.AltCharges) : "");
+            + (gun.Id == WeaponId.Blunderbuss ? $"   Wish " + new string('o', gun.AltCharges) : "");
         _ammo.Text = gun.Reloading ? "..." : $"{gun.Ammo}/{gun.MagSize}";
 
         // --- airy numbers ---
@@ -347,7 +347,7 @@ public partial class Hud : CanvasLayer
         if (key == _slotKey) return;
         _slotKey = key;
         foreach (var c in _slots.GetChildren()) c.QueueFree();
-        foreach (var s in new[] { Slot.Lungs, Slot.Trigger, Slot.Boots, Slot.Den })
+        foreach (var s in new[] { Slot.Shot, Slot.Alt, Slot.Knack, Slot.Skedaddle })
         {
             var held = build.InSlot(s);
             var badge = new SlotBadge { Held = held, SlotName = Names.Of(s), CustomMinimumSize = new Vector2(64, 64) };
@@ -535,11 +535,11 @@ public partial class Hud : CanvasLayer
         if (index <= 1) return;
         string name = kind switch
         {
-            RoomKind.Hub => "Hob's Cart",
+            RoomKind.Peddler => "Hob's Cart",
             RoomKind.Spring => "The Spring",
-            RoomKind.Kettle => "The Whistling Kettle",
-            RoomKind.Brazier => "Old Chopper",
-            RoomKind.MurkCarry => "Thick Smog!",
+            RoomKind.MiniBoss => "The Whistling Kettle",
+            RoomKind.Boss => "Old Chopper",
+            RoomKind.ThickSmog => "Thick Smog!",
             _ => via.Label,
         };
         Toast($"Room {index} of {12}:  {name}");

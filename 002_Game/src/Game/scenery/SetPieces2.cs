@@ -67,7 +67,7 @@ public static class SetPieces2
 		var bowl = H.Lathe(new()
 		{
 			new Vector2(0, .1f), new Vector2(2.4f, .4f), new Vector2(3.1f, 1.2f), new Vector2(3.2f, 1.5f), new Vector2(2.9f, 1.45f), new Vector2(2.2f, .95f), new Vector2(0, .7f),
-		}, sides: 28, x: 1, z: 1.4f);
+		}, sides: 28, squashX: 1, squashZ: 1.4f);
 		var bowlPos = new Vector3(0, 0, -3f);
 		((Node3D)M(bowl, silver, .85f, spoon)).Position = bowlPos;
 		// the handle: a half outline mirrored and extruded, tilted up from the bowl

@@ -23,20 +23,20 @@ public static class RoomBuilder
 		parent.AddChild(L.Root);
 		L.Radius = kind switch
 		{
-			RoomKind.HedgeMaze => 22f,
-			RoomKind.BreakRoom => 22f,
-			RoomKind.Workshop => 22f,
-			RoomKind.Rookery => 32f,
-			RoomKind.Lighthouse => 40f,
+			RoomKind.Clearing => 22f,
+			RoomKind.Spring => 22f,
+			RoomKind.Peddler => 22f,
+			RoomKind.MiniBoss => 32f,
+			RoomKind.Boss => 40f,
 			_ => rng.RandfRange(28f, 33f)
 		};
 		float R = L.Radius;
-		bool mill = kind == RoomKind.Mill;
+		bool mill = kind == RoomKind.ThickSmog;
 		float azimuth = rng.RandfRange(-0.5f, 0.5f);
 		L.MillDir = new Vector3(Mathf.Sin(azimuth), 0f, -Mathf.Cos(azimuth));
 		float fogAmt = 0.26f, fogDens = mill ? 0.009f : 0.0035f;
 		Color? fogCol = null;
-		float glow = mill ? 0.8f : kind == RoomKind.Lighthouse ? 0.7f : 0.35f;
+		float glow = mill ? 0.8f : kind == RoomKind.Boss ? 0.7f : 0.35f;
 		float ssao = rng.RandfRange(0.35f, 0.65f);
 		if (mill) fogCol = new Color(0.62f, 0.66f, 0.5f);
 		var env = Stage.MakeEnvironment(fogAmt, fogDens, L.MillDir, glow, ssao, fogCol);
@@ -57,7 +57,7 @@ public static class RoomBuilder
 			Mesh = new PlaneMesh { Size = new Vector2(420f, 420f), SubdivideWidth = 4, SubdivideDepth = 4 }
 		};
 		var ground_mat = Mats.Custom("ground",
-			("smog_stain", mill ? 0.9f : kind == RoomKind.Lighthouse ? 0.6f : 0.25f),
+			("smog_stain", mill ? 0.9f : kind == RoomKind.Boss ? 0.6f : 0.25f),
 			("albedo", new Color(0.62f, 0.62f, 0.6f)));
 		ground.MaterialOverride = ground_mat;
 		L.Root.AddChild(ground);
@@ -85,30 +85,30 @@ public static class RoomBuilder
 		var avoid = new List<(Vector2 pos, float r)>
 		{
 			(new Vector2(L.Entrance.X, L.Entrance.Z), 7f),
-			(new Vector2(0f, 0f), kind == RoomKind.MillRowan || mill ? 3f : 7f)
+			(new Vector2(0f, 0f), kind == RoomKind.Combat || mill ? 3f : 7f)
 		};
 		foreach (var t in L.DoorSlots) avoid.Add((new Vector2(t.Origin.X, t.Origin.Z), 7.5f));
 		switch (kind)
 		{
-			case RoomKind.Mill or RoomKind.MillRowan:
+			case RoomKind.ThickSmog or RoomKind.Combat:
 				Interior(L, rng, avoid, R, setPiece: true, density: 1f); break;
-			case RoomKind.HedgeMaze:
+			case RoomKind.Clearing:
 				Interior(L, rng, avoid, R, setPiece: false, density: 0.5f);
 				Flowers(L, rng, R, 30);
 				break;
-			case RoomKind.BreakRoom or RoomKind.Workshop:
+			case RoomKind.Spring or RoomKind.Peddler:
 				Interior(L, rng, avoid, R, setPiece: false, density: 0.4f);
 				Flowers(L, rng, R, 18);
 				break;
-			case RoomKind.Rookery:
+			case RoomKind.MiniBoss:
 				Interior(L, rng, avoid, R, setPiece: false, density: 0.45f, keepCentre: 12f);
 				break;
-			case RoomKind.Lighthouse:
+			case RoomKind.Boss:
 				Interior(L, rng, avoid, R, setPiece: false, density: 0.35f, keepCentre: 16f);
 				break;
 		}
-		int puffs = kind is RoomKind.MillRowan or RoomKind.Mill ? 8
-			: kind is RoomKind.Rookery or RoomKind.Lighthouse ? 6 : 0;
+		int puffs = kind is RoomKind.Combat or RoomKind.ThickSmog ? 8
+			: kind is RoomKind.MiniBoss or RoomKind.Boss ? 6 : 0;
 		for (int i = 0; i < puffs; i++)
 		{
 			float ua = 0.47123894f + 4.3982296f * i / Mathf.Max(1, puffs - 1) + rng.RandfRange(-0.1f, 0.1f);
@@ -229,11 +229,11 @@ public static class RoomBuilder
 			dand.Scale = Vector3.One * 1.4f;
 			L.Root.AddChild(dand);
 		}
-		int towers = kind == RoomKind.Lighthouse ? 5 : 3;
+		int towers = kind == RoomKind.Boss ? 5 : 3;
 		for (int i = 0; i < towers; i++)
 		{
 			var perp = L.MillDir.Cross(Vector3.Up);
-			float along = kind == RoomKind.Lighthouse ? 150f : 230f;
+			float along = kind == RoomKind.Boss ? 150f : 230f;
 			var pillar = L.MillDir * (along + i * 12f) + perp * (i - (towers - 1) / 2f) * 28f;
 			float h = rng.RandfRange(70f, 110f);
 			var sp = SetPieces.Smokestack(h);

@@ -66,7 +66,7 @@ namespace Ixvolor.Game.Play
             float pi = vm ? 2.2f : 1.8f;
             var wood = Toon(pi, vm);
             var green = Toon(pi, vm, 0f, 0f, 0f, 0.9f);
-            var leaf = Toon(0f, vm, backLight: !vm);
+            var leaf = Toon(0f, vm, doubleSided: !vm);
             var heroFace = FaceStyle.Hero(0.93f);
             heroFace.EyePos = new Vector2(0.22f, 0.12f); heroFace.EyeSize = new Vector2(0.15f, 0.22f); heroFace.MouthY = -0.28f;
             var face = heroFace;
@@ -74,7 +74,7 @@ namespace Ixvolor.Game.Play
 
             switch (id)
             {
-                case WeaponId.BriarShotgun:
+                case WeaponId.Thornspitter:
                 {
                     bool briar = variety == "briar";
                     var barrel = Part(w, Rod(0.05f, 0.038f, 0.95f, 12), green, briar ? 0.22f : 0.34f, w.Root, new Vector3(0f, 0.02f, 0.25f), new Vector3(-90f, 0f, 0f));
@@ -105,7 +105,7 @@ namespace Ixvolor.Game.Play
                     Part(w, MeshKit.Blob(0.05f, 0.1f, 5, 1, new Vector3(0.8f, 1.6f, 1f)), green, 0.3f, w.Root, new Vector3(0f, -0.08f, 0.12f), new Vector3(-20f, 0f, 0f));
                     break;
                 }
-                case WeaponId.ThistleCrossbow:
+                case WeaponId.Blunderbuss:
                 {
                     bool thistledown = variety == "thistledown";
                     Paint.TrueColor(Part(w, MeshKit.Lathe(new List<Vector2> { new Vector2(0, 0), new Vector2(0.06f, 0.01f), new Vector2(0.075f, 0.12f), new Vector2(0.05f, 0.3f), new Vector2(0.045f, 0.32f), new Vector2(0, 0.33f) }, 12, 1f, 1.5f), green, 0.45f, w.Root, new Vector3(0, -0.04f, 0.42f), new Vector3(-75f, 0, 0)), new Color(0.5f, 0.32f, 0.18f, 1f));

@@ -49,7 +49,7 @@ public partial class SlotBadge : Control
     public override void _Draw()
     {
         var r = new Rect2(Vector2.Zero, Size);
-        DrawRect(r, Held == null ? new Color(0, 0, 0, .35f) : Kit.Paper); DrawRect(r, Kit.Ink, false, Held != null && Held.Rarity >= Ixvolor.Core.Rarity.Legendary ? 4 : 2.5f);
+        DrawRect(r, Held == null ? new Color(0, 0, 0, .35f) : Kit.Paper); DrawRect(r, Kit.Ink, false, Held != null && Held.Rarity >= Ixvolor.Core.Rarity.Heroic ? 4 : 2.5f);
         if (Held != null) { var d = Held.Def; Glyphs.Draw(this, d.Patron, r.GetCenter() + new Vector2(0, -3), r.Size.X * .26f, Kit.Ink, Kit.PaperDark); for (int i = 1; i < System.Math.Min(Held.Level, 6); i++) DrawCircle(new Vector2(6 + i * 7, r.Size.Y - 6), 2.5f, Kit.Ink); }
         if (SlotName != "") DrawString(Kit.Body, new Vector2(4, r.Size.Y + 14), SlotName, HorizontalAlignment.Left, -1, 12, Colors.White);
     }
@@ -83,5 +83,26 @@ public partial class DirInk : Control
         }
     }
 }
-/// <summary>The door-hook burst.</summary>
-public partial class HookArt : Control { public float T; }
+/// <summary>The door-hook burst: a crook swings in from the wings, a burst, and the party is yanked off.</summary>
+public partial class HookArt : Control
+{
+    public float T;
+    public override void _Process(double delta) => QueueRedraw();
+    public override void _Draw()
+    {
+        float swing = 1 - Mathf.Pow(1 - Mathf.Clamp(T / .35f, 0, 1), 3), yank = Mathf.Clamp((T - 1f) / .6f, 0, 1);
+        var ink = new Color(Kit.Ink, 1 - yank); var paper = new Color(Kit.Paper, 1 - yank);
+        var tip = new Vector2(Mathf.Lerp(-60, Size.X * .5f, swing) - yank * Size.X, Size.Y * .5f + Mathf.Sin(T * 12) * 14 * (1 - swing));
+        float b = Mathf.Sin(Mathf.Clamp((T - .3f) / .7f, 0, 1) * Mathf.Pi);
+        if (b > 0)
+        {
+            var star = new Vector2[17];
+            for (int i = 0; i < 16; i++) star[i] = tip + Vector2.Right.Rotated(i * Mathf.Tau / 16 + T) * (i % 2 == 0 ? 150 : 80) * b;
+            star[16] = star[0];
+            DrawColoredPolygon(star[..16], paper); DrawPolyline(star, ink, 5);
+        }
+        var hook = tip + new Vector2(0, -26);
+        DrawLine(tip - new Vector2(Size.X, 0), tip, ink, 12); DrawArc(hook, 26, Mathf.Pi / 2, -Mathf.Pi, 16, ink, 12);
+        DrawLine(tip - new Vector2(Size.X, 0), tip, paper, 5); DrawArc(hook, 26, Mathf.Pi / 2, -Mathf.Pi, 16, paper, 5);
+    }
+}

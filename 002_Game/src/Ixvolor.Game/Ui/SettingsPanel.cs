@@ -174,7 +174,7 @@ public static class QuickVolume
         var slider = new HSlider
         {
             MinValue = 0, MaxValue = 1, Step = 0.01, Value = S.Master,
-            CustomMinimumSize = new Vector2(180, 24), SizeFlagsVertical = SizeFlags.ShrinkCenter,
+            CustomMinimumSize = new Vector2(180, 24), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
         };
         var reading = onPaper ? Kit.Label(Pct(S.Master), 16) : Kit.Outlined(Pct(S.Master), 16);
         reading.CustomMinimumSize = new Vector2(48, 0);

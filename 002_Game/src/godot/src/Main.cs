@@ -169,14 +169,14 @@ public partial class Main : Node
     {
         HideTitle();
         Session.I.StartSolo(MyInfo());
-        World.HostEnterHollow();
+        World.HostEnterHollow(false, false);
         if (Args.ContainsKey("play"))
             GetTree().CreateTimer(1.5).Timeout += () =>
             {
                 World.ResumeNext = Args.ContainsKey("resume");
                 if (Args.TryGetValue("room", out var rm) && int.TryParse(rm, out int ri) && ri > 1)
                 {
-                    Profile.Checkpoint = new RunCheckpoint { ReelSeed = 4242, Room = ri, Via = new DoorOption { Next = RoomKind.Fridge, Sign = default }, Satchel = new Satchel() };
+                    Profile.Checkpoint = new RunCheckpoint { ReelSeed = 4242, Room = ri, Via = new DoorOption { Next = RoomKind.Combat, Sign = default }, Satchel = new Satchel() };
                     World.ResumeNext = true;
                 }
                 World.HostStartReel();
@@ -187,7 +187,7 @@ public partial class Main : Node
     {
         if (Session.I.Host(MyInfo()) != Error.Ok) { title?.SetStatus(Session.I.Status); return; }
         HideTitle();
-        World.HostEnterHollow();
+        World.HostEnterHollow(false, false);
         var ips = Session.LocalAddresses().ToList();
         Hud?.Toast("Hosting! Friends can join at " + (ips.Count > 0 ? string.Join(" or ", ips) : "your address") + " (Esc shows it again).");
     }
@@ -228,7 +228,7 @@ public partial class Main : Node
         AddChild(World);
         MoveChild(Hud, -1);
         Session.I.StartSolo(MyInfo());
-        World.HostEnterHollow();
+        World.HostEnterHollow(false, false);
         Hud?.Toast(Profile.Checkpoint != null
             ? "The host has gone. Your reel is saved: knock on the door to pick it up."
             : "The host has gone home. So have you.");

@@ -60,7 +60,7 @@ namespace Ixvolor.Game.Play
 
         protected override void Think(float dt, float slow)
         {
-            var (tp, _) = Target();
+            var (tp, _, _) = Target();
             _cd -= dt;
             switch (State)
             {
@@ -96,7 +96,7 @@ namespace Ixvolor.Game.Play
                     if (hitWall)
                     {
                         SetState(Stunned);
-                        World.I?.BroadcastAttack(this, 1, GlobalPosition + _chargeDir * 1.5f, Vector3.Zero);
+                        World.I?.BroadcastAttack(this, 1, GlobalPosition + _chargeDir * 1.5f, Vector3.Zero, 0f);
                     }
                     else if (T > 1.4f) SetState(Recover);
                     break;

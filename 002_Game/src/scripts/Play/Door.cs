@@ -66,19 +66,19 @@ public partial class Door : Interactable
 
         for (int i = 1; i < 5; i++)
             ((Node3D)Props.Mesh(new BoxMesh { Size = new Vector3(0.05f, 6.2f, 0.4f) },
-                    Mats.Toon(0f, detail: 0f, albedoTexture: 0f), 0.25f, door)).Position =
+                    Mats.Toon(0f, hatch: 0f), 0.25f, door)).Position =
                 new Vector3(i * 0.92f, 3.1f, 0f);
         // bolts
         var bolt = (Node3D)Props.Mesh(MeshKit.Lathe(new List<Vector2>
             {
                 new(0.25f, -0.05f), new(0.32f, 0), new(0.25f, 0.05f)
-            }, 16), Mats.Toon(1.8f, detail: 0f, albedoTexture: 0f), 0.8f, door);
+            }, 16), Mats.Toon(1.8f, hatch: 0f), 0.8f, door);
         bolt.Position = new Vector3(2.3f, 3.6f, 0.25f);
         bolt.RotationDegrees = new Vector3(90, 0, 0);
         var rivet = (Node3D)Props.Mesh(MeshKit.Lathe(new List<Vector2>
         {
             new(0f, 0f), new(0.45f, 0f), new(0.45f, 0.1f), new(0f, 0.1f)
-        }, 18), Mats.Toon(1.6f, detail: 0f, albedoTexture: 0f), 0.08f, door);
+        }, 18), Mats.Toon(1.6f, hatch: 0f), 0.08f, door);
         rivet.Position = new Vector3(2.3f, 5.1f, 0.2f);
         rivet.RotationDegrees = new Vector3(90, 0, 0);
         var body = new StaticBody3D { CollisionLayer = 1 };
@@ -109,13 +109,13 @@ public partial class Door : Interactable
         _clockFace = Props.Mesh(MeshKit.Lathe(new List<Vector2>
         {
             new(0,0), new(0.9f,0), new(1f,0.15f), new(0.9f,0.3f), new(0,0.3f)
-        }, 20), Mats.Toon(2.6f, detail: 0f, albedoTexture: 0f), 0.95f, this);
+        }, 20), Mats.Toon(2.6f, hatch: 0f), 0.95f, this);
         _clockFace.Position = new Vector3(0, 8.4f, 0.4f);
         _clockFace.RotationDegrees = new Vector3(90, 0, 0);
         _clockFace.Visible = false;
         for (int s = -1; s <= 1; s += 2)
             ((Node3D)Props.Mesh(new SphereMesh { Radius = 0.35f, Height = 0.5f },
-                Mats.Toon(2f, detail: 0f, albedoTexture: 0f), 0.75f, _clockFace)).Position =
+                Mats.Toon(2f, hatch: 0f), 0.75f, _clockFace)).Position =
                 new Vector3(s * 0.7f, 0.1f, -0.85f);
     }
 
@@ -146,34 +146,34 @@ public partial class Door : Interactable
         // glyph
         var glyph = opt.Sign switch
         {
-            DoorSign.Blessing => MeshKit.Extrude(Flower(), 0.08f),
+            DoorSign.Power => MeshKit.Extrude(Flower(), 0.08f),
             DoorSign.Haul => MeshKit.Extrude(opt.Haul switch
             {
-                HaulKind.Leaves => MeshKit.Star(4, 0.18f, 0.7f),
-                HaulKind.Resin => MeshKit.Teeth(8, 0.42f, 0.62f, 0.45f),
+                HaulKind.Glimmer => MeshKit.Star(4, 0.18f, 0.7f),
+                HaulKind.Scrap => MeshKit.Teeth(8, 0.42f, 0.62f, 0.45f),
                 _ => Sprout()
             }, 0.08f),
-            DoorSign.Trap => MeshKit.Extrude(MeshKit.Teeth(10, 0.45f, 0.62f, 0.2f), 0.08f),
-            DoorSign.Oasis => MeshKit.Extrude(Drop(), 0.08f),
-            DoorSign.TheGoods => MeshKit.Extrude(MeshKit.Star(9, 0.35f, 0.7f), 0.08f),
+            DoorSign.Shop => MeshKit.Extrude(MeshKit.Teeth(10, 0.45f, 0.62f, 0.2f), 0.08f),
+            DoorSign.Spring => MeshKit.Extrude(Drop(), 0.08f),
+            DoorSign.MiniBoss => MeshKit.Extrude(MeshKit.Star(9, 0.35f, 0.7f), 0.08f),
             _ => MeshKit.Extrude(MeshKit.Teeth(14, 0.5f, 0.75f, 0.5f), 0.08f)
         };
-        float glyphWeight = opt.Sign is DoorSign.Blessing or DoorSign.Haul or DoorSign.Trap
-            or DoorSign.Oasis or DoorSign.TheGoods ? 0.12f : 0.05f;
+        float glyphWeight = opt.Sign is DoorSign.Power or DoorSign.Haul or DoorSign.Shop
+            or DoorSign.Spring or DoorSign.MiniBoss ? 0.12f : 0.05f;
         var gm = Props.Mesh(glyph, Mats.Toon(), glyphWeight, board);
         gm.Position = new Vector3(0, 3.65f, 0.3f);
-        if (opt.Sign == DoorSign.Oasis) Paint.Helpful(gm, 0.8f);
-        if (opt.Sign is DoorSign.TheGoods or DoorSign.Muster) Paint.Dangerous(gm, 0.7f);
+        if (opt.Sign == DoorSign.Spring) Paint.Helpful(gm, 0.8f);
+        if (opt.Sign is DoorSign.MiniBoss or DoorSign.Boss) Paint.Dangerous(gm, 0.7f);
         var caption = new Label3D
         {
             Text = opt.Sign switch
             {
-                DoorSign.Blessing => "POWER",
+                DoorSign.Power => "POWER",
                 DoorSign.Haul => Names.Of(opt.Haul).ToUpperInvariant(),
-                DoorSign.Trap => "HOB'S CART",
-                DoorSign.Oasis => "THE SPRING",
-                DoorSign.TheGoods => "BOILING...",
-                DoorSign.Muster => "OLD CHOPPER",
+                DoorSign.Shop => "HOB'S CART",
+                DoorSign.Spring => "THE SPRING",
+                DoorSign.MiniBoss => "BOILING...",
+                DoorSign.Boss => "OLD CHOPPER",
                 _ => "ONWARD"
             },
             Font = Kit.Sign, FontSize = 64,
@@ -185,7 +185,7 @@ public partial class Door : Interactable
         if (opt.Smog)
         {
             var smog = Props.Mesh(MeshKit.Blob(0.9f, 0.3f, 13, 2, new Vector3(1.4f, 0.8f, 0.6f)),
-                Mats.Toon(2.4f, rough: 0.5f, albedoTexture: 0f), 0.2f, board);
+                Mats.Toon(2.4f, hatch: 0.5f), 0.2f, board);
             smog.Position = new Vector3(0, 4.85f, 0.15f);
             Paint.Dangerous(smog, 0.9f);
         }

@@ -141,7 +141,7 @@ public static class Props
         var head = new Node3D { Position = new Vector3(0, height + 0.4f, 0) };
         root.AddChild(head);
         var mm = new MultiMesh { TransformFormat = MultiMesh.TransformFormatEnum.Transform3D, Mesh = parachute, InstanceCount = 90 };
-        var pts = MeshKit.Icosphere(2).V;
+        var pts = MeshKit.Icosphere(2).v;
         for (int i = 0; i < mm.InstanceCount; i++)
         {
             var dir = pts[(i * 7) % pts.Count];

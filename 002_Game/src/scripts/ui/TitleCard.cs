@@ -43,8 +43,8 @@ public partial class TitleCard : Control
         DrawArc(c, 244f, 0, Mathf.Tau, 64, new Color(0.05f, 0.05f, 0.05f, a), 3f);
         }
         var font = Kit.Display; int bs = Small ? 44 : 64, ts = Small ? 30 : 56;
-        var tsz = font.GetStringSize(Top, size: bs);
-        var bsz = font.GetStringSize(Bottom, size: ts);
+        var tsz = font.GetStringSize(Top, fontSize: bs);
+        var bsz = font.GetStringSize(Bottom, fontSize: ts);
         var ink = new Color(0.05f, 0.05f, 0.05f, a);
         var paper = new Color(0.97f, 0.97f, 0.97f, a);
         float yy = Small ? Size.Y * 0.3f : c.Y - 20;

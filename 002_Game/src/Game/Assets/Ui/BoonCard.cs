@@ -25,7 +25,7 @@ public partial class BoonCard : Control
         CustomMinimumSize = new Vector2(W, H) * Kit.TextScale; Size = CustomMinimumSize;
         MouseFilter = MouseFilterEnum.Ignore;
         var def = card.Def;
-        bool darkenCurve = card.Rarity == Rarity.Sublime && !def.Special;
+        bool darkenCurve = card.Rarity == Rarity.Heroic && !def.Special;
 
         _name = Kit.Label(def.Name, 22, Kit.Display, darkenCurve ? Kit.Paper : Kit.Ink);
         _name.Position = new Vector2(64, 12) * Kit.TextScale; AddChild(_name);
@@ -67,7 +67,7 @@ public partial class BoonCard : Control
     {
         var def = Card.Def;
         var r = new Rect2(Vector2.Zero, Size);
-        bool darkenCurve = Card.Rarity == Rarity.Sublime && !def.Special;
+        bool darkenCurve = Card.Rarity == Rarity.Heroic && !def.Special;
         var bg = darkenCurve ? Kit.Ink : Kit.Paper;
         DrawRect(new Rect2(r.Position + new Vector2(5, 6), r.Size), new Color(0, 0, 0, 0.45f));
         DrawRect(r, bg);
@@ -86,7 +86,7 @@ public partial class BoonCard : Control
             for (int i = 0; i < corners.Length; i++)
             {
                 Vector2 corner = corners[i];
-                if (def.Slot == Slot.Partner) // a tiny aged key
+                if (def.Slot == Slot.Duo) // a tiny aged key
                 {
                     DrawCircle(corner + new Vector2(-3, 4), 5f, ink);
                     DrawLine(corner + new Vector2(1, 4), corner + new Vector2(1, -10), ink, 2f);

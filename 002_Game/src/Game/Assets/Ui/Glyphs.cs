@@ -12,13 +12,13 @@ public static class Glyphs
         float s = size;
         switch (p)
         {
-            case Patron.Hearth: // flame — teardrop
+            case Patron.Thunder: // flame — teardrop
                 var f = new[] { new Vector2(0.15f, -1f), new Vector2(-0.45f, 0.1f), new Vector2(-0.05f, 0.1f),
                                 new Vector2(-0.25f, 1f), new Vector2(0.5f, -0.2f), new Vector2(0.08f, -0.2f),
                                 new Vector2(0.35f, -1f) }.Select(v => center + v * s).ToArray();
                 c.DrawColoredPolygon(f, fill); c.DrawPolyline(f.Append(f[0]).ToArray(), ink, Mathf.Max(2f, s * 0.12f), true);
                 break;
-            case Patron.Wheel: // asterisk spokes
+            case Patron.Frost: // asterisk spokes
                 for (int i = 0; i < 3; i++)
                 {
                     float a = i * Mathf.Pi / 3f;
@@ -33,7 +33,7 @@ public static class Glyphs
                     }
                 }
                 break;
-            case Patron.Gleam: // crescent
+            case Patron.Bramble: // crescent
                 var outer = new System.Collections.Generic.List<Vector2>();
                 for (int i = 0; i <= 10; i++)
                 {
@@ -49,7 +49,7 @@ public static class Glyphs
                 var gly = outer.ToArray();
                 c.DrawColoredPolygon(gly, fill); c.DrawPolyline(gly.Append(gly[0]).ToArray(), ink, Mathf.Max(2f, s * 0.1f), true);
                 break;
-            case Patron.Tide: // hexagon cluster
+            case Patron.Hive: // hexagon cluster
                 for (int r = 0; r < 7; r++)
                 {
                     Vector2 off = r == 0 ? Vector2.Zero : new Vector2(Mathf.Cos(r * Mathf.Pi / 3f), Mathf.Sin(r * Mathf.Pi / 3f)) * s * 0.62f;

@@ -46,7 +46,7 @@ public partial class Sootling : Enemy
 
     protected override void Think(float dt, float slow)
     {
-        var (t, _) = Target();
+        var (t, _, _) = Target();
         _cd -= dt;
         switch (State)
         {
@@ -93,7 +93,7 @@ public partial class Sootling : Enemy
     public override void Attack(byte attack, Vector3 a, Vector3 b, float f)
     {
         Sfx.At("snap", a, -4f, 1.1f, .06f, 40f);
-        World.I?.ScheduleStrike(a, f, Dmg, 0.14f, "a Sootling");
+        World.I?.ScheduleStrike(a, f, Dmg, 0.14f, "a Sootling", false);
     }
 
     protected override void Animate(float dt)

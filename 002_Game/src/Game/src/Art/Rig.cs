@@ -56,11 +56,11 @@ public partial class Rig : Node3D
         float patIdx = PatternIndex(pattern);
         switch (kin)
         {
-            case Kin.Wesag: _hipY = 0.42f; _shoulderY = 0.98f; _shoulderX = 0.34f; _hipX = 0.17f; _stride = 0.22f; _headY = 1.30f;
+            case Kin.Gnome: _hipY = 0.42f; _shoulderY = 0.98f; _shoulderX = 0.34f; _hipX = 0.17f; _stride = 0.22f; _headY = 1.30f;
                 AddBody(MeshKit.Lathe([new(0, .30f), new(.34f, .36f), new(.45f, .62f), new(.40f, .92f), new(.24f, 1.10f), new(0, 1.14f)]), outline); break;
-            case Kin.Weday: _hipY = 0.48f; _shoulderY = 0.98f; _shoulderX = 0.26f; _hipX = 0.13f; _stride = 0.24f; _headY = 1.32f;
+            case Kin.Capkin: _hipY = 0.48f; _shoulderY = 0.98f; _shoulderX = 0.26f; _hipX = 0.13f; _stride = 0.24f; _headY = 1.32f;
                 AddBody(MeshKit.Lathe([new(0, .38f), new(.26f, .42f), new(.32f, .70f), new(.27f, 1.05f), new(.22f, 1.18f), new(0, 1.20f)]), 0.82f); break;
-            case Kin.Wep: _hipY = 0.55f; _shoulderY = 1.05f; _shoulderX = 0.24f; _hipX = 0.10f; _stride = 0.26f; _headY = 1.38f;
+            case Kin.Fairy: _hipY = 0.55f; _shoulderY = 1.05f; _shoulderX = 0.24f; _hipX = 0.10f; _stride = 0.26f; _headY = 1.38f;
                 AddBody(MeshKit.Lathe([new(0, .46f), new(.24f, .52f), new(.30f, .62f), new(.18f, .88f), new(.20f, 1.08f), new(0, 1.13f)]), outline); break;
             default: _hipY = 0.44f; _shoulderY = 0.90f; _shoulderX = 0.28f; _hipX = 0.14f; _stride = 0.26f; _headY = 1.20f;
                 AddBody(MeshKit.Lathe([new(0, .34f), new(.28f, .38f), new(.36f, .60f), new(.30f, .86f), new(.20f, 1.00f), new(0, 1.02f)]), outline); break;
@@ -70,12 +70,12 @@ public partial class Rig : Node3D
         _body.AddChild(_headPivot);
         var face = kin switch
         {
-            Kin.Wesag => FaceStyle.Hero(0.95f) with { EyePos = new(0.19f, 0.02f), EyeSize = new(0.12f, 0.17f), MouthY = -0.30f },
-            Kin.Weday => FaceStyle.Hero(0.90f) with { EyePos = new(0.22f, 0.08f), EyeSize = new(0.13f, 0.20f) },
-            Kin.Wep => FaceStyle.Hero(0.95f) with { EyePos = new(0.22f, 0.10f), EyeSize = new(0.14f, 0.22f), MouthY = -0.28f },
+            Kin.Gnome => FaceStyle.Hero(0.95f) with { EyePos = new(0.19f, 0.02f), EyeSize = new(0.12f, 0.17f), MouthY = -0.30f },
+            Kin.Capkin => FaceStyle.Hero(0.90f) with { EyePos = new(0.22f, 0.08f), EyeSize = new(0.13f, 0.20f) },
+            Kin.Fairy => FaceStyle.Hero(0.95f) with { EyePos = new(0.22f, 0.10f), EyeSize = new(0.14f, 0.22f), MouthY = -0.28f },
             _ => FaceStyle.Hero(0.88f) with { EyePos = new(0.22f, 0.02f), EyeSize = new(0.12f, 0.15f), MouthY = -0.32f, MouthW = 0.30f },
         };
-        float headR = kin == Kin.Wep ? 0.36f : kin == Kin.Wesag ? 0.36f : 0.34f;
+        float headR = kin == Kin.Fairy ? 0.36f : kin == Kin.Gnome ? 0.36f : 0.34f;
         _head = new MeshInstance3D
         {
             Mesh = new SphereMesh { Radius = headR, Height = headR * 2, RadialSegments = 24, Rings = 12 },
@@ -88,7 +88,7 @@ public partial class Rig : Node3D
 
         switch (kin)
         {
-            case Kin.Wesag:
+            case Kin.Gnome:
                 {
                     var ear = Part(MeshKit.Lathe([new(0, -.02f), new(.40f, 0), new(.38f, .12f), new(.28f, .45f), new(.13f, .85f), new(.03f, 1.05f), new(0, 1.07f)]), mat, 0.30f, _headPivot);
                     ear.Position = new(0, .20f, .04f); ear.RotationDegrees = new(-3, 0, 8);
@@ -98,7 +98,7 @@ public partial class Rig : Node3D
                     Part(new SphereMesh { Radius = .09f, Height = .18f }, Mats.Toon(2f, false), 0.85f, _headPivot).Position = new Vector3(0, -0.10f, -0.35f);
                     break;
                 }
-            case Kin.Weday:
+            case Kin.Capkin:
                 {
                     var e = Part(MeshKit.Lathe([new(0, .05f), new(.42f, .04f), new(.62f, .12f), new(.66f, .24f), new(.55f, .48f), new(.32f, .64f), new(0, .70f)], 28), mat, 0.22f, _headPivot);
                     e.Position = new(0, .12f, 0);
@@ -106,7 +106,7 @@ public partial class Rig : Node3D
                     e.TrueColor(new Color(.75f, .35f, .20f));
                     break;
                 }
-            case Kin.Wep: // leafy sprout
+            case Kin.Fairy: // leafy sprout
                 {
                     var hat = Part(MeshKit.Lathe([new(0, .00f), new(.30f, .02f), new(.34f, .12f), new(.20f, .22f), new(0, .26f)]), mat, 0.30f, _headPivot);
                     hat.Position = new(0, .22f, 0);

@@ -17,9 +17,9 @@ public static class Kit
     // rarity = ink weight: the rarer the card, the heavier and darker its rule.
     public static Color RarityColor(Rarity r) => r switch
     {
-        Rarity.Uncommon => new Color(0.55f, 0.55f, 0.55f),
-        Rarity.Rare => new Color(0.3f, 0.3f, 0.3f),
-        Rarity.Legendary => new Color(0.08f, 0.08f, 0.08f),
+        Rarity.Rare => new Color(0.55f, 0.55f, 0.55f),
+        Rarity.Epic => new Color(0.3f, 0.3f, 0.3f),
+        Rarity.Heroic => new Color(0.08f, 0.08f, 0.08f),
         _ => new Color(0.85f, 0.85f, 0.85f),
     };
     public static readonly Color Shade = new(0, 0, 0, 0.55f);

@@ -31,7 +31,7 @@ public partial class Critter : Node3D
             {
                 _greeted = true;
                 string line = Greetings[_rng.RandiRange(0, Greetings.Length - 1)];
-                Main.I.Hud?.Subtitle(Who, line); Audio.Voice.Speak(Voice, line);
+                Main.I.Hud?.Subtitle(Who, line, 2.6f); Audio.Voice.Speak(Voice, line);
                 _talk = Mathf.Min(2.5f, line.Length * .05f);
             }
             if (d > 14) _greeted = false;
@@ -50,7 +50,7 @@ public partial class Critter : Node3D
 
     public void Say(string line)
     {
-        Main.I.Hud?.Subtitle(Who, line); Audio.Voice.Speak(Voice, line);
+        Main.I.Hud?.Subtitle(Who, line, 2.6f); Audio.Voice.Speak(Voice, line);
         _talk = Mathf.Min(2.5f, line.Length * .05f);
     }
 }
@@ -81,7 +81,7 @@ public static class Peddler
         var wr = new RandomNumberGenerator { Seed = 99 };
         for (int i = 0; i < 9; i++)
         {
-            Mesh m = i % 3 switch
+            Mesh m = (i % 3) switch
             {
                 0 => (Mesh)new SphereMesh { Radius = wr.RandfRange(.2f, .4f), Height = wr.RandfRange(.4f, .8f) },
                 1 => new BoxMesh { Size = new Vector3(wr.RandfRange(.3f, .6f), wr.RandfRange(.3f, .6f), wr.RandfRange(.3f, .6f)) },

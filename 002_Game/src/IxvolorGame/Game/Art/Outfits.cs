@@ -13,7 +13,7 @@ public static class Outfits
         if (string.IsNullOrEmpty(outfit)) return;
         Node3D o = new Node3D { Name = "Outfit" };
         body.AddChild(o);
-        float cap = kin switch { Kin.Hedgehog => 1.15f, Kin.Mushroomfolk => 0.82f, Kin.Tinyfolk => 0.50f, _ => 0.62f };
+        float cap = kin switch { Kin.Gnome => 1.15f, Kin.Capkin => 0.82f, Kin.Fairy => 0.50f, _ => 0.62f };
         switch (outfit)
         {
             case "knit_cap":
@@ -29,7 +29,7 @@ public static class Outfits
                 for (int i = 0; i < 7; i++)
                 {
                     float a = i * Mathf.Tau / 7f;
-                    MeshInstance3D f = Props.Mesh(MeshKit.Extrude(MeshKit.Star(5, 0.04f, 0.09f), 0.03f), Mats.Toon(1.4f, sssAmt: 0.55f), i % 2 == 0 ? 0.97f : 0.7f, head);
+                    MeshInstance3D f = Props.Mesh(MeshKit.Extrude(MeshKit.Star(5, 0.04f, 0.09f), 0.03f), Mats.Toon(1.4f, hatch: 0.55f), i % 2 == 0 ? 0.97f : 0.7f, head);
                     f.Position = new Vector3(Mathf.Cos(a) * 0.34f, 0.22f, Mathf.Sin(a) * 0.34f);
                     f.Rotation = new Vector3(Mathf.Pi / 2f, 0f, a);
                     Paint.TrueColor(f, i % 3 == 0 ? new Color(0.95f, 0.5f, 0.6f) : i % 3 == 1 ? new Color(0.95f, 0.85f, 0.3f) : new Color(0.6f, 0.6f, 0.95f));
@@ -40,7 +40,7 @@ public static class Outfits
                 {
                     new Vector2(0f, 0f), new Vector2(0.22f, 0f), new Vector2(0.22f, 0.03f),
                     new Vector2(0.13f, 0.04f), new Vector2(0.14f, 0.38f), new Vector2(0f, 0.39f),
-                }), Mats.Toon(2f, sssAmt: 0.8f), 0.08f, head);
+                }), Mats.Toon(2f, hatch: 0.8f), 0.08f, head);
                 brim.Position = new Vector3(0.05f, cap - 0.05f, 0f);
                 brim.RotationDegrees = new Vector3(0f, 0f, -12f);
                 break;
@@ -83,7 +83,7 @@ public static class Outfits
                     MeshInstance3D s = Props.Mesh(skull, Mats.Face(FaceStyle.Hero(0.95f) with
                     {
                         EyePos = new Vector2(0.25f, 0.1f), EyeSize = new Vector2(0.2f, 0.2f), MouthY = -2f, PupilScale = 0.95f,
-                    }, sss: 1.4f), 0.95f, o);
+                    }, outlinePx: 1.4f), 0.95f, o);
                     s.Position = new Vector3(0f, 0.85f - i * 0.17f, -0.4f + i * 0.02f);
                 }
                 break;
@@ -94,7 +94,7 @@ public static class Outfits
                 {
                     MeshInstance3D wing = Props.Mesh(MeshKit.Leaf(0.55f, 0.5f, 0.05f, 8), Mats.Toon(2f, false, 0f, 0f, 0f, 1f, 0f, true), 0.35f, hold);
                     wing.Rotation = new Vector3(0f, side * (Mathf.Pi / 2f + 0.4f), side * -0.3f);
-                    MeshInstance3D eye = Props.Mesh(new SphereMesh { Radius = 0.07f, Height = 0.02f }, Mats.Toon(1.2f, sssAmt: 0.55f), 0.9f, wing);
+                    MeshInstance3D eye = Props.Mesh(new SphereMesh { Radius = 0.07f, Height = 0.02f }, Mats.Toon(1.2f, hatch: 0.55f), 0.9f, wing);
                     eye.Position = new Vector3(0f, 0.02f, -0.3f);
                 }
                 break;

@@ -149,4 +149,26 @@ public static class Paint
     }
 }
 
-public record struct FaceStyle { public Color Skin; public Vector2 EyePos, EyeSize; public float PupilScale, MouthY, MouthW, Nose, GlowEyes, SkinDanger; public static FaceStyle Hero(float grey) => new(); public static FaceStyle Smudge(float g = 1f) => new(); }
+/// <summary>What the face shader draws on a head: skin, eyes, mouth, nose. A record struct, so its
+/// text (the material cache key) changes with every field.</summary>
+public record struct FaceStyle
+{
+    public Color Skin;
+    public Vector2 EyePos, EyeSize;
+    public float PupilScale, MouthY, MouthW, Nose, GlowEyes, SkinDanger;
+
+    /// <summary>A hero's face: skin of that grey, round friendly eyes, a small smile.</summary>
+    public static FaceStyle Hero(float grey) => new()
+    {
+        Skin = new Color(grey, grey, grey), EyePos = new Vector2(0.22f, 0.06f), EyeSize = new Vector2(0.13f, 0.18f),
+        PupilScale = 0.6f, MouthY = -0.3f, MouthW = 0.36f,
+    };
+
+    /// <summary>The Smudge's face: sooty skin, narrow eyes that glow by <paramref name="glow"/>, a wide
+    /// grin, and skin that reads as danger.</summary>
+    public static FaceStyle Smudge(float glow = 1f) => new()
+    {
+        Skin = new Color(0.22f, 0.22f, 0.22f), EyePos = new Vector2(0.26f, 0.12f), EyeSize = new Vector2(0.15f, 0.12f),
+        PupilScale = 0.45f, MouthY = -0.26f, MouthW = 0.45f, GlowEyes = glow, SkinDanger = 0.5f,
+    };
+}

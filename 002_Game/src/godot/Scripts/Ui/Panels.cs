@@ -147,12 +147,12 @@ public static class Panels
                 }
             }, 16);
             var nameCol = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-            nameCol.AddChild(Kit.Label(n.Name, 22, Kit.Display, horizontalAlignment: HorizontalAlignment.Left));
+            nameCol.AddChild(Kit.Label(n.Name, 22, Kit.Display, align: HorizontalAlignment.Left));
             nameCol.AddChild(Kit.Wrapped(n.Line, 16, 480));
             body.AddChild(Row(nameCol, btn));
         }
         if (w.WhittlerNotches.Count == 0)
-            body.AddChild(Kit.Label($"Your {gun.Name} has every notch already. Show-off.", 18, horizontalAlignment: HorizontalAlignment.Left));
+            body.AddChild(Kit.Label($"Your {gun.Name} has every notch already. Show-off.", 18, align: HorizontalAlignment.Left));
         return root;
     }
 
@@ -186,7 +186,7 @@ public static class Panels
                     Refresh();
                 }, 15);
                 depth.Disabled = rank >= 3 || P.Glimmer < TalentPair.RankCosts[System.Math.Min(rank, 2)];
-                var ticks = Kit.Label($"depth {rank}/3", 15, horizontalAlignment: HorizontalAlignment.Left);
+                var ticks = Kit.Label($"depth {rank}/3", 15, align: HorizontalAlignment.Left);
                 body.AddChild(Row(lbA, lbB, ticks, Spacer(), depth));
                 var mine = side == 0 ? pair.A : pair.B;
                 body.AddChild(Kit.Wrapped("     " + (rank > 0 ? DescribeSide(mine, rank) : "(not yet deepened: no effect)"), 14, 820, Kit.Body, Kit.InkSoft));
@@ -209,7 +209,7 @@ public static class Panels
             {
                 bool have = P.HasWeapon(w.Id);
                 bool carried = P.Weapon == w.Id;
-                var label = Kit.Label((carried ? "> " : "") + w.Name + (P.IsThirsty(w.Id) ? "   (Thirsty: +20% Glimmer)" : ""), 22, Kit.Display, horizontalAlignment: HorizontalAlignment.Left);
+                var label = Kit.Label((carried ? "> " : "") + w.Name + (P.IsThirsty(w.Id) ? "   (Thirsty: +20% Glimmer)" : ""), 22, Kit.Display, align: HorizontalAlignment.Left);
                 body.AddChild(label);
                 body.AddChild(Kit.Wrapped($"{w.PrimaryName} / {w.AltName}. {w.Blurb}", 15, 780));
                 if (!have)
@@ -319,8 +319,8 @@ public static class Panels
                 bool have = P.Has("dish:" + d.Id);
                 var col = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
                 string tag = P.Dish == d.Id ? "> " : (P.SecondDish == d.Id ? ">> " : "");
-                col.AddChild(Kit.Label(tag + d.Name, 20, Kit.Display, horizontalAlignment: HorizontalAlignment.Left));
-                col.AddChild(Kit.Label(d.Line, 15, horizontalAlignment: HorizontalAlignment.Left));
+                col.AddChild(Kit.Label(tag + d.Name, 20, Kit.Display, align: HorizontalAlignment.Left));
+                col.AddChild(Kit.Label(d.Line, 15, align: HorizontalAlignment.Left));
                 if (!have)
                 {
                     var learn = Kit.Button($"Learn ({d.ScrapCost} Scrap)", () =>
@@ -579,11 +579,11 @@ public static class Panels
                 col.AddChild(Kit.Label($"{Names.Of(patron)}{(gilded.Contains(patron) ? "  (gilded)" : "")}{(has ? "" : "  (no shrine yet)")}", 20, Kit.Display, has ? Kit.Ink : Kit.InkSoft, HorizontalAlignment.Left));
                 col.AddChild(Kit.Label($"Status: {Names.Status(patron)}.  " + patron switch
                 {
-                    Patron.AetherCoil => "After a few hits, lightning chains to nearby enemies.",
-                    Patron.Rimepact => "Stacking slow; five Chill freezes; heavy hits shatter.",
-                    Patron.Splinter => "Thorns that hurt more the more the target moves.",
+                    Patron.Thunder => "After a few hits, lightning chains to nearby enemies.",
+                    Patron.Frost => "Stacking slow; five Chill freezes; heavy hits shatter.",
+                    Patron.Bramble => "Thorns that hurt more the more the target moves.",
                     _ => "Marked enemies release homing bees when they pop.",
-                }, 14, horizontalAlignment: HorizontalAlignment.Left));
+                }, 14, align: HorizontalAlignment.Left));
                 var fav = Kit.Button(P.FavoredPatron == patron ? "Favourite" : "Make favourite", () =>
                 {
                     P.FavoredPatron = patron; Main.SaveProfile(); Refresh();
@@ -609,7 +609,7 @@ public static class Panels
             for (int i = 0; i < map.Length; i++)
             {
                 int lvl = i;
-                var b = Kit.Button((Net.Session.I.SmogLevel == i ? "> " : "") + map[i], () => { Net.Session.I.SmogLevel = lvl; Net.Session.I.BroadcastRoster(); Refresh(); }, 17);
+                var b = Kit.Button((Net.Session.I.SmogLevel == i ? "> " : "") + map[i], () => { Net.Session.I.SmogLevel = P.Vows = lvl; Main.SaveProfile(); Net.Session.I.BroadcastRoster(); Refresh(); }, 17);
                 b.Disabled = !World.IsHost;
                 body.AddChild(b);
             }

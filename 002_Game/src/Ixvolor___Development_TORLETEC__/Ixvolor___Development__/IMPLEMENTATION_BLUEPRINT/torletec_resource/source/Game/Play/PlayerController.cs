@@ -112,7 +112,7 @@ public partial class PlayerController : CharacterBody3D
         View.Setup(this, weapon, variety);
         DashMax = 2 + (Main.Profile.TalentOn("light_feet") ? 1 : 0);
         DashCharges = DashMax;
-        StoutReady = kin == Kin.Squall;
+        StoutReady = kin == Kin.Gnome;
     }
 
     public void SetLook(float yaw, float pitch)
@@ -240,7 +240,7 @@ public partial class PlayerController : CharacterBody3D
             hv = hv.MoveToward(target, AirAccel * dt * (wish.LengthSquared() > 0.01f ? 1f : 0.2f));
             vel.X = hv.X; vel.Z = hv.Z;
             float grav = Gravity;
-            Gliding = Kin == Kin.Daffodil && input && Input.IsActionPressed("hw_jump") && vel.Y < 0 && !_pounding;
+            Gliding = Kin == Kin.Fairy && input && Input.IsActionPressed("hw_jump") && vel.Y < 0 && !_pounding;
             if (Gliding)
             {
                 grav *= 0.22f;
@@ -266,7 +266,7 @@ public partial class PlayerController : CharacterBody3D
                     Body.Squash(-0.2f);
                     Sfx.Play("jump", -6f, 1f, 0.05f);
                 }
-                else if (Kin == Kin.Daffodil && !_doubleJumped && Input.IsActionJustPressed("hw_jump"))
+                else if (Kin == Kin.Fairy && !_doubleJumped && Input.IsActionJustPressed("hw_jump"))
                 {
                     vel.Y = KinDef.Jump * 0.9f; _doubleJumped = true; _jumpBuffer = 0;
                     Fx.Puff(GlobalPosition, 1.1f, 1, 0, 0.4f, Vector3.Zero);
@@ -275,12 +275,12 @@ public partial class PlayerController : CharacterBody3D
             }
             if (Input.IsActionJustPressed("hw_crouch"))
             {
-                if (!onFloor && Kin == Kin.Squall && !_pounding)
+                if (!onFloor && Kin == Kin.Gnome && !_pounding)
                 {
                     _pounding = true;
                     Sfx.Play("pound_start", -3f, 1f, 0.05f);
                 }
-                else if (onFloor && Kin == Kin.Tinbuckle)
+                else if (onFloor && Kin == Kin.Goblin)
                 {
                     var hv = new Vector3(vel.X, 0, vel.Z);
                     if (hv.Length() > 4f)
@@ -376,8 +376,8 @@ public partial class PlayerController : CharacterBody3D
         _bonkCd = 0.75f;
         View.Bonk();
         Sfx.Play("bonk_swing", -4f, 1f, 0.05f);
-        float dmg = Kin == Kin.Tinbuckle ? 38f : 25f;
-        World.I?.ConeHit(Eye, Aim, 2.9f, 60f, dmg, HitKind.Blow, true, 8f);
+        float dmg = Kin == Kin.Goblin ? 38f : 25f;
+        World.I?.ConeHit(Eye, Aim, 2.9f, 60f, dmg, HitKind.Bonk, true, 8f);
     }
 
     // ---------------- kin knacks ----------------
@@ -389,7 +389,7 @@ public partial class PlayerController : CharacterBody3D
         if (w == null) return;
         switch (Kin)
         {
-            case Kin.Squall:
+            case Kin.Gnome:
                 var dp = w.GroundPoint(Eye, Aim, 7f);
                 w.UseKnack(dp, Aim);
                 Sfx.Play("decoy_place", 0, 1, 0.05f);
@@ -398,7 +398,7 @@ public partial class PlayerController : CharacterBody3D
                 w.UseKnack(GlobalPosition, Aim);
                 Sfx.Play("spore_puff", 0, 1, 0.05f);
                 break;
-            case Kin.Daffodil:
+            case Kin.Fairy:
                 var from = GlobalPosition;
                 var planeAim = new Vector3(Aim.X, 0, Aim.Z).Normalized();
                 var landing = from + planeAim * 9f;
@@ -507,7 +507,7 @@ public partial class PlayerController : CharacterBody3D
     {
         if (Life != LifeState.Alive || IFrames > 0f || dmg <= 0f) return false;
         if (World.I?.GentleReel == true) dmg *= World.I.GentleMult;
-        if (iron && Kin == Kin.Daffodil) dmg *= 1.25f;
+        if (iron && Kin == Kin.Fairy) dmg *= 1.25f;
         LastHurtBy = by;
         if (StoutReady)
         {
@@ -633,7 +633,7 @@ public partial class PlayerController : CharacterBody3D
 
     public void ResetRoomState()
     {
-        StoutReady = Kin == Kin.Squall;
+        StoutReady = Kin == Kin.Gnome;
         DashCharges = DashMax;
     }
 

@@ -1,0 +1,7 @@
+using Godot;
+
+namespace Ixvolor.Game.Dev;
+
+public partial class LookTest : Node
+{
+}

@@ -207,13 +207,13 @@ public partial class World : Node3D
         }
         All(nameof(H_StartReel), (long)ReelSeed, JsonSerializer.Serialize(dishes, Session.Json), (int)Session.I.Tempo, cp != null);
         if (cp != null && cp.Room > 1) { HostStartRoom(cp.Room, cp.Via); return; }
-        HostStartRoom(1, new DoorOption { Next = RoomKind.Combat, Sign = DoorSign.Clearing });
+        HostStartRoom(1, new DoorOption { Next = RoomKind.Clearing, Sign = DoorSign.Clearing });
     }
 
     private void HostStartRoom(int index, DoorOption via)
     {
         RoomKind kind = via.Next;
-        if (index == 1) kind = RoomKind.Combat;
+        if (index == 1) kind = RoomKind.Clearing;
         ulong seed = R.Of((long)ReelSeed, index, 7).NextU64();
         _doorsOut = index < 12 ? Reel.DoorsFrom(index, R.Of((long)ReelSeed, index, 11)) : new List<DoorOption>();
         int players = Math.Max(1, Session.I.Count);

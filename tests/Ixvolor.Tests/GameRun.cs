@@ -1,0 +1,37 @@
+using System.Diagnostics;
+
+namespace Ixvolor.Tests;
+
+/// <summary>Plays the game on the stand-in host as the README does (`--fixed-fps 60 -- flags`, commands on
+/// standard input) and returns what it printed. Runs that share a GameRun share its user:// folder.</summary>
+public sealed class GameRun
+{
+    static readonly string Repo = FindRepo();
+    readonly string _data = Directory.CreateTempSubdirectory("ixvolor-").FullName;
+
+    /// <summary>user:// for this run's saves.</summary>
+    public string User => Path.Combine(_data, "godot", "app_userdata", "Ixvolor");
+
+    public string Play(string flags, params string[] commands)
+    {
+        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --fixed-fps 60 -- {flags}")
+        {
+            WorkingDirectory = Repo, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        psi.Environment["XDG_DATA_HOME"] = _data;
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEndAsync();
+        foreach (var c in commands) p.StandardInput.WriteLine(c);
+        p.StandardInput.Close();
+        if (!p.WaitForExit(TimeSpan.FromMinutes(3))) { p.Kill(true); throw new TimeoutException(flags); }
+        return output.Result + err.Result;
+    }
+
+    static string FindRepo()
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "Ixvolor.slnx"))) return d.FullName;
+        throw new DirectoryNotFoundException("Ixvolor.slnx");
+    }
+}

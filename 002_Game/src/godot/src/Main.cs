@@ -176,7 +176,7 @@ public partial class Main : Node
                 World.ResumeNext = Args.ContainsKey("resume");
                 if (Args.TryGetValue("room", out var rm) && int.TryParse(rm, out int ri) && ri > 1)
                 {
-                    Profile.Checkpoint = new RunCheckpoint { ReelSeed = 4242, Room = ri, Via = new DoorOption { Next = RoomKind.Combat, Sign = default }, Satchel = new Satchel() };
+                    Profile.Checkpoint = new RunCheckpoint { ReelSeed = 4242, Room = ri, Via = new DoorOption { Next = Reel.FixedKind(ri), Sign = default }, Satchel = new Satchel() };
                     World.ResumeNext = true;
                 }
                 World.HostStartReel();

@@ -46,4 +46,7 @@ public partial class PauseMenu : Control
 
         Callable.From(() => resume.GrabFocus()).CallDeferred();
     }
+
+    /// <summary>Main is paused with the tree, so while paused its Esc (settings first, else resume) comes through here.</summary>
+    public override void _UnhandledInput(InputEvent e) { if (GetTree().Paused) Main.I._UnhandledInput(e); }
 }

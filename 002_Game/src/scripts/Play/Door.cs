@@ -237,9 +237,9 @@ public partial class Door : Interactable
             var cp = Main.Profile.Checkpoint;
             if (cp is { Room: > 1 } && !_asked)
             {
-                _asked = true;
                 Main.I.Hud?.OpenResume(cp.Room, resume =>
                 {
+                    _asked = true;
                     w.ResumeNext = resume;
                     if (!resume) Main.Profile.Checkpoint = null;
                     w.Knock(Index);

@@ -12,9 +12,12 @@ public sealed class GameRun
     /// <summary>user:// for this run's saves.</summary>
     public string User => Path.Combine(_data, "godot", "app_userdata", "Ixvolor");
 
-    public string Play(string flags, params string[] commands)
+    public string Play(string flags, params string[] commands) => Start(flags, false, commands).Result;
+
+    /// <summary>Starts a run; in real time (no --fixed-fps) when it must keep pace with another process.</summary>
+    public Task<string> Start(string flags, bool realTime, params string[] commands) => Task.Run(() =>
     {
-        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --fixed-fps 60 -- {flags}")
+        var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" {(realTime ? "" : "--fixed-fps 60")} -- {flags}")
         {
             WorkingDirectory = Repo, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
@@ -26,7 +29,7 @@ public sealed class GameRun
         p.StandardInput.Close();
         if (!p.WaitForExit(TimeSpan.FromMinutes(3))) { p.Kill(true); throw new TimeoutException(flags); }
         return output.Result + err.Result;
-    }
+    });
 
     static string FindRepo()
     {

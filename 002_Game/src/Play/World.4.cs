@@ -353,7 +353,7 @@ public partial class World
     private void AddToPocket(Offer offer)
     {
         var pocket = Satchel.Pocket;
-        if (pocket.Count >= 2)
+        while (pocket.Count >= 2)   // pushing one out can bring the waiting Sap in
         {
             var pushed = pocket[0];
             TakeCard(pushed, pushed.Suggested, auto: true);

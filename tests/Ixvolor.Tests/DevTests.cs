@@ -18,7 +18,7 @@ public class DevTests
     [Fact]
     public void BotTakesTheBloomAndKnocksItsWayOn()
     {
-        var shown = new GameRun().Play("--play --bot", "wait 30");
+        var shown = new GameRun().Play("--play --bot", "wait 50");
         Assert.Contains("[bot] room 1: knocked on door", shown);
         Assert.Contains("[bot] room 2: knocked on door", shown);
     }

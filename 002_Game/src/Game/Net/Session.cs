@@ -71,7 +71,7 @@ namespace Ixvolor.Game.Net
         public Error Host(PlayerInfo me, int port = Port)
         {
             var peer = new ENetMultiplayerPeer();
-            var err = peer.CreateServer(port, MaxPlayers - 1);
+            var err = peer.CreateServer(port, MaxPlayers);   // one knock past full, to be told so
             if (err != Error.Ok)
             {
                 Status = $"Couldn't open port {port} ({err}).";
@@ -205,7 +205,6 @@ namespace Ixvolor.Game.Net
         public void SetInRun(bool inRun)
         {
             InRun = inRun;
-            if (Multiplayer.MultiplayerPeer is ENetMultiplayerPeer p && IsHost) p.RefuseNewConnections = inRun;
             BroadcastRoster();
         }
 

@@ -39,6 +39,6 @@ public class DevTests
         var run = new GameRun();
         run.Play("--solo --profile x --name Bob", "wait 1");
         Assert.Contains("\"Name\": \"Bob\"", File.ReadAllText(Path.Combine(run.User, "profile_x.json")));
-        Assert.False(File.Exists(Path.Combine(run.User, "profile.json")));
+        Assert.False(File.Exists(run.Profile));
     }
 }

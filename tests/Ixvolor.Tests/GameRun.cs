@@ -9,8 +9,19 @@ public sealed class GameRun
     static readonly string Repo = FindRepo();
     readonly string _data = Directory.CreateTempSubdirectory("ixvolor-").FullName;
 
+    /// <summary>A run that starts from this profile.json, or from none.</summary>
+    public GameRun(string? profile = null)
+    {
+        if (profile == null) return;
+        Directory.CreateDirectory(User);
+        File.WriteAllText(Profile, profile);
+    }
+
     /// <summary>user:// for this run's saves.</summary>
     public string User => Path.Combine(_data, "godot", "app_userdata", "Ixvolor");
+
+    /// <summary>The profile's save file.</summary>
+    public string Profile => Path.Combine(User, "profile.json");
 
     public string Play(string flags, params string[] commands) => Start(flags, false, commands).Result;
 

@@ -11,7 +11,7 @@ public class GameTests
         Assert.Contains("[Play Alone]", shown);
         Assert.Contains("[Host a Party]", shown);
         Assert.Contains("This is your Hollow", shown);
-        Assert.Contains("\"Name\": \"Bob\"", File.ReadAllText(Path.Combine(run.User, "profile.json")));
+        Assert.Contains("\"Name\": \"Bob\"", File.ReadAllText(run.Profile));
     }
 
     [Fact]

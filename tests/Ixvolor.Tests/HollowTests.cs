@@ -9,15 +9,9 @@ public class HollowTests
     const string Unlocks = "\"Unlocks\":[\"weapon:thornspitter\",\"dish:acorn_stew\",\"cos:stripes\"";
 
     /// <summary>A run whose profile.json is the given fields (plus the starter unlocks and any extra ones).</summary>
-    static GameRun With(string fields, string unlocks = "")
-    {
-        var run = new GameRun();
-        Directory.CreateDirectory(run.User);
-        File.WriteAllText(Path.Combine(run.User, "profile.json"), $"{{{Unlocks}{unlocks}],{fields}}}");
-        return run;
-    }
+    static GameRun With(string fields, string unlocks = "") => new($"{{{Unlocks}{unlocks}],{fields}}}");
 
-    static JsonNode Saved(GameRun run) => JsonNode.Parse(File.ReadAllText(Path.Combine(run.User, "profile.json")))!;
+    static JsonNode Saved(GameRun run) => JsonNode.Parse(File.ReadAllText(run.Profile))!;
 
     [Fact]
     public void EnteringTheHollowBuildsItSpawnsAndGreets()

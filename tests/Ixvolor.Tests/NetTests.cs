@@ -33,16 +33,12 @@ public class NetTests
     [Fact]
     public void AFriendFansTheDownedHostBackUpAndHearsHerPing()
     {
-        var ann = new GameRun();
-        Directory.CreateDirectory(ann.User);
-        File.WriteAllText(Path.Combine(ann.User, "profile.json"),
+        var ann = new GameRun(
             """{"Checkpoint":{"ReelSeed":4242,"Room":2,"Via":{"Next":"Combat","Sign":"Power"},"Satchel":{"Health":1,"Clovers":0}}}""");
         var host = ann.Start("--host --name Ann", true, ["wait 2", ToTheDoor, "key W 2.5", "key E", "wait 0.5", "click Resume", "wait 9",
             .. Enumerable.Repeat<string[]>(["key Z", "wait 0.5", "screen"], 12).SelectMany(c => c)]);
         Thread.Sleep(1500);
-        var bob = new GameRun();
-        Directory.CreateDirectory(bob.User);
-        File.WriteAllText(Path.Combine(bob.User, "profile.json"), """{"Kin":"Capkin"}""");
+        var bob = new GameRun("""{"Kin":"Capkin"}""");
         var joined = bob.Start("--join=127.0.0.1 --name Bob", true, ["wait 1.5", "mouse left", ToTheDoor, "key W 2.5", "key E", "wait 3", "key A 0.15",
             .. Enumerable.Repeat<string[]>(["key E 0.5", "screen"], 20).SelectMany(c => c)]).Result;
         var hosted = host.Result;

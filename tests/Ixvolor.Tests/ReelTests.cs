@@ -13,18 +13,12 @@ namespace Ixvolor.Tests;
 public class ReelTests
 {
     /// <summary>A run whose profile.json holds these fields (weapon, checkpoint...).</summary>
-    static GameRun With(string fields)
-    {
-        var run = new GameRun();
-        Directory.CreateDirectory(run.User);
-        File.WriteAllText(Path.Combine(run.User, "profile.json"), "{" + fields + "}");
-        return run;
-    }
+    static GameRun With(string fields) => new("{" + fields + "}");
 
     static string Weapon(string w, string variety = "") => $"\"Weapon\":\"{w}\",\"Unlocks\":[\"weapon:{w.ToLowerInvariant()}\",\"variety:{variety}\"],"
         + $"\"Varieties\":{{\"{w}\":\"{variety}\"}}";
 
-    static Profile Saved(GameRun run) => Profile.FromJson(File.ReadAllText(Path.Combine(run.User, "profile.json")));
+    static Profile Saved(GameRun run) => Profile.FromJson(File.ReadAllText(run.Profile));
 
     static string[] Times(int n, params string[] commands) => Enumerable.Repeat(commands, n).SelectMany(c => c).ToArray();
 

@@ -8,16 +8,10 @@ namespace Ixvolor.Tests;
 public class RewardTests
 {
     /// <summary>A run whose profile.json holds a checkpoint at this room (its kind) with this satchel.</summary>
-    static GameRun At(int room, string kind, string satchel, string fields = "")
-    {
-        var run = new GameRun();
-        Directory.CreateDirectory(run.User);
-        File.WriteAllText(Path.Combine(run.User, "profile.json"),
-            $"{{{fields}\"Checkpoint\":{{\"ReelSeed\":7,\"Room\":{room},\"Via\":{{\"Next\":\"{kind}\"}},\"Satchel\":{{{satchel}}}}}}}");
-        return run;
-    }
+    static GameRun At(int room, string kind, string satchel, string fields = "") =>
+        new($"{{{fields}\"Checkpoint\":{{\"ReelSeed\":7,\"Room\":{room},\"Via\":{{\"Next\":\"{kind}\"}},\"Satchel\":{{{satchel}}}}}}}");
 
-    static JsonNode Satchel(GameRun run) => JsonNode.Parse(File.ReadAllText(Path.Combine(run.User, "profile.json")))!["Checkpoint"]!["Satchel"]!;
+    static JsonNode Satchel(GameRun run) => JsonNode.Parse(File.ReadAllText(run.Profile))!["Checkpoint"]!["Satchel"]!;
 
     static string Offer(string patron, int suggested, params string[] boons) =>
         $"{{\"Patron\":\"{patron}\",\"Suggested\":{suggested},\"Cards\":[{string.Join(",", boons.Select(b => $"{{\"BoonId\":\"{b}\"}}"))}]}}";
@@ -89,7 +83,7 @@ public class RewardTests
     {
         var run = new GameRun();
         run.Play("--play --room 5", "wait 2", "key D 0.4", "key W 6.2", "key E", "wait 3");
-        Assert.Contains("\"Room\": 6,", File.ReadAllText(Path.Combine(run.User, "profile.json")));
+        Assert.Contains("\"Room\": 6,", File.ReadAllText(run.Profile));
         var shown = run.Play("--solo", "wait 1", "look 1428 0", "key D 0.45", "key W 2.6", "key E", "wait 0.3", "screen",
             "click Resume the reel", "wait 3", "screen");
         Assert.Contains("Your last reel stopped in room 6 of 12.", shown);
@@ -107,7 +101,7 @@ public class RewardTests
         Assert.Contains("Almanac: First Sprout!", shown);
         Assert.Contains("8 rooms · hooked 0 · down 1x", shown);
         Assert.Contains("Glimmer 0   Scrap 0   Seeds 0", shown.Split("> click Back to the Hollow")[1]);
-        var profile = JsonNode.Parse(File.ReadAllText(Path.Combine(run.User, "profile.json")))!;
+        var profile = JsonNode.Parse(File.ReadAllText(run.Profile))!;
         Assert.Null(profile["Checkpoint"]);
         Assert.Equal(1, (int)profile["Stats"]!["wipes"]!);
         Assert.Contains("\"Outcome\":\"wiped\"", File.ReadAllText(Path.Combine(run.User, "playtest.jsonl")));

@@ -140,7 +140,7 @@ public class ENetMultiplayerPeer : MultiplayerPeer
         while (listener.Poll(0, SelectMode.SelectRead))
         {
             var s = listener.Accept();
-            if (RefuseNewConnections || _links.Count + _greeting.Count >= _maxClients) { s.Dispose(); continue; }
+            if (_links.Count + _greeting.Count >= _maxClients) { s.Dispose(); continue; }
             s.Blocking = false;
             s.NoDelay = true;
             _greeting.Add(new Link(s));

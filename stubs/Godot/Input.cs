@@ -119,8 +119,6 @@ public static class Input
         return tree.InPhysics ? s.PhysicsFrame == tree.PhysicsFrames : s.ProcessFrame == tree.ProcessFrames;
     }
 
-    public static bool IsKeyPressed(Key keycode) => _down.Any(e => e is InputEventKey k && k.PhysicalKeycode == keycode);
-
     public static Vector2 GetVector(StringName negativeX, StringName positiveX, StringName negativeY, StringName positiveY, float deadzone = -1)
     {
         var v = new Vector2(Strength(positiveX) - Strength(negativeX), Strength(positiveY) - Strength(negativeY));

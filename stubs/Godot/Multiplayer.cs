@@ -68,7 +68,6 @@ public class MultiplayerApi : GodotObject
 public class MultiplayerPeer : GodotObject
 {
     public enum TransferModeEnum : long { Unreliable = 0, Reliable = 2 }
-    public bool RefuseNewConnections { get; set; }
     public virtual void Close() { }
 
     /// <summary>This peer's id: 1 for the server and the offline peer.</summary>

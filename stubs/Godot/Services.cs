@@ -216,7 +216,6 @@ public static class OS
 {
     internal static string[] UserArgs = System.Array.Empty<string>();
     public static string[] GetCmdlineUserArgs() => UserArgs;
-    public static string GetUserDataDir() => ProjectSettings.UserRoot;
     public static string GetKeycodeString(Key code) => (long)code is >= 48 and <= 57 ? ((char)code).ToString() : code.ToString();
 }
 

@@ -47,9 +47,6 @@ public class Node3D : Node
         set { var g = GlobalTransform; g.Basis = value; GlobalTransform = g; }
     }
 
-    public Vector3 ToLocal(Vector3 globalPoint) => GlobalTransform.AffineInverse() * globalPoint;
-    public Vector3 ToGlobal(Vector3 localPoint) => GlobalTransform * localPoint;
-
     /// <summary>Turns -Z toward <paramref name="target"/>, keeping the scale.</summary>
     public void LookAt(Vector3 target, Vector3? up = null, bool useModelFront = false)
     {

@@ -20,13 +20,8 @@ namespace Ixvolor.Game.Play
         public class MethodName
         {
             public static readonly StringName
-                A_Bounce = "A_Bounce", A_Fire = "A_Fire", A_Ping = "A_Ping", A_Revive = "A_Revive", A_State = "A_State",
-                C_Build = "C_Build", C_Dash = "C_Dash", C_Hit = "C_Hit", C_Knack = "C_Knack", C_Knock = "C_Knock",
-                C_Lobby = "C_Lobby", C_Shop = "C_Shop",
-                H_Attack = "H_Attack", H_Boss = "H_Boss", H_Cleared = "H_Cleared", H_Effect = "H_Effect", H_EffectEnd = "H_EffectEnd",
-                H_EnterHollow = "H_EnterHollow", H_EnterRoom = "H_EnterRoom", H_Fx = "H_Fx", H_Go = "H_Go", H_Grant = "H_Grant",
-                H_Kill = "H_Kill", H_Knocks = "H_Knocks", H_Radio = "H_Radio", H_ReelEnd = "H_ReelEnd", H_Resprout = "H_Resprout",
-                H_Snap = "H_Snap", H_Spawn = "H_Spawn", H_StartReel = "H_StartReel", H_Stats = "H_Stats", H_Unlock = "H_Unlock";
+                A_Bounce = "A_Bounce", A_Fire = "A_Fire", A_Ping = "A_Ping", A_State = "A_State", C_Build = "C_Build",
+                H_Attack = "H_Attack", H_Fx = "H_Fx", H_Grant = "H_Grant", H_Kill = "H_Kill", H_Snap = "H_Snap", H_Stats = "H_Stats";
         }
     }
 }

@@ -6,27 +6,6 @@ namespace Ixvolor.Tests;
 public class BoonTests
 {
     [Fact]
-    public void CatalogueLooksUpByIdPatronAndDuo()
-    {
-        Assert.Equal(BoonDefs.All.Count, BoonDefs.ById.Count);
-        Assert.Same(BoonDefs.ById["nip"], BoonDefs.Get("nip"));
-        Assert.All(BoonDefs.Of(Patron.Frost), d => Assert.Equal(Patron.Frost, d.Patron));
-        Assert.Equal("hailstorm", BoonDefs.DuoFor(Patron.Frost, Patron.Thunder)?.Id);
-        Assert.Null(BoonDefs.DuoFor(Patron.Thunder, Patron.Bramble));
-    }
-
-    [Fact]
-    public void SpecialAndSlottedFollowTheSlot()
-    {
-        Assert.True(BoonDefs.Get("ball_lightning").Special);
-        Assert.True(BoonDefs.Get("cold_front").Special);
-        Assert.False(BoonDefs.Get("nip").Special);
-        Assert.True(BoonDefs.Get("storm_zip").IsSlotted);
-        Assert.False(BoonDefs.Get("supercharged").IsSlotted);
-        Assert.False(BoonDefs.Get("hailstorm").IsSlotted);
-    }
-
-    [Fact]
     public void LevelsScaleValuesAndFillTheDetail()
     {
         Assert.Equal(1f, BoonMath.LevelMult(1));

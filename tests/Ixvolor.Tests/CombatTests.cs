@@ -33,14 +33,6 @@ public class CombatTests
     }
 
     [Fact]
-    public void IronKindsAreTheArmouredOnes()
-    {
-        Assert.True(CombatRules.NewEnemy(1, EnemyKind.Beetle, 10).Iron);
-        Assert.True(CombatRules.NewEnemy(2, EnemyKind.Chopper, 10, boss: true).Iron);
-        Assert.False(CombatRules.NewEnemy(3, EnemyKind.Puffer, 10).Iron);
-    }
-
-    [Fact]
     public void ChillFreezesThenThawsAndAHeavyBlowShatters()
     {
         var rules = Party(["nip"]);

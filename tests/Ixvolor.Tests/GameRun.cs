@@ -9,9 +9,10 @@ public sealed class GameRun
     static readonly string Repo = FindRepo();
     readonly string _data = Directory.CreateTempSubdirectory("ixvolor-").FullName;
 
-    /// <summary>A run that starts from this profile.json, or from none.</summary>
+    /// <summary>A run that starts from this profile.json, or from none. Its folder goes when the tests are done.</summary>
     public GameRun(string? profile = null)
     {
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(_data, true);
         if (profile == null) return;
         Directory.CreateDirectory(User);
         File.WriteAllText(Profile, profile);

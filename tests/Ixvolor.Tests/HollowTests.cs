@@ -125,7 +125,7 @@ public class HollowTests
         var run = With("\"Vows\":0", ",\"smog_gauge\"");
         var shown = run.Play("--solo", "wait 1", "look 1337 0", "key W 2.42", "wait 0.3", "key E", "wait 0.3", "click Pea-Souper",
             "click Hot Jazz", "click Done", "look 380 0", "key W 0.31", "wait 0.3", "screen", "key E", "wait 0.3", "screen");
-        Assert.Contains("[E] Door clock: Standard (8 s)", shown);
+        Assert.Contains("[E] Door clock: HotJazz (4 s)", shown);
         Assert.Contains("[E] Door clock: Relaxed (15 s)", shown);
         Assert.Equal(3, (int)Saved(run)["Vows"]!);
     }

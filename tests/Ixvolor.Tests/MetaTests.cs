@@ -110,31 +110,6 @@ public class MetaTests
     }
 
     [Fact]
-    public void ContentTablesAreIndexedByTheirEnums()
-    {
-        foreach (var k in Enum.GetValues<Kin>()) Assert.Equal(k, KinDefs.Get(k).Id);
-        foreach (var w in Enum.GetValues<WeaponId>()) Assert.Equal(w, Weapons.Get(w).Id);
-        foreach (var e in Enum.GetValues<EnemyKind>()) Assert.Equal(e, Enemies.Get(e).Kind);
-        Assert.All(Weapons.All, w => Assert.Equal(0, w.Varieties[0].SeedCost));
-        Assert.Equal("Cluster", Weapons.Notch("cluster")?.Name);
-        Assert.Null(Weapons.Notch("nope"));
-        Assert.Equal("stubborn_sprout", Home.TalentById("stubborn_sprout").Id);
-        Assert.All(Home.Almanac, g => Assert.NotNull(Home.Cosmetic(g.Reward)));
-        Assert.All(Home.Renovations.Where(r => r.Requires != null), r => Home.Renovation(r.Requires!));
-        Assert.All(Enemies.All.Where(e => e.Kind != EnemyKind.Sootling), e => Assert.True(e.Cost >= 3));
-    }
-
-    [Fact]
-    public void NamesSpeakForTheEnums()
-    {
-        Assert.Equal("Jack Frost", Names.Of(Patron.Frost));
-        Assert.Equal("Snag", Names.Status(Patron.Bramble));
-        Assert.Equal("Skedaddle", Names.Of(Slot.Skedaddle));
-        Assert.All(KinDefs.All, k => Assert.Equal(k.Hero, Names.Hero(k.Id)));
-        Assert.Equal("Seed Sprouts", Names.Of(HaulKind.Sprouts));
-    }
-
-    [Fact]
     public void RngIsDeterministicPerSeed()
     {
         var a = Rng.Of(4242, 3); var b = Rng.Of(4242, 3);

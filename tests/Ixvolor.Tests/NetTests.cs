@@ -67,10 +67,14 @@ public class NetTests
         Assert.Contains("That party is out in the Hedgerow. Try again when they're home.", late);
     }
 
+    /// <summary>The title's status line: cleared after leaving a hosted party, and where a failed start is read.</summary>
     [Fact]
-    public void JoiningWithNoHostSaysSo()
+    public void TheTitleSaysWhyJoiningFailedAndForgetsAPartyLeft()
     {
-        var shown = new GameRun().Start("--scene=title", true, "wait 1", "click Join", "wait 2", "screen").Result;
-        Assert.Contains("Couldn't reach the host", shown);
+        var shown = new GameRun().Start("--scene=title", true, "wait 1", "click Host a Party", "wait 1", "key Escape", "click Back to the title",
+            "wait 1", "screen", "click Join", "wait 2", "screen").Result.Split("> screen");
+        Assert.DoesNotContain("Hosting on port", shown[1]);
+        Assert.Contains("Couldn't reach the host", shown[2]);
+        Assert.Contains("Couldn't start connecting", new GameRun().Start("--join=nowhere.invalid", true, "wait 1", "screen").Result);
     }
 }

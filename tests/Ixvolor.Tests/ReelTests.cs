@@ -73,10 +73,14 @@ public class ReelTests
         var mine = With(Weapon("Lobber")).Play("--play --room 2", "wait 11", "mouse left", "wait 0.5", "screen", "mouse right", "wait 0.1", "screen");
         Assert.Equal(0, Numbers(mine.Split("> mouse right")[0]));           // the acorn lies on its fuse...
         Assert.True(Numbers(mine.Split("> mouse right")[1]) > 0);           // ...and the alt sets it off among the Smudge
-        var moves = new GameRun().Play("--play --room 2", "wait 10", "key Q", "wait 3.5", "key V", "wait 0.1", "screen",
-            "where", "key Shift", "wait 0.3", "where", "key Space", "wait 0.2", "where", "look 0 -600", "key C", "wait 0.2", "screen");
+        var moves = new GameRun().Play("--play --room 2", "wait 13.5", "key V", "wait 0.1", "screen", "key Q",
+            "where", "key Shift", "wait 0.3", "where", "key Space", "wait 0.2", "where", "look 0 -600", "key C", "wait 0.2", "screen",
+            "look 0 600", "wait 4.5", "screen");
         var bonk = moves.Split("> where")[0];
-        Assert.Matches(@"\[Q\] Garden Gnome Decoy \d+\n", bonk);              // the knack cools down
+        var decoy = moves.Split("> look 0 600")[1];
+        Assert.Matches(@"\[Q\] Garden Gnome Decoy \d+\n", decoy);             // the knack cools down
+        Assert.Contains("143 / 143", decoy);                                // the decoy drew the Sootlings and took their blows...
+        Assert.True(Regex.Matches(decoy, "^\"40\" ", RegexOptions.Multiline).Count >= 2);   // ...and its burst caught them
         Assert.Contains("\"BONK!\"", bonk);
         Assert.True(Numbers(bonk) > 0);
         var z = Regex.Matches(moves, @"camera at \([-\d.]+, ([-\d.]+), ([-\d.]+)\)")
@@ -124,6 +128,7 @@ public class ReelTests
         Assert.Contains("hauled: Glimmer 5", shown);                        // and the glimmer scattered at the clear
         Assert.Contains("A bloom from", shown);                             // a Power door's bloom...
         Assert.Contains("Sap 1", shown);                                    // ...and through smog, Sap
+        Assert.Equal(0, Saved(power).Checkpoint!.Satchel.Dew);              // the checkpoint keeps the satchel as it was at the door
         Assert.Contains("A berry! It heals you by itself when you're low.", shown);
         var haul = With(Weapon("Thornspitter", "briar") + ",\"Checkpoint\":{\"ReelSeed\":4242,\"Room\":2,"
             + "\"Via\":{\"Next\":\"Combat\",\"Sign\":\"Haul\",\"Haul\":\"Scrap\"},\"Satchel\":{}}");

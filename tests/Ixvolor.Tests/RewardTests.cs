@@ -22,7 +22,7 @@ public class RewardTests
         var run = At(1, "Clearing", "\"Rerolls\":1,\"Sap\":1,\"Pocket\":["
             + Offer("Thunder", 1, "thunderclap", "heat_lightning", "static") + "," + Offer("Frost", 0, "nip", "snowball", "black_ice") + "]");
         var shown = run.Play("--play --resume", "wait 2", "key D 0.4", "key W 3.2", "key Alt 0.2", "screen",
-            "key F", "wait 0.2", "screen", "key X", "wait 0.2", "screen", "key Key3", "wait 0.2", "screen");
+            "key F", "wait 0.2", "screen", "key X", "wait 0.2", "screen", "key Key3", "wait 0.2", "screen", "key A 0.4", "key W 3.4", "key E", "wait 3");
         var (sap, bloom, rerolled, picked) = (shown.Split("> key F")[0], shown.Split("> key F")[1].Split("> key X")[0],
             shown.Split("> key X")[1].Split("> key Key3")[0], shown.Split("> key Key3")[1]);
         Assert.Contains("The Wood picked Heat Lightning for you.", sap);   // the flower's bloom pushed out the first...
@@ -34,7 +34,7 @@ public class RewardTests
         Assert.Contains("\n3\nA bloom from", bloom);
         Assert.DoesNotContain("reroll (1)", rerolled);
         Assert.DoesNotContain("[1][2][3] pick", picked);
-        var s = Satchel(run);
+        var s = Satchel(run);                                               // room 2's checkpoint: the satchel at its door
         Assert.Equal(2, (int)s["Build"]!["Boons"]!.AsArray().Single(b => (string)b!["Id"]! == "heat_lightning")!["Level"]!);
         Assert.Equal(3, s["Build"]!["Boons"]!.AsArray().Count);
         Assert.Equal(0, (int)s["Sap"]! + (int)s["Rerolls"]! + s["Pocket"]!.AsArray().Count);
@@ -59,13 +59,13 @@ public class RewardTests
     {
         var run = new GameRun();
         var shown = run.Play("--play --room 8", "wait 2", "mouse left 32", "wait 1", "key W 3.3", "key E", "wait 0.3", "screen",
-            "click Carve this one", "click tidy notches", "wait 0.3", "key E", "wait 0.3", "screen");
+            "click Carve this one", "click tidy notches", "wait 0.3", "key E", "wait 0.3", "screen", "key W 6", "key E", "wait 3");
         Assert.Contains("[E] Visit the Whittler", shown);
         Assert.Contains("The Whittler's Bench", shown);
         Assert.Contains("Notch carved: Rose Hip", shown);
         Assert.Contains("Thornspitter  (1 notch)", shown);
         Assert.Contains("One notch per reel, chum.", shown);
-        Assert.Equal("rose_hip", (string)Satchel(run)["Notches"]!.AsArray().Single()!);
+        Assert.Equal("rose_hip", (string)Satchel(run)["Notches"]!.AsArray().Single()!);   // carried to room 9's door
     }
 
     [Fact]

@@ -18,8 +18,10 @@ namespace Ixvolor.Game.Play;
 
 public partial class World : Node3D
 {
+    /// <summary>The roster changed: the door clock reads the tempo in force, the blanket holds everyone's dishes.</summary>
     public void RefreshBlanket()
     {
+        if (_clock != null) _clock.Text = TempoWord();
         if (_blanket == null || !GodotObject.IsInstanceValid(_blanket)) return;
         foreach (Node c in _blanket.GetChildren()) c.QueueFree();
         int i = 0;

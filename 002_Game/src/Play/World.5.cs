@@ -42,9 +42,12 @@ public partial class World : Node3D
     {
         Profile prof = Main.Profile;
         if (Local != null) Satchel.Health = Local.Hp;
-        prof.Checkpoint = new RunCheckpoint { ReelSeed = ReelSeed, Room = index, Via = Via, Satchel = Satchel };
+        prof.Checkpoint = new RunCheckpoint { ReelSeed = ReelSeed, Room = index, Via = Via, Satchel = Copy(Satchel) };
         SaveProfileSoon();
     }
+
+    /// <summary>A satchel of its own, so a checkpoint keeps what was carried at its door.</summary>
+    private static Satchel Copy(Satchel s) => JsonSerializer.Deserialize<Satchel>(JsonSerializer.Serialize(s, Session.Json), Session.Json)!;
 
     private void GoThroughDoor(int door, bool hook)
     {
@@ -103,7 +106,10 @@ public partial class World : Node3D
     // "Go home": forfeit the reel and head back to the Hollow.
     public void ReturnHome()
     {
-        if (IsHost) HostEnterHollow(true, Metrics.Outcome == "won");
+        if (!IsHost) return;
+        Main.Profile.Checkpoint = null;
+        SaveProfileSoon();
+        HostEnterHollow(true, Metrics.Outcome == "won");
     }
 
     // In the Hollow every knock is on the one door.

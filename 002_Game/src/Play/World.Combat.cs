@@ -191,7 +191,7 @@ public partial class World {
   // ---- local physics -------------------------------------------------------
   public IReadOnlyCollection<string> Potluck => _potluck;
   public bool FirstBloomTaken => Satchel.BloomsTaken > 0;
-  public float ReviveProgress => Local?.ReviveProgress ?? 0f;
+  public float ReviveProgress => _reviveT;
   public bool WhittlerUsed { get; private set; }
   public bool SpringUsed { get; private set; }
 
@@ -279,20 +279,20 @@ public partial class World {
   private void LocalRevive(float dt) {
     var p = Local;
     _reviveTarget = -1; ReviveName = "";
-    if (p == null || p.Life != LifeState.Alive || InputBlocked) { if (p != null) p.ReviveProgress = 0; return; }
+    if (p == null || p.Life != LifeState.Alive || InputBlocked) { _reviveT = 0; return; }
     Avatar target = null;
     foreach (var av in Avatars.Values) if (av.Life == LifeState.Down && av.GlobalPosition.DistanceTo(p.GlobalPosition) < 2.6f) target = av;
-    if (target == null) { p.ReviveProgress = 0; return; }
+    if (target == null) { _reviveT = 0; return; }
     ReviveName = target.PlayerName;
-    if (!Input.IsActionPressed("hw_interact")) { p.ReviveProgress = Mathf.MoveToward(p.ReviveProgress, 0, dt); return; }
+    if (!Input.IsActionPressed("hw_interact")) { _reviveT = Mathf.MoveToward(_reviveT, 0, dt); return; }
     float fan = 1f;
     if (_potluck.Contains("dandelion_tea")) fan *= 1.3f;
     fan *= 1f + Main.Profile.Talent("stubborn_sprout") / 100f;
     if (p.Kin == Kin.Capkin) fan *= 2f;
-    p.ReviveProgress += dt * fan / 3.0f;
+    _reviveT += dt * fan / 3.0f;
     _reviveTarget = target.Peer;
-    if (p.ReviveProgress >= 1f) {
-      p.ReviveProgress = 0;
+    if (_reviveT >= 1f) {
+      _reviveT = 0;
       float hp = Main.Profile.TalentOn("stubborn_sprout") ? 0.6f : 0.4f;
       ToAll(nameof(A_Revive), false, target.Peer, hp, NS.I.Me?.Name ?? "");
       Fx.Burst(target.Center, 2f, 0, 2, 0.4f);

@@ -34,6 +34,7 @@ public partial class World : Node3D
 	float _colorReturn;
 	public static (bool, bool, string) LastRun;
 	Node3D _blanket;
+	Station? _clock;
 	KnockVote _vote;
 	int _wave;
 	float _roomT, _waveT, _wipeT;
@@ -41,7 +42,7 @@ public partial class World : Node3D
 	public bool ResumeNext;
 	float _secondT, _endT, _knockSendT;
 	bool _forceKnockSend;
-	float _glimmerBonus, _shieldT, _ghostT, _idleT;
+	float _glimmerBonus, _shieldT, _reviveT, _ghostT, _idleT;
 	bool _hurtThisRoom;
 	float _clockSeen, _pickpocketT;
 	int _pickpocketKind;
@@ -135,11 +136,11 @@ public partial class World : Node3D
 		foreach (var kv in Avatars) yield return (kv.Value.Slot, kv.Value.Center, kv.Value.Life);
 	}
 
-	/// <summary>A trap close by pulls the enemy in. Otherwise it goes for the nearest living
+	/// <summary>A trap or a decoy close by pulls the enemy in. Otherwise it goes for the nearest living
 	/// hedge, weighted mildly by peer id, or for the entrance when nobody is alive.</summary>
 	public (Vector3 Point, int Peer, bool Trap) TargetFor(Enemy e)
 	{
-		foreach (var fx in _effects) if (fx.Kind == EffectKind.Trap && fx.Pos.DistanceTo(e.GlobalPosition) < 16) return (fx.Pos, -1, true);
+		foreach (var fx in _effects) if (fx.Kind is EffectKind.Trap or EffectKind.Decoy && fx.Pos.DistanceTo(e.GlobalPosition) < 16) return (fx.Pos, -1, true);
 		// A swarm comes at whichever hedge is CLOSEST, weighted mildly by who they are.
 		Vector3 p = default; int who = -1; float bestD = float.MaxValue;
 		if (Local != null && Local.Life == LifeState.Alive)
@@ -181,9 +182,9 @@ public partial class World : Node3D
 				}
 			}
 		}
-		// Traps caught in the attack soak its damage.
+		// Traps and decoys caught in the attack soak its damage.
 		foreach (var fx in _effects)
-			if (fx.Kind == EffectKind.Trap && fx.Pos.DistanceTo(a) < f + 1f) fx.Amount -= e.Dmg;
+			if (fx.Kind is EffectKind.Trap or EffectKind.Decoy && fx.Pos.DistanceTo(a) < f + 1f) fx.Amount -= e.Dmg;
 	}
 
 	/// <summary>A hit reported by a player: the host clamps the damage, applies the positional

@@ -105,20 +105,20 @@ namespace Ixvolor.Game.Net
             return Error.Ok;
         }
 
-        public void Leave()
+        public void Leave(string why = "")
         {
             if (Multiplayer.MultiplayerPeer is ENetMultiplayerPeer p) p.Close();
             Multiplayer.MultiplayerPeer = new OfflineMultiplayerPeer();
             Players.Clear();
             InRun = false;
+            Status = why;
             Left?.Invoke();
         }
 
         private void Fail(string why)
         {
-            Status = why;
             Notice?.Invoke(why);
-            Leave();
+            Leave(why);
         }
 
         // ------------------------------------------------------------------ handshake

@@ -184,7 +184,7 @@ public partial class World
 
         // The door clock: only the host may change the tempo.
         Station? clock = null;
-        clock = Station(_hollow.Root, grannySeat, TempoWord(), 2.6f, p =>
+        _clock = clock = Station(_hollow.Root, grannySeat, TempoWord(), 2.6f, p =>
         {
             if (!IsHost) { Main.I.Hud?.Toast("Only the host sets the door clock."); return; }
             Session.I.Tempo = Session.I.Tempo switch

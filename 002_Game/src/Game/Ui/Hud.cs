@@ -338,7 +338,7 @@ public partial class Hud : CanvasLayer
         }
     }
 
-    private string _slotKey = "";
+    private string? _slotKey;
 
     private void UpdateSlots(World w)
     {

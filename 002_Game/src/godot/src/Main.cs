@@ -185,7 +185,7 @@ public partial class Main : Node
 
     public void StartHost()
     {
-        if (Session.I.Host(MyInfo()) != Error.Ok) { title?.SetStatus(Session.I.Status); return; }
+        if (Session.I.Host(MyInfo()) != Error.Ok) { ShowStatus(); return; }
         HideTitle();
         World.HostEnterHollow(false, false);
         var ips = Session.LocalAddresses().ToList();
@@ -194,8 +194,11 @@ public partial class Main : Node
 
     public void StartJoin(string address)
     {
-        if (Session.I.Join(MyInfo(), address) != Error.Ok) title?.SetStatus(Session.I.Status);
+        if (Session.I.Join(MyInfo(), address) != Error.Ok) ShowStatus();
     }
+
+    /// A failed start reads on the title screen, shown for it when a flag skipped it.
+    void ShowStatus() { if (title == null) ShowTitle(); else title.SetStatus(Session.I.Status); }
 
     void OnRoster()
     {
@@ -246,9 +249,9 @@ public partial class Main : Node
     public void OpenSettings()
     {
         settings?.QueueFree();
-        settings = new SettingsPanel();
-        settings.TreeExited += () => settings = null;
-        menus!.AddChild(settings);
+        var panel = settings = new SettingsPanel();
+        panel.TreeExited += () => { if (settings == panel) settings = null; };
+        menus!.AddChild(panel);
     }
 
     // Esc closes the settings first, else toggles the pause menu.

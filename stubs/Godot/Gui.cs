@@ -16,10 +16,12 @@ public class TextServer : GodotObject
     public enum Orientation : long { }
 }
 
-/// <summary>Anything in 2D; its Draw* calls draw nothing.</summary>
+/// <summary>Anything in 2D; its Draw* calls draw nothing, but the strings of its last _Draw are kept for `screen`.</summary>
 public class CanvasItem : Node
 {
     internal bool RedrawQueued;
+    /// <summary>The strings the last _Draw wrote (an outline and its fill once).</summary>
+    internal readonly List<string> Drawn = new();
     public bool Visible { get; set; } = true;
     public Color Modulate { get; set; } = Colors.White;
     public Material Material { get; set; } = null!;
@@ -48,10 +50,11 @@ public class CanvasItem : Node
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16,
         Color? modulate = null, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3,
-        TextServer.Direction direction = 0, TextServer.Orientation orientation = 0) { }
+        TextServer.Direction direction = 0, TextServer.Orientation orientation = 0) => Write(text);
     public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16,
         int size = 1, Color? modulate = null, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3,
-        TextServer.Direction direction = 0, TextServer.Orientation orientation = 0) { }
+        TextServer.Direction direction = 0, TextServer.Orientation orientation = 0) => Write(text);
+    private void Write(string text) { if (Drawn.Count == 0 || Drawn[^1] != text) Drawn.Add(text); }
 }
 
 /// <summary>A 2D layer above the 3D view.</summary>

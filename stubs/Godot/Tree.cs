@@ -312,7 +312,7 @@ public class SceneTree : GodotObject
         Flush();
         var draw = _redraw.ToArray();
         _redraw.Clear();
-        foreach (var c in draw) { c.RedrawQueued = false; if (c.IsInsideTree() && c.IsShown()) Safe(c._Draw); }
+        foreach (var c in draw) { c.RedrawQueued = false; if (c.IsInsideTree() && c.IsShown()) { c.Drawn.Clear(); Safe(c._Draw); } }
         RenderingServer.Singleton.EmitAwaited("frame_post_draw");
         for (int n = _posted.Count; n > 0 && _posted.TryDequeue(out var p); n--) Safe(() => p.Call(p.State));
         Flush();

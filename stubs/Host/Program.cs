@@ -129,7 +129,7 @@ internal static class Program
                 break;
             case "screen": Screen(); break;
             case "where": Where(); break;
-            default: Console.WriteLine("commands: key <Key> [s], mouse <left|right|middle> [s], look <dx> <dy>, wait <s>, click <text>, fill <n> <text>, set <n> <value>, screen, where"); break;
+            default: Console.WriteLine("commands: key <Key> [s], mouse <left|right|middle> [s], look <dx> <dy>, wait <s>, click <text> [n], fill <n> <text>, set <n> <value>, screen, where"); break;
         }
     }
 
@@ -143,17 +143,22 @@ internal static class Program
         _then = () => Input.Feed(up);
     }
 
+    /// <summary>Presses the n-th visible button or tab with this text (a trailing whole number is n): exact matches first.</summary>
     private static void Click(string text)
     {
-        if (text == "") { Console.WriteLine("click <text of a visible button or tab>"); return; }
+        int at = text.LastIndexOf(' ');
+        if (at > 0 && int.TryParse(text[(at + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out int n) && n > 0) text = text[..at].TrimEnd();
+        else n = 1;
+        if (text == "") { Console.WriteLine("click <text of a visible button or tab> [n]"); return; }
         var items = Items();
         bool Hit(Item i, bool exact)
         {
             string t = i.Node is Button b ? b.Text : i.Tab >= 0 ? i.Node.GetChild(i.Tab).Name : "";
             return t != "" && (exact ? t.Trim().Equals(text, StringComparison.OrdinalIgnoreCase) : t.Contains(text, StringComparison.OrdinalIgnoreCase));
         }
-        var item = items.FirstOrDefault(i => Hit(i, true)) ?? items.FirstOrDefault(i => Hit(i, false));
-        if (item == null) { Console.WriteLine($"no visible button \"{text}\""); return; }
+        var exact = items.Where(i => Hit(i, true)).ToList();
+        var item = (exact.Count > 0 ? exact : items.Where(i => Hit(i, false))).ElementAtOrDefault(n - 1);
+        if (item == null) { Console.WriteLine($"no visible button \"{text}\"" + (n > 1 ? $" {n}" : "")); return; }
         if (item.Node is TabContainer tabs) tabs.CurrentTab = item.Tab;
         else if (item.Node is BaseButton { Disabled: true }) { Console.WriteLine($"\"{text}\" is disabled"); return; }
         else ((BaseButton)item.Node).Click();
@@ -167,7 +172,7 @@ internal static class Program
         return found;
     }
 
-    /// <summary>The visible controls with text, in tree order; fields and sliders numbered from 1.</summary>
+    /// <summary>The visible controls with text and the strings visible items drew, in tree order; fields and sliders numbered from 1.</summary>
     private static List<Item> Items()
     {
         var items = new List<Item>();
@@ -187,6 +192,7 @@ internal static class Program
                     for (int i = 0; i < t.GetChildCount(); i++) items.Add(new(t, $"tab <{t.GetChild(i).Name}>" + (i == t.CurrentTab ? "*" : ""), tabRow, i));
                     break;
             }
+            if (n is CanvasItem { Drawn.Count: > 0 } drawn) items.Add(new(drawn, string.Join(" / ", drawn.Drawn), row));
             int inner = row >= 0 || n is not (HBoxContainer or HFlowContainer) ? row : ++rows;
             foreach (var c in n.Children) Walk(c, inner);
         }

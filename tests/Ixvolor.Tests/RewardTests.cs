@@ -59,13 +59,13 @@ public class RewardTests
     {
         var run = new GameRun();
         var shown = run.Play("--play --room 8", "wait 2", "mouse left 32", "wait 1", "key W 3.3", "key E", "wait 0.3", "screen",
-            "click Carve this one", "click tidy notches", "wait 0.3", "key E", "wait 0.3", "screen", "key W 6", "key E", "wait 3");
+            "click Carve this one 2", "click tidy notches", "wait 0.3", "key E", "wait 0.3", "screen", "key W 6", "key E", "wait 3");
         Assert.Contains("[E] Visit the Whittler", shown);
         Assert.Contains("The Whittler's Bench", shown);
-        Assert.Contains("Notch carved: Rose Hip", shown);
+        Assert.Contains("Notch carved: Long Stem", shown);                 // the second one listed
         Assert.Contains("Thornspitter  (1 notch)", shown);
         Assert.Contains("One notch per reel, chum.", shown);
-        Assert.Equal("rose_hip", (string)Satchel(run)["Notches"]!.AsArray().Single()!);   // carried to room 9's door
+        Assert.Equal("long_stem", (string)Satchel(run)["Notches"]!.AsArray().Single()!);   // carried to room 9's door
     }
 
     [Fact]
@@ -98,6 +98,7 @@ public class RewardTests
         var shown = run.Play("--play --resume", "wait 15", "screen", "click Back to the Hollow", "wait 1", "screen");
         Assert.Contains("Hauled home: 12 Glimmer, 0 Scrap, 0 Sprouts.", shown);
         Assert.Contains("Popped by The Whistling Kettle.", shown);
+        Assert.Contains("THE END / ...for now!", shown);                   // the end card's drawn words
         Assert.Contains("Almanac: First Sprout!", shown);
         Assert.Contains("8 rooms · hooked 0 · down 1x", shown);
         Assert.Contains("Glimmer 0   Scrap 0   Seeds 0", shown.Split("> click Back to the Hollow")[1]);

@@ -1,1 +1,2 @@
 shader_type spatial;
+void fragment() { discard; }

@@ -38,6 +38,7 @@ public class ReelTests
         var shown = run.Play("--play", "wait 3", "screen", "key W 6", "key E", "wait 3", "screen");
         Assert.Contains("~ THE MURK HOUR ~", shown);
         Assert.Contains("REEL ONE / The Hedgerow", shown);                 // the title card's drawn words
+        Assert.Contains("Shot  Alt  Knack  Skedaddle", shown);             // the empty boon slots' frames
         Assert.Contains(Lines.Murk.Where(l => l.Key == "reel_start"), l => shown.Contains(l.Text));
         Assert.Contains("A free bloom!", shown);                           // room 1 is the Clearing
         Assert.Contains("Room 2 of 12:  Power", shown);

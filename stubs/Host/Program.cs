@@ -143,12 +143,13 @@ internal static class Program
         _then = () => Input.Feed(up);
     }
 
-    /// <summary>Presses the n-th visible button or tab with this text (a trailing whole number is n): exact matches first.</summary>
+    /// <summary>Presses the n-th visible button or tab with this text, quoted or not (a trailing whole number is n): exact matches first.</summary>
     private static void Click(string text)
     {
         int at = text.LastIndexOf(' ');
         if (at > 0 && int.TryParse(text[(at + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out int n) && n > 0) text = text[..at].TrimEnd();
         else n = 1;
+        text = text.Trim('"');
         if (text == "") { Console.WriteLine("click <text of a visible button or tab> [n]"); return; }
         var items = Items();
         bool Hit(Item i, bool exact)

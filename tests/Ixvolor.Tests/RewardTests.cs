@@ -59,7 +59,7 @@ public class RewardTests
     {
         var run = new GameRun();
         var shown = run.Play("--play --room 8", "wait 2", "mouse left 32", "wait 1", "key W 3.3", "key E", "wait 0.3", "screen",
-            "click Carve this one 2", "click tidy notches", "wait 0.3", "key E", "wait 0.3", "screen", "key W 6", "key E", "wait 3");
+            "click \"Carve this one\" 2", "click tidy notches", "wait 0.3", "key E", "wait 0.3", "screen", "key W 6", "key E", "wait 3");
         Assert.Contains("[E] Visit the Whittler", shown);
         Assert.Contains("The Whittler's Bench", shown);
         Assert.Contains("Notch carved: Long Stem", shown);                 // the second one listed
@@ -106,6 +106,19 @@ public class RewardTests
         Assert.Null(profile["Checkpoint"]);
         Assert.Equal(1, (int)profile["Stats"]!["wipes"]!);
         Assert.Contains("\"Outcome\":\"wiped\"", File.ReadAllText(Path.Combine(run.User, "playtest.jsonl")));
+    }
+
+    [Fact]
+    public void TheChopperFallsAndAWinBringsItsBonusHome()
+    {
+        var run = At(12, "Boss", "\"Clovers\":40");                      // the bot fights; the clovers see it through
+        var shown = run.Play("--play --resume --bot", "wait 150", "screen");
+        Assert.Contains("TIMBER! / Old Chopper is stopped... for now.", shown); // the end card's drawn words
+        Assert.Contains("Hauled home: 40 Glimmer, 30 Scrap, 0 Sprouts, 1 Seed.", shown);
+        Assert.Contains("Almanac: Timber!!", shown);
+        var profile = JsonNode.Parse(File.ReadAllText(run.Profile))!;
+        Assert.Equal((1, 40, 1), ((int)profile["Stats"]!["wins"]!, (int)profile["Glimmer"]!, (int)profile["Seeds"]!));
+        Assert.Contains("\"Outcome\":\"won\"", File.ReadAllText(Path.Combine(run.User, "playtest.jsonl")));
     }
 
     [Fact]

@@ -26,22 +26,26 @@ public sealed class GameRun
 
     public string Play(string flags, params string[] commands) => Start(flags, false, commands).Result;
 
-    /// <summary>Starts a run; in real time (no --fixed-fps) when it must keep pace with another process.</summary>
-    public Task<string> Start(string flags, bool realTime, params string[] commands) => Task.Run(() =>
+    /// <summary>Starts a run now (not when a pool thread is free, so the sleeps between runs hold); in real time
+    /// (no --fixed-fps) when it must keep pace with another process.</summary>
+    public Task<string> Start(string flags, bool realTime, params string[] commands)
     {
         var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" {(realTime ? "" : "--fixed-fps 60")} -- {flags}")
         {
             WorkingDirectory = Repo, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         psi.Environment["XDG_DATA_HOME"] = _data;
-        using var p = Process.Start(psi)!;
+        var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
         var output = p.StandardOutput.ReadToEndAsync();
         foreach (var c in commands) p.StandardInput.WriteLine(c);
         p.StandardInput.Close();
-        if (!p.WaitForExit(TimeSpan.FromMinutes(3))) { p.Kill(true); throw new TimeoutException(flags); }
-        return output.Result + err.Result;
-    });
+        return Task.Run(() =>
+        {
+            using (p) if (!p.WaitForExit(TimeSpan.FromMinutes(3))) { p.Kill(true); throw new TimeoutException(flags); }
+            return output.Result + err.Result;
+        });
+    }
 
     static string FindRepo()
     {

@@ -146,7 +146,7 @@ namespace Ixvolor.Game.Art
                         float theta = s / (float)sides * Mathf.Tau;
                         float cx = Mathf.Cos(theta), cz = Mathf.Sin(theta);
                         var pos = new Vector3(cx * ringY[i].r, ringY[i].y, cz * ringY[i].r);
-                        var nor = new Vector3(cx, 0, cz);
+                        var nor = new Vector3(cx * ringY[i].r, Mathf.Min(ringY[i].y, 0) + Mathf.Max(ringY[i].y - 1, 0), cz * ringY[i].r);
                         idx[i, s] = mb.Add(pos, nor, new Vector2(s / (float)sides, ringY[i].y));
                     }
                 }

@@ -66,6 +66,8 @@ public class RewardTests
         Assert.Contains("Thornspitter  (1 notch)", shown);
         Assert.Contains("One notch per reel, chum.", shown);
         Assert.Equal("long_stem", (string)Satchel(run)["Notches"]!.AsArray().Single()!);   // carried to room 9's door
+        var squirrel = At(1, "Clearing", "\"Notches\":[\"squirrel_away\"]").Play("--play --resume", "wait 2", "mouse left 1.2", "wait 4", "screen");
+        Assert.Contains("31/36", squirrel);                              // ammo trickles back while not firing
     }
 
     [Fact]

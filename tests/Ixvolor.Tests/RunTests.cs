@@ -84,5 +84,13 @@ public class RunTests
         v.Knock(3, 1); v.Knock(2, 1);
         Assert.Equal(1, v.Tick(1f, [1, 2, 3, 4], rng));
         Assert.True(v.ByHook);
+
+        var left = new KnockVote(4f);                    // the only knocker is forgotten: the clock stops
+        left.Knock(1, 0);
+        left.Forget(1);
+        Assert.Equal(-1, left.Tick(5f, [2], rng));
+        left.Knock(2, 1);                                // and starts over at the next knock
+        Assert.Equal(-1, left.Tick(3f, [2, 3], rng));
+        Assert.Equal(1, left.Tick(1.5f, [2, 3], rng));
     }
 }

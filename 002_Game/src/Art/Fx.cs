@@ -172,7 +172,7 @@ public partial class Fx : Node3D {
             if (b.Label) {
                 var l = (Label3D)b.Node;
                 var c = l.Modulate;
-                c.A = 1f - Mathf.SmoothStep(0.6f, 1f, t);
+                c.A = Mathf.Min(c.A, 1f - Mathf.SmoothStep(0.6f, 1f, t));
                 l.Modulate = c;
                 var oc = l.OutlineModulate;
                 oc.A = c.A;
@@ -194,7 +194,7 @@ public partial class Fx : Node3D {
             if (a.FollowA != null) a.A = a.FollowA();
             if (a.FollowB != null) a.B = a.FollowB();
             a.NextJag -= dt;
-            if (a.NextJag <= 0 || a.FollowA != null) {
+            if (a.NextJag <= 0 || a.FollowA != null || a.FollowB != null) {
                 if (a.NextJag <= 0) { a.NextJag = 1f / 12f; a.Seed++; }
                 BuildArc(a, cam);
             }

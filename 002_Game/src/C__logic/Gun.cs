@@ -64,7 +64,7 @@ public partial class Gun : Node
     public override void _PhysicsProcess(double delta)
     {
         float dt = (float)delta;
-        if (FireCd > 0) FireCd -= dt;
+        FireCd -= dt;
         if (AltCd > 0) AltCd -= dt;
         if (AltCharges < AltChargesMax)
         {

@@ -327,7 +327,7 @@ public abstract partial class Enemy : CharacterBody3D
         UpdateIce(frozen);
 
         // Step the animation at 12fps regardless of the render rate; frozen pauses it.
-        _stepAccum += dt;
+        if (!frozen) _stepAccum += dt;
         if (_stepAccum >= 1f / 12f && !frozen)
         {
             Animate(_stepAccum);

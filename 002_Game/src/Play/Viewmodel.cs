@@ -154,7 +154,7 @@ public partial class Viewmodel : Node3D
         if (_charge > 0)
         {
             targetPos += new Vector3(0, -0.01f, 0.06f) * _charge + new Vector3(_rng.RandfRange(-1, 1), _rng.RandfRange(-1, 1), 0) * 0.004f * _charge;
-            _squash = Mathf.Max(_squash, -0.15f * _charge);
+            _squash = Mathf.Min(_squash, -0.15f * _charge);
         }
         // Bonk
         _bonkT += dt;

@@ -318,7 +318,7 @@ public partial class World : Node3D
 			var pos = at;
 			for (int i = 0; i < fx.Count; i++)
 			{
-				var n = Nearest(pos, fx.Radius, 4, null).FirstOrDefault(x => !hit.Contains(x));
+				var n = Nearest(pos, fx.Radius, hit.Count + 1, null).FirstOrDefault(x => !hit.Contains(x));
 				if (n == null) break;
 				hit.Add(n);
 				All(MethodName.H_Fx, (int)Fx.Zap, pos, n.AimPoint, 0f);

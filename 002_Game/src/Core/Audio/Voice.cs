@@ -26,7 +26,9 @@ public partial class Voice : Node
     public static void Speak(string voice, string text)
     {
         var path = $"res://assets/voice/{voice}.ogg";
-        if (I == null || !ResourceLoader.Exists(path)) return;
+        if (I == null) return;
+        I._player.Stop();
+        if (!ResourceLoader.Exists(path)) return;
         var s = GD.Load<AudioStream>(path);
         if (s is AudioStreamOggVorbis o) o.Loop = true;
         I._player.Stream = s; I._player.Play();

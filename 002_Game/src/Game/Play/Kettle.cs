@@ -47,13 +47,12 @@ public partial class Kettle : BossEnemy
                 if(_cd<=0)
                 {
                     float d=GlobalPosition.DistanceTo(tgt);
-                    if(_pressure>=1f)   SetState(Building);
+                    if(_pressure>=1f) { SetState(Building); Broadcast(Attack_Whistle,GlobalPosition,Vector3.Zero,1.6f); }
                     else if(d<9f)       SetState(SprayWind); else SetState(HopWind);
                 }
                 break;
             case Building:
                 Velocity=new Vector3(0,Velocity.Y-24f*dt,0); MoveAndSlide();
-                if(T<.05f) Broadcast(Attack_Whistle,GlobalPosition,Vector3.Zero,1.6f);
                 if(T>1.6f) { _rings=1+(Phase>=2?2:0)+(Extra>=1?1:0); SetState(Vent); }
                 break;
             case Vent:

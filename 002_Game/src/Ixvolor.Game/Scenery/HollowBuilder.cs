@@ -362,6 +362,7 @@ public static class HollowBuilder
                 }
                 break;
             default:
+                n.Free();
                 return null;
         }
         return n;

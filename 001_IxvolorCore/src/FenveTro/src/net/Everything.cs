@@ -169,7 +169,8 @@ public void Knock(int peer, int door)
     if (!Running) { Running = true; Clock = Duration; }
 }
 
-public void Forget(int peer) => Knocks.Remove(peer);
+// The clock stops again when the last knock is forgotten, and starts over at the next one.
+public void Forget(int peer) { Knocks.Remove(peer); if (Knocks.Count == 0) Running = false; }
 public int Count(int door) => Knocks.Values.Count(d => d == door);
 
 // Returns the door to open, or -1 while the vote is still open.

@@ -49,6 +49,7 @@ public partial class Rig : Node3D
     {
         foreach (var c in GetChildren()) c.QueueFree();
         _bodyMeshes.Clear();
+        _wings = null; _weapon = null;
         Kin = kin;
         _body = new Node3D { Name = "Body" };
         AddChild(_body);

@@ -324,7 +324,7 @@ namespace Ixvolor.Game.Art
         /// Tear shaped leaf mesh with a midrib and subtle cupping.
         /// </summary>
         public static ArrayMesh Leaf(float length, float width, float fold = .15f, int segs = 8)
-            => Cached($"leaf{length:0.0}/{width:0.0}/{fold:0.00}/{segs}", () =>
+            => Cached($"leaf{length:0.###}/{width:0.###}/{fold:0.00}/{segs}", () =>
             {
                 var mb = new MeshBuilder();
                 int prevAL = -1, prevC = -1, prevAR = -1;

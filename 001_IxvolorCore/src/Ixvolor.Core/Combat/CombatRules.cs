@@ -47,10 +47,10 @@ public sealed class CombatRules
             if (h.Kind == HitKind.Bee)
             {
                 if (f.Has("live_wire_bees")) dmg *= 1f + f.V("live_wire_bees") / 100f;
-                var der = F(e.SnagOwner);
-                if (e.Snag > 0 && der is not null && der != f && der.Has("thicket_buzz"))
+                var snagger = F(e.SnagOwner);
+                if (e.Snag > 0 && snagger is not null && snagger != f && snagger.Has("thicket_buzz"))
                 {
-                    dmg *= 1f + der.V("thicket_buzz") / 100f; h.SnagStacks++;
+                    dmg *= 1f + snagger.V("thicket_buzz") / 100f; h.SnagStacks++;
                 }
             }
         }
@@ -90,10 +90,10 @@ public sealed class CombatRules
     private void Deal(int attacker, EnemyState e, float dmg, HitOut o)
     {
         dmg = MathF.Max(0, dmg);
-        float overKill = MathF.Min(dmg, MathF.Max(0, e.Hp));
+        float dealt = MathF.Min(dmg, MathF.Max(0, e.Hp));
         e.Hp -= dmg;
         o.Damage += dmg;
-        if ((uint)attacker < 4) e.DamageBy[attacker] += overKill;
+        if ((uint)attacker < 4) e.DamageBy[attacker] += dealt;
     }
 
     private void Shatter(int attacker, EnemyState e, HitOut o)
@@ -316,15 +316,15 @@ public sealed class CombatRules
         {
             int bees = mo.Has("busy_bee") ? (int)mo.V2("busy_bee") : 1;
             if (mo.Has("drone_army")) bees += (int)mo.V2("drone_army");
-            bool lone = e.Snag > 0 && (e.SnagOwners & ~(1 << mo.Slot)) != 0;
+            bool allySnag = e.Snag > 0 && (e.SnagOwners & ~(1 << mo.Slot)) != 0;
             o.Fx.Add(new() { Kind = FxKind.Bees, Owner = mo.Slot, From = e.Id, Count = bees,
-                             Amount = mo.BeeDamage(), Flag = lone });
+                             Amount = mo.BeeDamage(), Flag = allySnag });
         }
-        var der = F(e.SnagOwner);
-        if (e.Snag > 0 && der is not null && der.Has("burrs"))
+        var snagger = F(e.SnagOwner);
+        if (e.Snag > 0 && snagger is not null && snagger.Has("burrs"))
         {
-            int pass = Math.Max(1, (int)MathF.Round(e.Snag * der.V("burrs") / 100f));
-            o.Fx.Add(new() { Kind = FxKind.SpreadSnag, Owner = der.Slot, From = e.Id, Amount = pass,
+            int pass = Math.Max(1, (int)MathF.Round(e.Snag * snagger.V("burrs") / 100f));
+            o.Fx.Add(new() { Kind = FxKind.SpreadSnag, Owner = snagger.Slot, From = e.Id, Amount = pass,
                              Count = 3, Radius = 6f });
         }
     }
@@ -365,8 +365,8 @@ public sealed class CombatRules
 
         if (e.Snag > 0)
         {
-            var der = F(e.SnagOwner);
-            float roses = der is not null && der.Has("rose_thorns") ? der.V("rose_thorns") : 1f;
+            var snagger = F(e.SnagOwner);
+            float roses = snagger is not null && snagger.Has("rose_thorns") ? snagger.V("rose_thorns") : 1f;
             float hurt = e.Snag * e.SnagPerM * (movedMetres + knockbackMetres * roses);
             if (hurt > 0f) Deal(e.SnagOwner, e, hurt, o);
             if ((e.SnagTimer -= dt) <= 0f)

@@ -10,17 +10,17 @@ public static class Potluck
 {
 	/// <summary>Resolves the dishes in the order given: the first of a kind stands, and each later copy of
 	/// it adds 0.05 to the bringer's entry. Empty dishes are skipped.</summary>
-	public static (HashSet<string> Copied, Dictionary<int, float> So) Resolve(
-		IReadOnlyList<(int Attention, string Boon)> dishes)
+	public static (HashSet<string> Brought, Dictionary<int, float> Bonus) Resolve(
+		IReadOnlyList<(int Slot, string Dish)> dishes)
 	{
-		var copied = new HashSet<string>();
-		var so = new Dictionary<int, float>();
-		foreach (var (attention, boon) in dishes)
+		var brought = new HashSet<string>();
+		var bonus = new Dictionary<int, float>();
+		foreach (var (slot, dish) in dishes)
 		{
-			if (string.IsNullOrEmpty(boon)) continue;
-			if (copied.Add(boon)) continue;
-			so[attention] = (so.TryGetValue(attention, out var haveSo) ? haveSo : 0f) + 0.05f;
+			if (string.IsNullOrEmpty(dish)) continue;
+			if (brought.Add(dish)) continue;
+			bonus[slot] = (bonus.TryGetValue(slot, out var have) ? have : 0f) + 0.05f;
 		}
-		return (copied, so);
+		return (brought, bonus);
 	}
 }

@@ -21,12 +21,12 @@ namespace Ixvolor.Core.Boons {
         /// <summary>A full weighted pool, before flavour pressure. One for each candidate card.</summary>
         public static List<(OfferCard c, float w)> Pool(OfferContext ctx, Patron p) {
             var b = ctx.Build;
-            bool noBuild = ctx.Allies.Count == 0;
+            bool solo = ctx.Allies.Count == 0;
             var opts = new List<(OfferCard, float)>();
 
             foreach (var d in BoonDefs.All) {
                 if (b.Has(d.Id)) continue;                 // already own it
-                if (d.CoopOnly && noBuild) continue;
+                if (d.CoopOnly && solo) continue;
 
                 var card = new OfferCard { BoonId = d.Id };
 

@@ -92,7 +92,7 @@ public class BoonTests
     }
 
     [Fact]
-    public void ApplyingACardTakesOrLevelsAndSapSuggestsTheWeakest()
+    public void ApplyingACardTakesOrLevelsAndSapSuggestsTheBestToLevel()
     {
         var b = new Build();
         Offers.Apply(b, new OfferCard { BoonId = "nip", Rarity = Rarity.Epic });

@@ -109,19 +109,19 @@ namespace Ixvolor.Core.Boons {
             return offer;
         }
 
-        /// <summary>The escape hatch. The Whittler asks which of these three should forget.</summary>
+        /// <summary>Sap: which of three held boons to level up.</summary>
         public static Offer Sap(Build b, Rng rng) {
             var held = b.Boons.ToList();
             rng.Shuffle(held);
             var offer = new Offer { IsSap = true };
             foreach (var x in held.Take(3)) offer.Cards.Add(new OfferCard { BoonId = x.Id, Rarity = x.Rarity, Tags = CardTags.LevelsUp });
-            // Suggest that you cut whichever of the three is closest to useless: slotted boons above all else.
-            float worst = float.MinValue;
+            // Suggest the one most worth a level: slotted boons above all else.
+            float best = float.MinValue;
             for (int i = 0; i < offer.Cards.Count; i++) {
                 var h = b.Get(offer.Cards[i].BoonId);
                 float s = (h.Def.IsSlotted ? 2 : 0) - h.Level + (int)h.Rarity * 0.5f;
                 offer.Cards[i].Score = s;
-                if (s > worst) { worst = s; offer.Suggested = i; }
+                if (s > best) { best = s; offer.Suggested = i; }
             }
             return offer;
         }

@@ -1,6 +1,6 @@
 /** Boon offer card — paper and ink, printline stack by rarity,
  *  patron glyph (+ partner seal when a Duet), leaf mark when suggested, tag line.
- *  Sublime cards are drawn inverted; special cards carry corner motifs.
+ *  Heroic cards are drawn inverted; special cards carry corner motifs.
  *  Keyboard selects. */
 using Godot;
 using System.Collections.Generic;
@@ -25,17 +25,17 @@ public partial class BoonCard : Control
         CustomMinimumSize = new Vector2(W, H) * Kit.TextScale; Size = CustomMinimumSize;
         MouseFilter = MouseFilterEnum.Ignore;
         var def = card.Def;
-        bool darkenCurve = card.Rarity == Rarity.Heroic && !def.Special;
+        bool inverted = card.Rarity == Rarity.Heroic && !def.Special;
 
-        _name = Kit.Label(def.Name, 22, Kit.Display, darkenCurve ? Kit.Paper : Kit.Ink);
+        _name = Kit.Label(def.Name, 22, Kit.Display, inverted ? Kit.Paper : Kit.Ink);
         _name.Position = new Vector2(64, 12) * Kit.TextScale; AddChild(_name);
         string slotTxt = def.Special ? Names.Of(def.Slot) : isSap ? $"Level {currentLevel} > {currentLevel + 1}" : Names.Of(card.Rarity) + " " + Names.Of(def.Slot);
         _slot = Kit.Label(slotTxt + "  ·  " + Names.Short(def.Patron) + (def.Partner != Patron.None ? " + " + Names.Short(def.Partner) : ""),
-            13, Kit.Body, darkenCurve ? Kit.PaperDark : Kit.InkSoft);
+            13, Kit.Body, inverted ? Kit.PaperDark : Kit.InkSoft);
         _slot.Position = new Vector2(64, 42) * Kit.TextScale; AddChild(_slot);
-        _line = Kit.Wrapped(def.Line, 15, (W - 28) * Kit.TextScale, Kit.Body, darkenCurve ? Kit.Paper : Kit.Ink);
+        _line = Kit.Wrapped(def.Line, 15, (W - 28) * Kit.TextScale, Kit.Body, inverted ? Kit.Paper : Kit.Ink);
         _line.Position = new Vector2(14, 76) * Kit.TextScale; AddChild(_line);
-        _tags = Kit.Label(OfferCard.TagText(card.Tags, card.DuetAlly), 12, Kit.Display, darkenCurve ? Kit.Paper : Kit.Ink);
+        _tags = Kit.Label(OfferCard.TagText(card.Tags, card.DuetAlly), 12, Kit.Display, inverted ? Kit.Paper : Kit.Ink);
         _tags.Position = new Vector2(14, H - 28) * Kit.TextScale; AddChild(_tags);
         _key = Kit.Outlined(key.ToString(), 22, Kit.Display, null, 6);
         _key.Position = new Vector2(W - 30, -14) * Kit.TextScale; AddChild(_key);
@@ -67,11 +67,11 @@ public partial class BoonCard : Control
     {
         var def = Card.Def;
         var r = new Rect2(Vector2.Zero, Size);
-        bool darkenCurve = Card.Rarity == Rarity.Heroic && !def.Special;
-        var bg = darkenCurve ? Kit.Ink : Kit.Paper;
+        bool inverted = Card.Rarity == Rarity.Heroic && !def.Special;
+        var bg = inverted ? Kit.Ink : Kit.Paper;
         DrawRect(new Rect2(r.Position + new Vector2(5, 6), r.Size), new Color(0, 0, 0, 0.45f));
         DrawRect(r, bg);
-        var ink = darkenCurve ? Kit.Paper : Kit.Ink;
+        var ink = inverted ? Kit.Paper : Kit.Ink;
         // printline stack
         int lines = def.Special ? 2 : (int)Card.Rarity + 1;
         for (int i = 0; i < Mathf.Min(lines, 3); i++)
@@ -101,8 +101,8 @@ public partial class BoonCard : Control
         }
         // patron glyph medallion + partner seal
         var g = new Vector2(34, 36) * Kit.TextScale;
-        DrawCircle(g, 24 * Kit.TextScale, darkenCurve ? Kit.Paper : Kit.Ink);
-        Glyphs.Draw(this, def.Patron, g, 15 * Kit.TextScale, darkenCurve ? Kit.Ink : Kit.Paper, darkenCurve ? Kit.PaperDark : new Color(0.97f, 0.97f, 0.97f));
+        DrawCircle(g, 24 * Kit.TextScale, inverted ? Kit.Paper : Kit.Ink);
+        Glyphs.Draw(this, def.Patron, g, 15 * Kit.TextScale, inverted ? Kit.Ink : Kit.Paper, inverted ? Kit.PaperDark : new Color(0.97f, 0.97f, 0.97f));
         if (def.Partner != Patron.None)
         {
             var p2 = g + new Vector2(20, 18) * Kit.TextScale;

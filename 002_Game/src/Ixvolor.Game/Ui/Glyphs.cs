@@ -12,11 +12,11 @@ public static class Glyphs
         float s = size;
         switch (p)
         {
-            case Patron.Thunder: // flame — teardrop
-                var f = new[] { new Vector2(0.15f, -1f), new Vector2(-0.45f, 0.1f), new Vector2(-0.05f, 0.1f),
-                                new Vector2(-0.25f, 1f), new Vector2(0.5f, -0.2f), new Vector2(0.08f, -0.2f),
-                                new Vector2(0.35f, -1f) }.Select(v => center + v * s).ToArray();
-                c.DrawColoredPolygon(f, fill); c.DrawPolyline(f.Append(f[0]).ToArray(), ink, Mathf.Max(2f, s * 0.12f), true);
+            case Patron.Thunder: // lightning bolt
+                var bolt = new[] { new Vector2(0.15f, -1f), new Vector2(-0.45f, 0.1f), new Vector2(-0.05f, 0.1f),
+                                   new Vector2(-0.25f, 1f), new Vector2(0.5f, -0.2f), new Vector2(0.08f, -0.2f),
+                                   new Vector2(0.35f, -1f) }.Select(v => center + v * s).ToArray();
+                c.DrawColoredPolygon(bolt, fill); c.DrawPolyline(bolt.Append(bolt[0]).ToArray(), ink, Mathf.Max(2f, s * 0.12f), true);
                 break;
             case Patron.Frost: // asterisk spokes
                 for (int i = 0; i < 3; i++)
@@ -46,16 +46,16 @@ public static class Glyphs
                     Vector2 vInner = new Vector2(-0.35f + t * 0.1f + t * t * 0.6f + back, 1f - t * 2f);
                     outer.Add(center + vInner * s);
                 }
-                var gly = outer.ToArray();
-                c.DrawColoredPolygon(gly, fill); c.DrawPolyline(gly.Append(gly[0]).ToArray(), ink, Mathf.Max(2f, s * 0.1f), true);
+                var crescent = outer.ToArray();
+                c.DrawColoredPolygon(crescent, fill); c.DrawPolyline(crescent.Append(crescent[0]).ToArray(), ink, Mathf.Max(2f, s * 0.1f), true);
                 break;
             case Patron.Hive: // hexagon cluster
                 for (int r = 0; r < 7; r++)
                 {
                     Vector2 off = r == 0 ? Vector2.Zero : new Vector2(Mathf.Cos(r * Mathf.Pi / 3f), Mathf.Sin(r * Mathf.Pi / 3f)) * s * 0.62f;
-                    var gly2 = Enumerable.Range(0, 6).Select(k =>
+                    var hex = Enumerable.Range(0, 6).Select(k =>
                         center + off + new Vector2(Mathf.Cos(k * Mathf.Pi / 3f + Mathf.Pi / 6f), Mathf.Sin(k * Mathf.Pi / 3f + Mathf.Pi / 6f)) * s * 0.32f).ToArray();
-                    c.DrawColoredPolygon(gly2, r == 0 ? ink : fill); c.DrawPolyline(gly2.Append(gly2[0]).ToArray(), ink, Mathf.Max(1.5f, s * 0.07f), true);
+                    c.DrawColoredPolygon(hex, r == 0 ? ink : fill); c.DrawPolyline(hex.Append(hex[0]).ToArray(), ink, Mathf.Max(1.5f, s * 0.07f), true);
                 }
                 break;
         }

@@ -42,9 +42,9 @@ public partial class TitleCard : Control
         DrawArc(c, 260f, 0, Mathf.Tau, 64, new Color(0.05f, 0.05f, 0.05f, a), 8f);
         DrawArc(c, 244f, 0, Mathf.Tau, 64, new Color(0.05f, 0.05f, 0.05f, a), 3f);
         }
-        var font = Kit.Display; int bs = Small ? 44 : 64, ts = Small ? 30 : 56;
-        var tsz = font.GetStringSize(Top, fontSize: bs);
-        var bsz = font.GetStringSize(Bottom, fontSize: ts);
+        var font = Kit.Display; int topPx = Small ? 44 : 64, bottomPx = Small ? 30 : 56;
+        var tsz = font.GetStringSize(Top, fontSize: topPx);
+        var bsz = font.GetStringSize(Bottom, fontSize: bottomPx);
         var ink = new Color(0.05f, 0.05f, 0.05f, a);
         var paper = new Color(0.97f, 0.97f, 0.97f, a);
         float yy = Small ? Size.Y * 0.3f : c.Y - 20;
@@ -54,7 +54,7 @@ public partial class TitleCard : Control
             if (Small) DrawStringOutline(font, p, s, HorizontalAlignment.Left, -1f, fs, 14, ink);
             DrawString(font, p, s, HorizontalAlignment.Left, -1, fs, Small ? paper : ink);
         }
-        if (Top != "") txt(Top, tsz, bs, yy);
-        txt(Bottom, bsz, ts, yy + (Small ? 50 : 76));
+        if (Top != "") txt(Top, tsz, topPx, yy);
+        txt(Bottom, bsz, bottomPx, yy + (Small ? 50 : 76));
     }
 }

@@ -62,28 +62,28 @@ public partial class SettingsPanel : Control
             colours.AddChild(row);
         }
 
-        var fx = Tab(tabs, "Controls");
-        Slider(fx, "Field of view", () => (S.Fov - 70f) / 50f, v => S.Fov = 70f + v * 50f,
+        var controls = Tab(tabs, "Controls");
+        Slider(controls, "Field of view", () => (S.Fov - 70f) / 50f, v => S.Fov = 70f + v * 50f,
             () => $"{Mathf.RoundToInt(S.Fov)}");
-        Slider(fx, "Mouse sensitivity", () => S.MouseSens / 3f, v => S.MouseSens = Mathf.Max(0.05f, v * 3f),
+        Slider(controls, "Mouse sensitivity", () => S.MouseSens / 3f, v => S.MouseSens = Mathf.Max(0.05f, v * 3f),
             () => S.MouseSens.ToString("0.00"));
-        Slider(fx, "Stick sensitivity", () => S.PadSens / 3f, v => S.PadSens = Mathf.Max(0.05f, v * 3f),
+        Slider(controls, "Stick sensitivity", () => S.PadSens / 3f, v => S.PadSens = Mathf.Max(0.05f, v * 3f),
             () => S.PadSens.ToString("0.00"));
-        Check(fx, "Invert look up/down", () => S.InvertY, v => S.InvertY = v);
-        Check(fx, "Aim assist (gamepad)", () => S.AimAssist, v => S.AimAssist = v);
-        fx.AddChild(Kit.Wrapped("Keys: WASD move · Space jump (hold to glide as Pip) · Shift Skedaddle · Ctrl/C crouch (ground-pound, slide) · LMB fire · RMB alt · V Bonk · Q Knack · E interact/knock · R reload · Tab pocket · 1/2/3 pick · F let the Wood decide · hold Alt for numbers · X reroll · Z ping · Esc menu",
+        Check(controls, "Invert look up/down", () => S.InvertY, v => S.InvertY = v);
+        Check(controls, "Aim assist (gamepad)", () => S.AimAssist, v => S.AimAssist = v);
+        controls.AddChild(Kit.Wrapped("Keys: WASD move · Space jump (hold to glide as Pip) · Shift Skedaddle · Ctrl/C crouch (ground-pound, slide) · LMB fire · RMB alt · V Bonk · Q Knack · E interact/knock · R reload · Tab pocket · 1/2/3 pick · F let the Wood decide · hold Alt for numbers · X reroll · Z ping · Esc menu",
             14, 780, Kit.Body, Kit.InkSoft));
 
-        var hud = Tab(tabs, "Text & Sound");
-        Slider(hud, "Text size (takes effect on new screens)", () => (S.TextScale - 0.8f) / 0.8f,
+        var textAndSound = Tab(tabs, "Text & Sound");
+        Slider(textAndSound, "Text size (takes effect on new screens)", () => (S.TextScale - 0.8f) / 0.8f,
             v => S.TextScale = 0.8f + v * 0.8f, () => S.TextScale.ToString("0.0"));
-        Check(hud, "Subtitles", () => S.Subtitles, v => S.Subtitles = v);
-        Check(hud, "Damage numbers", () => S.DamageNumbers, v => S.DamageNumbers = v);
-        Slider(hud, "Master volume", () => S.Master, v => S.Master = v);
-        Slider(hud, "Music", () => S.Music, v => S.Music = v);
-        Slider(hud, "Effects", () => S.Effects, v => S.Effects = v);
-        Slider(hud, "Voices", () => S.Voices, v => S.Voices = v);
-        Slider(hud, "Vintage crackle", () => S.Vintage, v => S.Vintage = v);
+        Check(textAndSound, "Subtitles", () => S.Subtitles, v => S.Subtitles = v);
+        Check(textAndSound, "Damage numbers", () => S.DamageNumbers, v => S.DamageNumbers = v);
+        Slider(textAndSound, "Master volume", () => S.Master, v => S.Master = v);
+        Slider(textAndSound, "Music", () => S.Music, v => S.Music = v);
+        Slider(textAndSound, "Effects", () => S.Effects, v => S.Effects = v);
+        Slider(textAndSound, "Voices", () => S.Voices, v => S.Voices = v);
+        Slider(textAndSound, "Vintage crackle", () => S.Vintage, v => S.Vintage = v);
 
         var comfort = Tab(tabs, "Assists");
         Check(comfort, "Gentle Reel: take less damage, a little less each time you pop",

@@ -542,7 +542,7 @@ public partial class Hud : CanvasLayer
             RoomKind.ThickSmog => "Thick Smog!",
             _ => via.Label,
         };
-        Toast($"Room {index} of {12}:  {name}");
+        Toast($"Room {index} of {Reel.RoomCount}:  {name}");
     }
 
     // --- cards ---

@@ -26,7 +26,7 @@ public static class Panels
         var panel = new PanelContainer();
         panel.AddThemeStyleboxOverride("panel", Kit.PaperBox());
         panel.SetAnchorsPreset(Control.LayoutPreset.Center);
-        var size = (new Vector2(width, height)) * Mathf.Clamp(Kit.TextScale, 1f, 1.3f);
+        var size = new Vector2(width, height) * Mathf.Clamp(Kit.TextScale, 1f, 1.3f);
         panel.Position = -size / 2;
         panel.CustomMinimumSize = size;
         root.AddChild(panel);
@@ -173,11 +173,11 @@ public static class Panels
             {
                 int rank = P.TalentRank(pair.Index);
                 int side = P.TalentSide(pair.Index);
-                var lbA = Kit.Button((side == 0 ? "> " : "") + pair.A.Name, () => { P.TalentSides[pair.Index] = 0; Main.SaveProfile(); Refresh(); }, 17);
-                var lbB = Kit.Button((side == 1 ? "> " : "") + pair.B.Name, () => { P.TalentSides[pair.Index] = 1; Main.SaveProfile(); Refresh(); }, 17);
-                lbA.TooltipText = DescribeSide(pair.A, rank);
-                lbB.TooltipText = DescribeSide(pair.B, rank);
-                lbA.CustomMinimumSize = lbB.CustomMinimumSize = new Vector2(200, 0);
+                var sideA = Kit.Button((side == 0 ? "> " : "") + pair.A.Name, () => { P.TalentSides[pair.Index] = 0; Main.SaveProfile(); Refresh(); }, 17);
+                var sideB = Kit.Button((side == 1 ? "> " : "") + pair.B.Name, () => { P.TalentSides[pair.Index] = 1; Main.SaveProfile(); Refresh(); }, 17);
+                sideA.TooltipText = DescribeSide(pair.A, rank);
+                sideB.TooltipText = DescribeSide(pair.B, rank);
+                sideA.CustomMinimumSize = sideB.CustomMinimumSize = new Vector2(200, 0);
                 var depth = Kit.Button(rank < 3 ? $"deepen ({TalentPair.RankCosts[rank]} Glimmer)" : "full", () =>
                 {
                     string err = P.BuyTalentRank(pair.Index);
@@ -187,7 +187,7 @@ public static class Panels
                 }, 15);
                 depth.Disabled = rank >= 3 || P.Glimmer < TalentPair.RankCosts[System.Math.Min(rank, 2)];
                 var ticks = Kit.Label($"depth {rank}/3", 15, align: HorizontalAlignment.Left);
-                body.AddChild(Row(lbA, lbB, ticks, Spacer(), depth));
+                body.AddChild(Row(sideA, sideB, ticks, Spacer(), depth));
                 var mine = side == 0 ? pair.A : pair.B;
                 body.AddChild(Kit.Wrapped("     " + (rank > 0 ? DescribeSide(mine, rank) : "(not yet deepened: no effect)"), 14, 820, Kit.Body, Kit.InkSoft));
             }
@@ -605,11 +605,11 @@ public static class Panels
         {
             foreach (Node c in body.GetChildren()) c.QueueFree();
             sub.Text = World.IsHost ? "Vows make the reel tougher. The host's gauge sets the Smog Level for everyone." : "Only the host can set the gauge for a party.";
-            string[] map = { "Clear Skies", "Haze (+15% Smudge health)", "Smog (+30%)", "Pea-Souper (+45%)", "Murk's Own Weather (+60%)" };
-            for (int i = 0; i < map.Length; i++)
+            string[] levels = { "Clear Skies", "Haze (+15% Smudge health)", "Smog (+30%)", "Pea-Souper (+45%)", "Murk's Own Weather (+60%)" };
+            for (int i = 0; i < levels.Length; i++)
             {
                 int lvl = i;
-                var b = Kit.Button((Net.Session.I.SmogLevel == i ? "> " : "") + map[i], () => { Net.Session.I.SmogLevel = P.Vows = lvl; Main.SaveProfile(); Net.Session.I.BroadcastRoster(); Refresh(); }, 17);
+                var b = Kit.Button((Net.Session.I.SmogLevel == i ? "> " : "") + levels[i], () => { Net.Session.I.SmogLevel = P.Vows = lvl; Main.SaveProfile(); Net.Session.I.BroadcastRoster(); Refresh(); }, 17);
                 b.Disabled = !World.IsHost;
                 body.AddChild(b);
             }

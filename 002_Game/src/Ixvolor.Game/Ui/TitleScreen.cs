@@ -87,7 +87,7 @@ public partial class TitleScreen : Control
         {
             float a = _t * 0.08f + i * Mathf.Tau / 32;
             var p1 = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 1800;
-            var p2 = c + new Vector2(Mathf.Cos(a + 0.09817477f), Mathf.Sin(a + 0.09817477f)) * 1800;
+            var p2 = c + new Vector2(Mathf.Cos(a + Mathf.Pi / 32), Mathf.Sin(a + Mathf.Pi / 32)) * 1800;
             DrawColoredPolygon(new[] { c, p1, p2 }, new Color(0.16f, 0.16f, 0.15f));
         }
         float r = Mathf.Min(Size.X * 0.36f, 300f);

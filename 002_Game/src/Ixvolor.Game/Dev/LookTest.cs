@@ -41,7 +41,7 @@ public partial class LookTest : Node
             });
         foreach (var id in Enum.GetValues<WeaponId>())
             await Shoot("weapon_" + id, p => { p.AddChild(WeaponModels.Build(id, "", false).Root); return (new Vector3(0, 0, -0.3f), 1.6f); }, new Vector3(1f, 0.35f, -0.3f));
-        await Shoot("setpiece_pocketwatch", p => { p.AddChild(SetPieces2.PocketWatch(p, Vector3.Zero, 0f)); return (Vector3.Zero, 14f); });
+        await Shoot("setpiece_pocketwatch", p => { p.AddChild(SetPieces.PocketWatch(p, Vector3.Zero, 0f)); return (Vector3.Zero, 14f); });
         GetTree().Quit();
     }
 

@@ -279,7 +279,7 @@ public static class RoomBuilder
 			if (Place(rng, used, R, need, out var at, keepCentre: 8f))
 			{
 				float a = rng.RandfRange(0f, Mathf.Tau);
-				Node3D teeth = which switch { 0 => SetPieces2.PocketWatch(L.Nav, at, a), 1 => SetPieces2.Spoon(L.Nav, at, a), _ => SetPieces2.Eggshell(L.Nav, at, a) };
+				Node3D teeth = which switch { 0 => SetPieces.PocketWatch(L.Nav, at, a), 1 => SetPieces.Spoon(L.Nav, at, a), _ => SetPieces.Eggshell(L.Nav, at, a) };
 				L.Root.AddChild(teeth);
 			}
 		}
@@ -352,8 +352,8 @@ public static class RoomBuilder
 			if (Place(rng, used, R, r + 0.6f, out var at, keepCentre))
 			{
 				var log = trunk
-					? SetPieces2.Stump(L.Nav, at, r, rng.RandfRange(.9f, 1.12f), rng)
-					: SetPieces2.Button(L.Nav, at);
+					? SetPieces.Stump(L.Nav, at, r, rng.RandfRange(.9f, 1.12f), rng)
+					: SetPieces.Button(L.Nav, at);
 				L.Root.AddChild(log);
 			}
 		}

@@ -9,7 +9,7 @@ namespace Ixvolor.Game.Scenery;
 /// Big, memorable household objects for the hero-prop stratum. Each method
 /// returns a Node3D that reads as a giant everyday object.
 /// </summary>
-public static class SetPieces
+public static partial class SetPieces
 {
     private static MeshInstance3D M(Mesh mesh, Material mat, float grey, Node3D parent)
         => Props.Mesh(mesh, mat, grey, parent);

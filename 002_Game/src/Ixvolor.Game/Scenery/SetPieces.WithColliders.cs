@@ -4,11 +4,8 @@ using H = Ixvolor.Game.Art.MeshKit;
 
 namespace Ixvolor.Game.Scenery;
 
-public static class SetPieces2
+public static partial class SetPieces
 {
-	private static MeshInstance3D M(Mesh mesh, Material mat, float grey, Node3D parent) =>
-		Ixvolor.Game.Scenery.Props.Mesh(mesh, mat, grey, parent);
-
 	// a giant pocket watch lying face up: brass case under a glass lid, twelve
 	// hour marks (longer at the quarters), crown, bow and a trailing chain; the
 	// hands turn with the beat

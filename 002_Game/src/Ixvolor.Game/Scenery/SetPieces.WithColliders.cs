@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Godot;
-using H = Ixvolor.Game.Art.MeshKit;
+using MeshKit = Ixvolor.Game.Art.MeshKit;
 
 namespace Ixvolor.Game.Scenery;
 
@@ -13,40 +13,40 @@ public static partial class SetPieces
 	{
 		var watch = new Node3D { Name = "Watch", Position = at, Rotation = new Vector3(0, yaw, 0) };
 		var brassShader = Ixvolor.Game.Art.Mats.Toon(2.6f, false, 0, 0, 0, 0.6f);
-		var mats = M(
-			H.Lathe(new() { new Vector2(0, 0), new Vector2(4.6f, 0), new Vector2(5, .3f), new Vector2(5, .8f), new Vector2(4.7f, 1.05f), new Vector2(0, 1.05f) }),
+		var watchCase = M(
+			MeshKit.Lathe(new() { new Vector2(0, 0), new Vector2(4.6f, 0), new Vector2(5, .3f), new Vector2(5, .8f), new Vector2(4.7f, 1.05f), new Vector2(0, 1.05f) }),
 			brassShader, .72f, watch);
-		Ixvolor.Game.Art.Paint.TrueColor(mats, new Color(0.85f, 0.7f, 0.35f));
+		Ixvolor.Game.Art.Paint.TrueColor(watchCase, new Color(0.85f, 0.7f, 0.35f));
 		// glass lid just above the rim
-		M(H.Lathe(new() { new Vector2(0, 1.05f), new Vector2(4.4f, 1.05f), new Vector2(4.4f, 1.09f), new Vector2(0, 1.09f) }),
+		M(MeshKit.Lathe(new() { new Vector2(0, 1.05f), new Vector2(4.4f, 1.05f), new Vector2(4.4f, 1.09f), new Vector2(0, 1.09f) }),
 			Ixvolor.Game.Art.Mats.Toon(0, false, 0, 0, 0, 0.2f), .96f, watch);
 		for (int i = 0; i < 12; i++)
 		{
 			float a = i * Mathf.Tau / 12;
-			var knob = (Node3D)M(new BoxMesh { Size = new Vector3(0.18f, .04f, i % 3 == 0 ? .9f : .5f) },
+			var mark = M(new BoxMesh { Size = new Vector3(0.18f, .04f, i % 3 == 0 ? .9f : .5f) },
 				Ixvolor.Game.Art.Mats.Toon(0, false, 0, 0, 0, 0.55f), .08f, watch);
-			knob.Position = new Vector3(Mathf.Sin(a) * 3.7f, 1.11f, -Mathf.Cos(a) * 3.7f);
-			knob.Rotation = new Vector3(0, -a, 0);
+			mark.Position = new Vector3(Mathf.Sin(a) * 3.7f, 1.11f, -Mathf.Cos(a) * 3.7f);
+			mark.Rotation = new Vector3(0, -a, 0);
 		}
 		// crown stem sticking out of the case
-		var rod = (Node3D)M(H.Lathe(new() { new Vector2(0, 0), new Vector2(.5f, 0), new Vector2(.55f, .8f), new Vector2(0, .85f) }, sides: 12),
+		var rod = M(MeshKit.Lathe(new() { new Vector2(0, 0), new Vector2(.5f, 0), new Vector2(.55f, .8f), new Vector2(0, .85f) }, sides: 12),
 			brassShader, .72f, watch);
 		rod.Position = new Vector3(0, .55f, -5.3f);
 		rod.RotationDegrees = new Vector3(-90, 0, 0);
 		// the bow ring on the crown, then a chain of links trailing round the case
 		var brass = Ixvolor.Game.Art.Mats.Toon(2, false, 0, 0, .2f, .5f);
-		((Node3D)M(new TorusMesh { InnerRadius = .42f, OuterRadius = .62f, Rings = 16, RingSegments = 8 }, brass, .7f, watch))
+		M(new TorusMesh { InnerRadius = .42f, OuterRadius = .62f, Rings = 16, RingSegments = 8 }, brass, .7f, watch)
 			.Position = new Vector3(0, .55f, -6.55f);
-		var tooth = new TorusMesh { InnerRadius = .2f, OuterRadius = .32f, Rings = 12, RingSegments = 6 };
+		var linkMesh = new TorusMesh { InnerRadius = .2f, OuterRadius = .32f, Rings = 12, RingSegments = 6 };
 		for (int i = 0; i < 11; i++) // links alternate flat and upright
 		{
 			float a = .14f + i * .108f;
 			float r = 6.6f + Mathf.Sin(i * .9f) * .25f;
-			var t = (Node3D)M(tooth, brass, .7f, watch);
+			var link = M(linkMesh, brass, .7f, watch);
 			bool edge = i % 2 == 1;
-			t.Position = new Vector3(Mathf.Sin(a) * r, edge ? .3f : .1f, -Mathf.Cos(a) * r);
-			t.Rotation = new Vector3(0, Mathf.Pi / 2 - a, edge ? Mathf.Pi / 2 : 0);
-			t.Scale = new Vector3(1, 1, 1.7f);
+			link.Position = new Vector3(Mathf.Sin(a) * r, edge ? .3f : .1f, -Mathf.Cos(a) * r);
+			link.Rotation = new Vector3(0, Mathf.Pi / 2 - a, edge ? Mathf.Pi / 2 : 0);
+			link.Scale = new Vector3(1, 1, 1.7f);
 		}
 		var hands = new WatchHands(); hands.Position = new Vector3(0, 1.13f, 0);
 		watch.AddChild(hands);
@@ -61,36 +61,36 @@ public static partial class SetPieces
 		var spoon = new Node3D { Name = "Spoon", Position = at, Rotation = new Vector3(0, yaw, 0) };
 		var silver = Ixvolor.Game.Art.Mats.Toon(2.4f, false, 0, 0, 0.3f, 0.4f);
 		// the bowl: a shallow dish stretched along z, its rim raised to 1.5
-		var bowl = H.Lathe(new()
+		var bowl = MeshKit.Lathe(new()
 		{
 			new Vector2(0, .1f), new Vector2(2.4f, .4f), new Vector2(3.1f, 1.2f), new Vector2(3.2f, 1.5f), new Vector2(2.9f, 1.45f), new Vector2(2.2f, .95f), new Vector2(0, .7f),
 		}, sides: 28, squashX: 1, squashZ: 1.4f);
 		var bowlPos = new Vector3(0, 0, -3f);
-		((Node3D)M(bowl, silver, .85f, spoon)).Position = bowlPos;
+		M(bowl, silver, .85f, spoon).Position = bowlPos;
 		// the handle: a half outline mirrored and extruded, tilted up from the bowl
-		float chipTilt = Mathf.Atan2(1.7f, 7.6f);
+		float handleTilt = Mathf.Atan2(1.7f, 7.6f);
 		float half = 3.8f;
 		var outline = new[]
 		{
 			new Vector2(0, -half - .15f), new Vector2(.42f, -half - .05f), new Vector2(.7f, -half + .3f), new Vector2(.78f, -half + .9f),
 			new Vector2(.62f, -half + 2.8f), new Vector2(.36f, half - 1.3f), new Vector2(.3f, half - .5f), new Vector2(.45f, half),
 		};
-		var chipOutline = new List<Vector2>(outline);
+		var handleOutline = new List<Vector2>(outline);
 		for (int i = outline.Length - 1; i >= 1; i--)
-			chipOutline.Add(new Vector2(-outline[i].X, outline[i].Y));
-		var chip = M(H.Extrude(chipOutline.ToArray(), 0.24f), silver, .8f, spoon);
-		var chipPos = new Vector3(0, 0.85f, 1.75f + half * Mathf.Cos(chipTilt));
-		chip.Position = chipPos;
-		chip.Rotation = new Vector3(chipTilt - Mathf.Pi / 2, 0, 0);
+			handleOutline.Add(new Vector2(-outline[i].X, outline[i].Y));
+		var handle = M(MeshKit.Extrude(handleOutline.ToArray(), 0.24f), silver, .8f, spoon);
+		var handlePos = new Vector3(0, 0.85f, 1.75f + half * Mathf.Cos(handleTilt));
+		handle.Position = handlePos;
+		handle.Rotation = new Vector3(handleTilt - Mathf.Pi / 2, 0, 0);
 		// colliders: an angled box along the tilted handle and a trimesh of the bowl,
 		// both in local coordinates and spun into place with the whole thing
 		var spoonBasis = new Basis(Vector3.Up, yaw);
-		var chipCol = RoomBuilder.Body(colliders, at + spoonBasis * chipPos);
-		chipCol.Basis = spoonBasis * new Basis(Vector3.Right, chipTilt);
-		chipCol.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = new Vector3(1.2f, .24f, 7.6f) } });
+		var handleCol = RoomBuilder.Body(colliders, at + spoonBasis * handlePos);
+		handleCol.Basis = spoonBasis * new Basis(Vector3.Right, handleTilt);
+		handleCol.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = new Vector3(1.2f, .24f, 7.6f) } });
 		var bowlCol = RoomBuilder.Body(colliders, at + spoonBasis * bowlPos);
 		bowlCol.Basis = spoonBasis;
-		bowlCol.AddChild(new CollisionShape3D { Shape = ((Mesh)bowl).CreateTrimeshShape() });
+		bowlCol.AddChild(new CollisionShape3D { Shape = bowl.CreateTrimeshShape() });
 		return spoon;
 	}
 
@@ -100,7 +100,7 @@ public static partial class SetPieces
 	{
 		var shell = new Node3D { Name = "Eggshell", Position = at, Rotation = new Vector3(0, yaw, 0) };
 		Ixvolor.Game.Art.Paint.TrueColor(
-			M(H.Cached("eggshell", EggshellMesh), Ixvolor.Game.Art.Mats.Toon(2.6f, false, 0, 0, 0, 0.5f), .93f, shell),
+			M(MeshKit.Cached("eggshell", EggshellMesh), Ixvolor.Game.Art.Mats.Toon(2.6f, false, 0, 0, 0, 0.5f), .93f, shell),
 			new Color(0.96f, 0.92f, 0.82f));
 		// shards stuck on the outer wall, clear of the gap
 		var shardRng = new RandomNumberGenerator { Seed = 11 };
@@ -109,7 +109,7 @@ public static partial class SetPieces
 			float a = shardRng.RandfRange(EggGap / 2 + .2f, Mathf.Tau - EggGap / 2 - .2f);
 			float y = shardRng.RandfRange(0.3f, 1.4f);
 			float r = EggR(y) + 0.01f;
-			var shard = (Node3D)M(new SphereMesh { Radius = shardRng.RandfRange(0.06f, 0.14f), Height = 0.04f, RadialSegments = 8, Rings = 2 },
+			var shard = M(new SphereMesh { Radius = shardRng.RandfRange(0.06f, 0.14f), Height = 0.04f, RadialSegments = 8, Rings = 2 },
 				Ixvolor.Game.Art.Mats.Toon(0, false, 0, 0, 0, 0.55f), .35f, shell);
 			shard.Position = new Vector3(Mathf.Sin(a) * r, y, Mathf.Cos(a) * r);
 			shard.Rotation = new Vector3(Mathf.Pi / 2, a, 0);
@@ -197,19 +197,19 @@ public static partial class SetPieces
 	{
 		var button = new Node3D { Name = "Button", Position = at };
 		var brass = Ixvolor.Game.Art.Mats.Toon(2.6f, false, 0, 0, 0, 0.8f);
-		var mats = M(
-			H.Lathe(new() { new Vector2(0, 0), new Vector2(3.3f, 0), new Vector2(3.5f, .4f), new Vector2(3.3f, .9f), new Vector2(2.9f, 1f), new Vector2(2.6f, .85f), new Vector2(0, .85f) }, sides: 32),
+		var body = M(
+			MeshKit.Lathe(new() { new Vector2(0, 0), new Vector2(3.3f, 0), new Vector2(3.5f, .4f), new Vector2(3.3f, .9f), new Vector2(2.9f, 1f), new Vector2(2.6f, .85f), new Vector2(0, .85f) }, sides: 32),
 			brass, .3f, button);
-		Ixvolor.Game.Art.Paint.TrueColor(mats, new Color(0.55f, 0.35f, 0.25f));
+		Ixvolor.Game.Art.Paint.TrueColor(body, new Color(0.55f, 0.35f, 0.25f));
 		// pips set round the middle of the top
 		for (int i = 0; i < 4; i++)
 		{
 			float a = i * Mathf.Pi / 2 + Mathf.Pi / 4;
-			var pip = (Node3D)M(H.Lathe(new() { new Vector2(0, 0), new Vector2(0.4f, 0), new Vector2(0.4f, .03f), new Vector2(0, .03f) }, sides: 14),
+			var pip = M(MeshKit.Lathe(new() { new Vector2(0, 0), new Vector2(0.4f, 0), new Vector2(0.4f, .03f), new Vector2(0, .03f) }, sides: 14),
 				Ixvolor.Game.Art.Mats.Toon(0, false, 0, 0, 0, 0.55f), .05f, button);
 			pip.Position = new Vector3(Mathf.Cos(a) * 1.0f, .86f, Mathf.Sin(a) * 1.0f);
 		}
-		RoomBuilder.Cylinder(colliders, at, EggRad, .9f);
+		RoomBuilder.Cylinder(colliders, at, 3.4f, .9f);
 		return button;
 	}
 
@@ -218,12 +218,12 @@ public static partial class SetPieces
 	{
 		var stump = new Node3D { Name = "Stump", Position = at };
 		// buttress base (exposed roots) + graded upper body + flat top for the rings
-		var mats = M(
-			H.Lathe(new() { new Vector2(0, 0), new Vector2(r * 1.35f, .01f), new Vector2(r * 1.1f, h * .25f), new Vector2(r, h * .7f), new Vector2(r * 1.02f, h), new Vector2(0, h + .01f) }, sides: 18),
+		var trunk = M(
+			MeshKit.Lathe(new() { new Vector2(0, 0), new Vector2(r * 1.35f, .01f), new Vector2(r * 1.1f, h * .25f), new Vector2(r, h * .7f), new Vector2(r * 1.02f, h), new Vector2(0, h + .01f) }, sides: 18),
 			Ixvolor.Game.Art.Mats.Toon(2.6f, false, 0, 0, 0, 1f), .42f, stump);
-		Ixvolor.Game.Art.Paint.TrueColor(mats, new Color(0.45f, 0.3f, 0.18f));
+		Ixvolor.Game.Art.Paint.TrueColor(trunk, new Color(0.45f, 0.3f, 0.18f));
 		for (int ring = 1; ring <= 4; ring++)
-			M(H.Lathe(new() { new Vector2(r * ring / 5f - .04f, h + .02f), new Vector2(r * ring / 5f + .04f, h + .02f),
+			M(MeshKit.Lathe(new() { new Vector2(r * ring / 5f - .04f, h + .02f), new Vector2(r * ring / 5f + .04f, h + .02f),
 				new Vector2(r * ring / 5f + .04f, h + .03f), new Vector2(r * ring / 5f - .04f, h + .03f) }, sides: 24),
 				Ixvolor.Game.Art.Mats.Toon(0, false, 0, 0, 0, 0.55f), .2f, stump);
 		RoomBuilder.Cylinder(colliders, at, r, h);
@@ -249,8 +249,8 @@ public partial class WatchHands : Node3D
 	{
 		// the minute hand ticks a sixtieth of the dial per whole beat; the hour
 		// hand glides continuously
-		double fall = Ixvolor.Game.Audio.Music.Beat;
-		_minute.Rotation = new Vector3(0, -(float)(System.Math.Floor(fall) * System.Math.PI / 30.0), 0);
-		_hour.Rotation = new Vector3(0, -(float)(fall * System.Math.PI / 360.0), 0);
+		double beat = Ixvolor.Game.Audio.Music.Beat;
+		_minute.Rotation = new Vector3(0, -(float)(System.Math.Floor(beat) * System.Math.PI / 30.0), 0);
+		_hour.Rotation = new Vector3(0, -(float)(beat * System.Math.PI / 360.0), 0);
 	}
 }

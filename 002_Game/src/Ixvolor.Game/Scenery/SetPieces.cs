@@ -34,13 +34,13 @@ public static partial class SetPieces
         var toe = M(Blob(3.2f, 0.06f, 77, 3, new Vector3(1.6f, 0.85f, 1)), mat, 0.22f, root);
         toe.Position = new Vector3(-3.5f, 2.5f, 0); Art.Paint.TrueColor(toe, new Color(0.35f, 0.22f, 0.12f));
         // heel cap
-        var heel = (Node3D)M(Blob(3.3f, 0.03f, 78, 2, new Vector3(1.7f, 1.05f, 0.25f)),
+        var heel = M(Blob(3.3f, 0.03f, 78, 2, new Vector3(1.7f, 1.05f, 0.25f)),
             Toon(2.4f, false, 0, 0, 0, 0.55f), 0.08f, root);
         heel.Position = new Vector3(-3.6f, 2.4f, 0); heel.RotationDegrees = new Vector3(90, 0, 0);
         // laces
         for (int i = 0; i < 4; i++)
         {
-            var l = (Node3D)M(Lathe(new List<Vector2> { new(0, -1.25f), new(0.12f, -1.2f), new(0.12f, 1.2f), new(0, 1.25f) }, 8), Toon(2f), 0.92f, root);
+            var l = M(Lathe(new List<Vector2> { new(0, -1.25f), new(0.12f, -1.2f), new(0.12f, 1.2f), new(0, 1.25f) }, 8), Toon(2f), 0.92f, root);
             l.Position = new Vector3(-0.2f + i * 1.1f, 5.3f, 0);
             l.RotationDegrees = new Vector3(90, 20 * (i % 2 == 0 ? 1 : -1), 0);
         }
@@ -69,9 +69,9 @@ public static partial class SetPieces
         band.Position = cup.Position; band.Rotation = cup.Rotation;
         Art.Paint.TrueColor(band, new Color(0.2f, 0.35f, 0.75f));
         // tea stain
-        var saucer = M(Blob(5.5f, 0.08f, 91, 2, new Vector3(1.4f, 0.01f, 1f)), Toon(0, false, 0, 0, 0, 0), 0.32f, root);
-        saucer.Position = new Vector3(-6.5f, 0.04f, 0.5f);
-        Art.Paint.TrueColor(saucer, new Color(0.55f, 0.35f, 0.18f));
+        var stain = M(Blob(5.5f, 0.08f, 91, 2, new Vector3(1.4f, 0.01f, 1f)), Toon(0, false, 0, 0, 0, 0), 0.32f, root);
+        stain.Position = new Vector3(-6.5f, 0.04f, 0.5f);
+        Art.Paint.TrueColor(stain, new Color(0.55f, 0.35f, 0.18f));
         root.Scale = Vector3.One * scale;
         return root;
     }
@@ -160,7 +160,7 @@ public static partial class SetPieces
         stick.RotationDegrees = new Vector3(0, 0, -90);
         stick.Position = new Vector3(-length / 2, 0.7f, 0);
         Art.Paint.TrueColor(stick, new Color(0.45f, 0.32f, 0.2f));
-        var l = (Node3D)M(Lathe(new List<Vector2> { new(0, 0), new(0.3f, 0.02f), new(0.2f, 2.5f), new(0, 2.6f) }, 8), mat, 0.42f, root);
+        var l = M(Lathe(new List<Vector2> { new(0, 0), new(0.3f, 0.02f), new(0.2f, 2.5f), new(0, 2.6f) }, 8), mat, 0.42f, root);
         l.Position = new Vector3(rng.RandfRange(-length * 0.3f, length * 0.3f), 1, 0.3f);
         l.RotationDegrees = new Vector3(-50, rng.RandfRange(-40, 40), 0);
         return root;

@@ -104,7 +104,7 @@ public static class Reel
             float share = budget * (w == waveCount - 1 ? .42f : .58f / (waveCount - 1));
             var spawns = new List<Spawn>();
             // Swarm fills the wave until the numbers say the room has a body in it.
-            int sootlings = Math.Clamp((int)MathF.Round(share * rng.Range(.30f, .50f)), 3, RoomCount);
+            int sootlings = Math.Clamp((int)MathF.Round(share * rng.Range(.30f, .50f)), 3, 12);
             for (int i = 0; i < sootlings; i++) spawns.Add(new Spawn(EnemyKind.Sootling));
             float left = share - sootlings;
             int guard = 0;

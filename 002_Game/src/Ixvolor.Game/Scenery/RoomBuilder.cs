@@ -34,12 +34,12 @@ public static class RoomBuilder
 		bool mill = kind == RoomKind.ThickSmog;
 		float azimuth = rng.RandfRange(-0.5f, 0.5f);
 		L.MillDir = new Vector3(Mathf.Sin(azimuth), 0f, -Mathf.Cos(azimuth));
-		float fogAmt = 0.26f, fogDens = mill ? 0.009f : 0.0035f;
+		float ambient = 0.26f, fog = mill ? 0.009f : 0.0035f;
 		Color? fogCol = null;
-		float glow = mill ? 0.8f : kind == RoomKind.Boss ? 0.7f : 0.35f;
-		float ssao = rng.RandfRange(0.35f, 0.65f);
+		float smog = mill ? 0.8f : kind == RoomKind.Boss ? 0.7f : 0.35f;
+		float cloud = rng.RandfRange(0.35f, 0.65f);
 		if (mill) fogCol = new Color(0.62f, 0.66f, 0.5f);
-		var env = Stage.MakeEnvironment(fogAmt, fogDens, L.MillDir, glow, ssao, fogCol);
+		var env = Stage.MakeEnvironment(ambient, fog, L.MillDir, smog, cloud, fogCol);
 		L.Root.AddChild(env);
 		L.Root.AddChild(Stage.MakeSun(0.78f, rng.RandfRange(-60f, -42f), rng.RandfRange(0f, 360f)));
 		L.Nav = new NavigationRegion3D { Name = "Nav" };
@@ -56,10 +56,9 @@ public static class RoomBuilder
 		{
 			Mesh = new PlaneMesh { Size = new Vector2(420f, 420f), SubdivideWidth = 4, SubdivideDepth = 4 }
 		};
-		var ground_mat = Mats.Custom("ground",
+		ground.MaterialOverride = Mats.Custom("ground",
 			("smog_stain", mill ? 0.9f : kind == RoomKind.Boss ? 0.6f : 0.25f),
 			("albedo", new Color(0.62f, 0.62f, 0.6f)));
-		ground.MaterialOverride = ground_mat;
 		L.Root.AddChild(ground);
 		Box(L.Nav, new Vector3(0, -0.5f, 0), new Vector3(R * 2 + 30f, 1f, R * 2 + 30f));
 		L.Entrance = new Vector3(0f, 0.1f, R - 4f);
@@ -279,8 +278,8 @@ public static class RoomBuilder
 			if (Place(rng, used, R, need, out var at, keepCentre: 8f))
 			{
 				float a = rng.RandfRange(0f, Mathf.Tau);
-				Node3D teeth = which switch { 0 => SetPieces.PocketWatch(L.Nav, at, a), 1 => SetPieces.Spoon(L.Nav, at, a), _ => SetPieces.Eggshell(L.Nav, at, a) };
-				L.Root.AddChild(teeth);
+				Node3D piece = which switch { 0 => SetPieces.PocketWatch(L.Nav, at, a), 1 => SetPieces.Spoon(L.Nav, at, a), _ => SetPieces.Eggshell(L.Nav, at, a) };
+				L.Root.AddChild(piece);
 			}
 		}
 		else if (setPiece)

@@ -15,8 +15,7 @@ public static class HollowBuilder
         parent.AddChild(L.Root);
 
         // warm hollow light
-        var (lit, ps) = (0.34f, 0.004f);
-        var env = Stage.MakeEnvironment(lit, ps, null, 0.0f, 0.3f, new Color(0.55f, 0.52f, 0.48f));
+        var env = Stage.MakeEnvironment(0.34f, 0.004f, null, 0.0f, 0.3f, new Color(0.55f, 0.52f, 0.48f));
         env.Environment.BackgroundMode = Godot.Environment.BGMode.Color;
         env.Environment.BackgroundColor = new Color(0.12f, 0.11f, 0.1f);
         L.Root.AddChild(env);
@@ -52,16 +51,16 @@ public static class HollowBuilder
             float t = i / 10f;
             path.Add(new Vector2(R + 1.5f - Mathf.Sin(t * Mathf.Pi) * 1f, t * 16f));
         }
-        var sMat = new ShaderMaterial { Shader = Mats.Load("toon_pattern_double") };
-        sMat.SetShaderParameter("pattern_scale", 5f);
+        var wallMat = new ShaderMaterial { Shader = Mats.Load("toon_pattern_double") };
+        wallMat.SetShaderParameter("pattern_scale", 5f);
         var stripMesh = MeshKit.Lathe(path, 48);
-        var stripMat = new MeshInstance3D();
-        stripMat.Mesh = stripMesh;
-        stripMat.MaterialOverride = sMat;
-        stripMat.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
-        Paint.TrueColor(Paint.Grey(stripMat, 0.5f), new Color(0.55f, 0.38f, 0.22f));
-        stripMat.SetInstanceShaderParameter("pattern", 9f);
-        L.Root.AddChild(stripMat);
+        var wall = new MeshInstance3D();
+        wall.Mesh = stripMesh;
+        wall.MaterialOverride = wallMat;
+        wall.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
+        Paint.TrueColor(Paint.Grey(wall, 0.5f), new Color(0.55f, 0.38f, 0.22f));
+        wall.SetInstanceShaderParameter("pattern", 9f);
+        L.Root.AddChild(wall);
 
         // outer wall colliders
         for (int i = 0; i < 24; i++)
@@ -118,39 +117,39 @@ public static class HollowBuilder
         L.Spawn = new Vector3(0, 0.1f, R - 5.5f);
 
         // low round patterned mat near the middle
-        var kdoor = new MeshInstance3D { Mesh = MeshKit.Lathe(new List<Vector2>
+        var rug = new MeshInstance3D { Mesh = MeshKit.Lathe(new List<Vector2>
         {
             new(0, 0.015f), new(5.2f, 0.015f), new(5.3f, 0.04f), new(0, 0.04f)
         }, 40) };
-        var kmat = new ShaderMaterial { Shader = Mats.Load("toon_pattern") };
-        kdoor.MaterialOverride = kmat;
-        kmat.NextPass = Mats.Outline(2f, false, 0f);
-        Paint.TrueColor(Paint.Grey(kdoor, 0.62f), new Color(0.6f, 0.35f, 0.3f));
-        kdoor.SetInstanceShaderParameter("pattern", 8f);
-        kdoor.Position = new Vector3(0, 0, 1.5f);
-        L.Root.AddChild(kdoor);
+        var rugMat = new ShaderMaterial { Shader = Mats.Load("toon_pattern") };
+        rug.MaterialOverride = rugMat;
+        rugMat.NextPass = Mats.Outline(2f, false, 0f);
+        Paint.TrueColor(Paint.Grey(rug, 0.62f), new Color(0.6f, 0.35f, 0.3f));
+        rug.SetInstanceShaderParameter("pattern", 8f);
+        rug.Position = new Vector3(0, 0, 1.5f);
+        L.Root.AddChild(rug);
 
         // shelves along the wall, each with a row of small pieces
         for (int i = 0; i < 4; i++)
         {
             float deg = Mathf.DegToRad(80 + i * 92f);
-            Vector3 x0 = new Vector3(Mathf.Sin(deg), 0f, -Mathf.Cos(deg)) * (R + 0.2f);
-            var bunting = new Node3D { Position = x0, Rotation = new Vector3(0f, -deg, 0f) };
-            L.Root.AddChild(bunting);
+            Vector3 pos = new Vector3(Mathf.Sin(deg), 0f, -Mathf.Cos(deg)) * (R + 0.2f);
+            var shelf = new Node3D { Position = pos, Rotation = new Vector3(0f, -deg, 0f) };
+            L.Root.AddChild(shelf);
             for (int row = 0; row < 2; row++)
             {
-                var beam = Props.Mesh(new BoxMesh { Size = new Vector3(2.6f, 0.12f, 0.6f) }, Mats.Toon(1.6f, false, 0f, 0f, 0f, 0.9f), 0.42f, bunting);
+                var beam = Props.Mesh(new BoxMesh { Size = new Vector3(2.6f, 0.12f, 0.6f) }, Mats.Toon(1.6f, false, 0f, 0f, 0f, 0.9f), 0.42f, shelf);
                 beam.Position = new Vector3(0, 2.4f + row * 1.4f, 0);
                 Paint.TrueColor(beam, new Color(0.5f, 0.33f, 0.2f));
                 for (int k = 0; k < 4; k++)
                 {
-                    var isTri = rng.Randf() < 0.5f;
-                    Mesh shape = isTri
+                    var isJar = rng.Randf() < 0.5f;
+                    Mesh shape = isJar
                         ? MeshKit.Lathe(new List<Vector2> { new(0, 0), new(0.2f, 0), new(0.22f, 0.4f), new(0.12f, 0.5f), new(0.13f, 0.6f), new(0, 0.6f) }, 12)
                         : new BoxMesh { Size = new Vector3(0.18f, 0.7f, 0.5f) };
-                    var t = Props.Mesh(shape, Mats.Toon(1.6f, false, 0f, 0f, 0f, 0.6f), rng.RandfRange(0.4f, 0.92f), bunting);
-                    t.Position = new Vector3(-0.9f + k * 0.55f, 2.46f + row * 1.4f + (isTri ? 0 : 0.35f), 0);
-                    Paint.TrueColor(t, new Color(rng.RandfRange(0.4f, 0.95f), rng.RandfRange(0.3f, 0.8f), rng.RandfRange(0.2f, 0.7f)));
+                    var piece = Props.Mesh(shape, Mats.Toon(1.6f, false, 0f, 0f, 0f, 0.6f), rng.RandfRange(0.4f, 0.92f), shelf);
+                    piece.Position = new Vector3(-0.9f + k * 0.55f, 2.46f + row * 1.4f + (isJar ? 0 : 0.35f), 0);
+                    Paint.TrueColor(piece, new Color(rng.RandfRange(0.4f, 0.95f), rng.RandfRange(0.3f, 0.8f), rng.RandfRange(0.2f, 0.7f)));
                 }
             }
         }

@@ -53,18 +53,18 @@ public partial class Rig : Node3D
         Kin = kin;
         _body = new Node3D { Name = "Body" };
         AddChild(_body);
-        float outline = 0.08f;
+        float bodyGrey = 0.08f;
         float patIdx = PatternIndex(pattern);
         switch (kin)
         {
             case Kin.Gnome: _hipY = 0.42f; _shoulderY = 0.98f; _shoulderX = 0.34f; _hipX = 0.17f; _stride = 0.22f; _headY = 1.30f;
-                AddBody(MeshKit.Lathe([new(0, .30f), new(.34f, .36f), new(.45f, .62f), new(.40f, .92f), new(.24f, 1.10f), new(0, 1.14f)]), outline); break;
+                AddBody(MeshKit.Lathe([new(0, .30f), new(.34f, .36f), new(.45f, .62f), new(.40f, .92f), new(.24f, 1.10f), new(0, 1.14f)]), bodyGrey); break;
             case Kin.Capkin: _hipY = 0.48f; _shoulderY = 0.98f; _shoulderX = 0.26f; _hipX = 0.13f; _stride = 0.24f; _headY = 1.32f;
                 AddBody(MeshKit.Lathe([new(0, .38f), new(.26f, .42f), new(.32f, .70f), new(.27f, 1.05f), new(.22f, 1.18f), new(0, 1.20f)]), 0.82f); break;
             case Kin.Fairy: _hipY = 0.55f; _shoulderY = 1.05f; _shoulderX = 0.24f; _hipX = 0.10f; _stride = 0.26f; _headY = 1.38f;
-                AddBody(MeshKit.Lathe([new(0, .46f), new(.24f, .52f), new(.30f, .62f), new(.18f, .88f), new(.20f, 1.08f), new(0, 1.13f)]), outline); break;
+                AddBody(MeshKit.Lathe([new(0, .46f), new(.24f, .52f), new(.30f, .62f), new(.18f, .88f), new(.20f, 1.08f), new(0, 1.13f)]), bodyGrey); break;
             default: _hipY = 0.44f; _shoulderY = 0.90f; _shoulderX = 0.28f; _hipX = 0.14f; _stride = 0.26f; _headY = 1.20f;
-                AddBody(MeshKit.Lathe([new(0, .34f), new(.28f, .38f), new(.36f, .60f), new(.30f, .86f), new(.20f, 1.00f), new(0, 1.02f)]), outline); break;
+                AddBody(MeshKit.Lathe([new(0, .34f), new(.28f, .38f), new(.36f, .60f), new(.30f, .86f), new(.20f, 1.00f), new(0, 1.02f)]), bodyGrey); break;
         }
 
         _headPivot = new Node3D { Position = new Vector3(0, _headY, 0) };
@@ -83,28 +83,27 @@ public partial class Rig : Node3D
             MaterialOverride = Mats.Face(face, false, 2.6f),
         };
         _headPivot.AddChild(_head); _bodyMeshes.Add(_head);
-        var over = new ShaderMaterial { Shader = Mats.Load("toon_pattern") };
-        over.NextPass = Mats.Outline(2.4f, false, 0);
-        var mat = over;
+        var mat = new ShaderMaterial { Shader = Mats.Load("toon_pattern") };
+        mat.NextPass = Mats.Outline(2.4f, false, 0);
 
         switch (kin)
         {
             case Kin.Gnome:
                 {
-                    var ear = Part(MeshKit.Lathe([new(0, -.02f), new(.40f, 0), new(.38f, .12f), new(.28f, .45f), new(.13f, .85f), new(.03f, 1.05f), new(0, 1.07f)]), mat, 0.30f, _headPivot);
-                    ear.Position = new(0, .20f, .04f); ear.RotationDegrees = new(-3, 0, 8);
-                    ear.SetInstanceShaderParameter("pattern", patIdx);
-                    ear.TrueColor(new Color(.8f, .15f, .12f));
+                    var hat = Part(MeshKit.Lathe([new(0, -.02f), new(.40f, 0), new(.38f, .12f), new(.28f, .45f), new(.13f, .85f), new(.03f, 1.05f), new(0, 1.07f)]), mat, 0.30f, _headPivot);
+                    hat.Position = new(0, .20f, .04f); hat.RotationDegrees = new(-3, 0, 8);
+                    hat.SetInstanceShaderParameter("pattern", patIdx);
+                    hat.TrueColor(new Color(.8f, .15f, .12f));
                     Part(MeshKit.Blob(.30f, .12f, 3, 2, new Vector3(1.05f, 1.15f, 0.7f)), Mats.Toon(2.4f, false), 0.95f, _headPivot).Position = new Vector3(0, -0.34f, -0.16f);
                     Part(new SphereMesh { Radius = .09f, Height = .18f }, Mats.Toon(2f, false), 0.85f, _headPivot).Position = new Vector3(0, -0.10f, -0.35f);
                     break;
                 }
             case Kin.Capkin:
                 {
-                    var e = Part(MeshKit.Lathe([new(0, .05f), new(.42f, .04f), new(.62f, .12f), new(.66f, .24f), new(.55f, .48f), new(.32f, .64f), new(0, .70f)], 28), mat, 0.22f, _headPivot);
-                    e.Position = new(0, .12f, 0);
-                    e.SetInstanceShaderParameter("pattern", patIdx == 0 ? 2f : patIdx);
-                    e.TrueColor(new Color(.75f, .35f, .20f));
+                    var cap = Part(MeshKit.Lathe([new(0, .05f), new(.42f, .04f), new(.62f, .12f), new(.66f, .24f), new(.55f, .48f), new(.32f, .64f), new(0, .70f)], 28), mat, 0.22f, _headPivot);
+                    cap.Position = new(0, .12f, 0);
+                    cap.SetInstanceShaderParameter("pattern", patIdx == 0 ? 2f : patIdx);
+                    cap.TrueColor(new Color(.75f, .35f, .20f));
                     break;
                 }
             case Kin.Fairy: // leafy sprout

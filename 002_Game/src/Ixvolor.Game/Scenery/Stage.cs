@@ -31,7 +31,7 @@ public static class Stage
 
 	public static DirectionalLight3D MakeSun(float energy = 0.78f, float pitchDeg = -52, float yawDeg = 35)
 	{
-		var light = new DirectionalLight3D
+		return new DirectionalLight3D
 		{
 			LightEnergy = energy,
 			ShadowEnabled = true,
@@ -41,7 +41,6 @@ public static class Stage
 			LightAngularDistance = 0,
 			RotationDegrees = new Vector3(pitchDeg, yawDeg, 0),
 		};
-		return light;
 	}
 
 	public static MeshInstance3D AddInk(Camera3D cam, float widthPx = 1.3f)

@@ -36,13 +36,13 @@ public static class Outfits
                 }
                 break;
             case "stovepipe":
-                var brim = Props.Mesh(MeshKit.Lathe(new List<Vector2>
+                var hat = Props.Mesh(MeshKit.Lathe(new List<Vector2>
                 {
                     new Vector2(0f, 0f), new Vector2(0.22f, 0f), new Vector2(0.22f, 0.03f),
                     new Vector2(0.13f, 0.04f), new Vector2(0.14f, 0.38f), new Vector2(0f, 0.39f),
                 }), Mats.Toon(2f, hatch: 0.8f), 0.08f, head);
-                brim.Position = new Vector3(0.05f, cap - 0.05f, 0f);
-                brim.RotationDegrees = new Vector3(0f, 0f, -12f);
+                hat.Position = new Vector3(0.05f, cap - 0.05f, 0f);
+                hat.RotationDegrees = new Vector3(0f, 0f, -12f);
                 break;
             case "apron":
                 BoxMesh ab = new BoxMesh { Size = new Vector3(0.5f, 0.55f, 0.04f) };

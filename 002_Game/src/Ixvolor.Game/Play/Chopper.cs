@@ -207,7 +207,7 @@ public partial class Chopper : BossEnemy
                 if (f >= 3f)
                 {
                     Phase = 3;
-                    foreach (var p in _plates) { var pp = (Node3D)p; Fx.Puff(pp.GlobalPosition, 2f, kind: 0, life: .8f); pp.Visible = false; }
+                    foreach (var p in _plates) { Fx.Puff(p.GlobalPosition, 2f, kind: 0, life: .8f); p.Visible = false; }
                     Fx.Word(GlobalPosition + Vector3.Up * 7, "CLANG-CLANG-CLANG!", 1.5f, life: 0.7f);
                     Sfx.At("plates_fall", GlobalPosition, 4f); Bark("You'll pay for that paintwork!");
                 }

@@ -65,17 +65,17 @@ public partial class Door : Interactable
 
 
         for (int i = 1; i < 5; i++)
-            ((Node3D)Props.Mesh(new BoxMesh { Size = new Vector3(0.05f, 6.2f, 0.4f) },
-                    Mats.Toon(0f, hatch: 0f), 0.25f, door)).Position =
+            Props.Mesh(new BoxMesh { Size = new Vector3(0.05f, 6.2f, 0.4f) },
+                    Mats.Toon(0f, hatch: 0f), 0.25f, door).Position =
                 new Vector3(i * 0.92f, 3.1f, 0f);
         // bolts
-        var bolt = (Node3D)Props.Mesh(MeshKit.Lathe(new List<Vector2>
+        var bolt = Props.Mesh(MeshKit.Lathe(new List<Vector2>
             {
                 new(0.25f, -0.05f), new(0.32f, 0), new(0.25f, 0.05f)
             }, 16), Mats.Toon(1.8f, hatch: 0f), 0.8f, door);
         bolt.Position = new Vector3(2.3f, 3.6f, 0.25f);
         bolt.RotationDegrees = new Vector3(90, 0, 0);
-        var rivet = (Node3D)Props.Mesh(MeshKit.Lathe(new List<Vector2>
+        var rivet = Props.Mesh(MeshKit.Lathe(new List<Vector2>
         {
             new(0f, 0f), new(0.45f, 0f), new(0.45f, 0.1f), new(0f, 0.1f)
         }, 18), Mats.Toon(1.6f, hatch: 0f), 0.08f, door);
@@ -114,8 +114,8 @@ public partial class Door : Interactable
         _clockFace.RotationDegrees = new Vector3(90, 0, 0);
         _clockFace.Visible = false;
         for (int s = -1; s <= 1; s += 2)
-            ((Node3D)Props.Mesh(new SphereMesh { Radius = 0.35f, Height = 0.5f },
-                Mats.Toon(2f, hatch: 0f), 0.75f, _clockFace)).Position =
+            Props.Mesh(new SphereMesh { Radius = 0.35f, Height = 0.5f },
+                Mats.Toon(2f, hatch: 0f), 0.75f, _clockFace).Position =
                 new Vector3(s * 0.7f, 0.1f, -0.85f);
     }
 
@@ -131,15 +131,15 @@ public partial class Door : Interactable
         Vector2[] frame = opt.Sign == DoorSign.Haul
             ? [new(-1.1f, -0.9f), new(1.1f, -0.9f), new(1.1f, 0.9f), new(-1.1f, 0.9f)]
             : MeshKit.Circle(1.05f, 24);
-        ((Node3D)Props.Mesh(MeshKit.Extrude(frame, 0.18f), white, 0.85f, board))
+        Props.Mesh(MeshKit.Extrude(frame, 0.18f), white, 0.85f, board)
             .Position = new Vector3(0, 3.6f, 0.15f);
         if (opt.Sign == DoorSign.Haul)
             for (int k = -1; k <= 1; k++)
-                ((Node3D)Props.Mesh(new BoxMesh { Size = new Vector3(2.2f, 0.06f, 0.22f) },
-                    Mats.Toon(), 0.3f, board)).Position = new Vector3(0, 3.6f + k * 0.6f, 0.15f);
+                Props.Mesh(new BoxMesh { Size = new Vector3(2.2f, 0.06f, 0.22f) },
+                    Mats.Toon(), 0.3f, board).Position = new Vector3(0, 3.6f + k * 0.6f, 0.15f);
         if (opt.Sign == DoorSign.Haul)
         {
-            var bar = (Node3D)Props.Mesh(new BoxMesh { Size = new Vector3(2.7f, 0.12f, 0.22f) }, Mats.Toon(), 0.3f, board);
+            var bar = Props.Mesh(new BoxMesh { Size = new Vector3(2.7f, 0.12f, 0.22f) }, Mats.Toon(), 0.3f, board);
             bar.Position = new Vector3(0, 3.6f, 0.17f);
             bar.RotationDegrees = new Vector3(0, 0, 39f);
         }

@@ -296,7 +296,7 @@ public abstract partial class Enemy : CharacterBody3D
         _flash = 1f;
         HurtCount++;
         _lastHurt = HurtCount;
-        (FaceMesh as GeometryInstance3D)?.SetInstanceShaderParameter(Paint.Mood, 2f);
+        FaceMesh?.SetInstanceShaderParameter(Paint.Mood, 2f);
     }
 
     public override void _Process(double delta)
@@ -310,7 +310,7 @@ public abstract partial class Enemy : CharacterBody3D
             GlobalPosition = tp;
             Rotation = new Vector3(0, Mathf.LerpAngle(Rotation.Y, _netYaw, Mathf.Min(1f, dt * 12f)), 0);
         }
-        if (S != null) { Status = (byte)S.StatusBits(); Hp = S.Hp; }
+        if (S != null) { Status = S.StatusBits(); Hp = S.Hp; }
         T += dt;
 
         if (_flash > 0)
@@ -318,7 +318,7 @@ public abstract partial class Enemy : CharacterBody3D
             _flash = Mathf.Max(0, _flash - dt * 10f);
             float cap = this is BossEnemy ? 0.22f : 0.5f;
             foreach (var m in Meshes) m.SetInstanceShaderParameter(Paint.Flash, _flash * cap);
-            if (_flash <= 0) (FaceMesh as GeometryInstance3D)?.SetInstanceShaderParameter(Paint.Mood, 5f);
+            if (_flash <= 0) FaceMesh?.SetInstanceShaderParameter(Paint.Mood, 5f);
         }
 
         _badge.SetInstanceShaderParameter(new StringName("bits"), (float)Status);

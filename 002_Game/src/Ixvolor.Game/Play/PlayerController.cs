@@ -416,7 +416,7 @@ public partial class PlayerController : CharacterBody3D
                 }
                 Fx.Burst(landing + Vector3.Up, 2f, 5, 0, 0.4f);
                 Sfx.Play("blink", 0, 1, 0.05f);
-                w.UseKnack(from, (landing - from));
+                w.UseKnack(from, landing - from);
                 break;
             default:
                 var tp = w.GroundPoint(Eye, Aim, 5f);

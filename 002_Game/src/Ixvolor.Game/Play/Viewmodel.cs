@@ -93,7 +93,7 @@ public partial class Viewmodel : Node3D
             var seam = new MeshInstance3D { Mesh = MeshKit.Extrude(new Vector2[] { new(-0.003f, 0), new(0.003f, 0), new(0.003f, 0.05f), new(-0.003f, 0.05f) }, 0.004f),
                 MaterialOverride = Mats.Toon(0, rim: 0.55f), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
             Paint.Grey(seam, 0.05f);
-            seam.Position = new(((i - 1) * 0.022f), 0.056f, 0);
+            seam.Position = new((i - 1) * 0.022f, 0.056f, 0);
             seam.RotationDegrees = new Vector3(-90, 0, 0);
             n.AddChild(seam);
         }

@@ -481,7 +481,7 @@ public partial class PlayerController : CharacterBody3D
         var w = World.I;
         if (w == null) return 1f;
         Enemy best = null;
-        float bestAng = DashTime;
+        float bestAng = 0.16f;
         foreach (var e in w.Enemies.Values)
         {
             if (e.Dead) continue;

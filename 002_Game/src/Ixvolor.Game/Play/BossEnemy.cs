@@ -125,7 +125,7 @@ public abstract partial class BossEnemy : Enemy
     }
 
     /// <summary>Hazard kinds for the steam attacks: a rising column rings out, a spray is a fog cone, a hop's landing pool is a slam mark.</summary>
-    protected static class Hz { public const int SteamColumn = 0, SteamCone = 3, SteamPool = 4; }
+    protected static class HazardKind { public const int SteamColumn = 0, SteamCone = 3, SteamPool = 4; }
 
     protected Hazard AddHazard(int kind, Vector3 a, Vector3 b, float f, float dmg)
     {

@@ -262,7 +262,7 @@ public abstract partial class Enemy : CharacterBody3D
     protected void SetState(byte s) { State = s; T = 0; }
 
     /// <summary>See <see cref="World.TargetFor"/>.</summary>
-    protected (Vector3 at, int who, bool defending) Target() => World.I.TargetFor(this);
+    protected (Vector3 at, int who, bool trap) Target() => World.I.TargetFor(this);
 
     protected bool CanSee(Vector3 p)
     {

@@ -38,12 +38,12 @@ public partial class Kettle : BossEnemy
     }
     protected override void Think(float dt,float slow)
     {
-        var (tgt,_,_)=Target(); _cd-=dt; float hop=Phase>=2?1.35f:1f;
+        var (tgt,_,_)=Target(); _cd-=dt; float pace=Phase>=2?1.35f:1f;
         switch(State)
         {
             case Walk:
-                Seek(tgt,Def.Speed*hop*(1-slow),dt,6f); Face(tgt,dt,2.5f);
-                _pressure+=dt*.1f*hop;
+                Seek(tgt,Def.Speed*pace*(1-slow),dt,6f); Face(tgt,dt,2.5f);
+                _pressure+=dt*.1f*pace;
                 if(_cd<=0)
                 {
                     float d=GlobalPosition.DistanceTo(tgt);
@@ -89,9 +89,9 @@ public partial class Kettle : BossEnemy
     {
         switch(attack)
         {
-            case Attack_Vent: AddHazard(Hz.SteamColumn,a,Vector3.Zero,f,Dmg); Sfx.At("steam_vent",a,4f,1f,.06f); Fx.Puff(a+Vector3.Up*4.5f,4,2,0,.9f,Vector3.Up*6); break;
-            case Attack_Spray: AddHazard(Hz.SteamCone,a,b,f,Dmg*.5f); Sfx.At("steam_spray",a,2f,1f,.06f); break;
-            case Attack_Hop: AddHazard(Hz.SteamPool,a,Vector3.Zero,f,Dmg*1.3f); Bark("Hup!"); break;
+            case Attack_Vent: AddHazard(HazardKind.SteamColumn,a,Vector3.Zero,f,Dmg); Sfx.At("steam_vent",a,4f,1f,.06f); Fx.Puff(a+Vector3.Up*4.5f,4,2,0,.9f,Vector3.Up*6); break;
+            case Attack_Spray: AddHazard(HazardKind.SteamCone,a,b,f,Dmg*.5f); Sfx.At("steam_spray",a,2f,1f,.06f); break;
+            case Attack_Hop: AddHazard(HazardKind.SteamPool,a,Vector3.Zero,f,Dmg*1.3f); Bark("Hup!"); break;
             case Attack_Phase: Bark("I'm BOILING OVER!"); Sfx.At("whistle",GlobalPosition+Vector3.Up*5,6f,1.3f); break;
             case Attack_Whistle: Sfx.At("whistle",GlobalPosition+Vector3.Up*5,4f,1f); Main.I.Hud?.Toast("The Kettle's whistling. Get ready to jump!"); break;
         }

@@ -43,7 +43,7 @@ public partial class Puffer : Enemy
 
     protected override void Think(float dt, float slow)
     {
-        var (targetPos, _, atTower) = Target();
+        var (targetPos, _, trap) = Target();
         _cd -= dt;
         // Flying: hover above the floor, drift near but not on top, strafe
         Vector3 to = targetPos - GlobalPosition; to.Y = 0; float dist = to.Length();

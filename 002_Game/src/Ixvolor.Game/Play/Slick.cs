@@ -31,7 +31,7 @@ public partial class Slick : Enemy
 
     protected override void Think(float dt, float slow)
     {
-        var (targetPos, _, atTower) = Target();
+        var (targetPos, _, trap) = Target();
         _igniteCd -= dt;
         switch (State)
         {

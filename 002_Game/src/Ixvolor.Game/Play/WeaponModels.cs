@@ -63,9 +63,9 @@ namespace Ixvolor.Game.Play
         public static WeaponModel Build(WeaponId id, string variety, bool vm)
         {
             var w = new WeaponModel { Root = new Node3D { Name = id.ToString() } };
-            float pi = vm ? 2.2f : 1.8f;
-            var wood = Toon(pi, vm);
-            var green = Toon(pi, vm, 0f, 0f, 0f, 0.9f);
+            float outlinePx = vm ? 2.2f : 1.8f;
+            var wood = Toon(outlinePx, vm);
+            var green = Toon(outlinePx, vm, 0f, 0f, 0f, 0.9f);
             var leaf = Toon(0f, vm, doubleSided: !vm);
             var heroFace = FaceStyle.Hero(0.93f);
             heroFace.EyePos = new Vector2(0.22f, 0.12f); heroFace.EyeSize = new Vector2(0.15f, 0.22f); heroFace.MouthY = -0.28f;

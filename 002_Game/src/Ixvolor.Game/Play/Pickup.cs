@@ -79,7 +79,7 @@ public partial class Pickup : Node3D
                 // a bud ON the ground: a stem with two leaves, a glowing centre on top and six petals
                 // around it that rotate open as the Marrenwain gets near
                 _vis.Position = Vector3.Zero;
-                var stemM = Part(MeshKit.Cached("bloomstem", () => MeshKit.Lathe(new() { new(0.08f, 0), new(0.06f, 1.4f), new(0, 1.42f) }, 8)), 0.4f);
+                Part(MeshKit.Cached("bloomstem", () => MeshKit.Lathe(new() { new(0.08f, 0), new(0.06f, 1.4f), new(0, 1.42f) }, 8)), 0.4f);
                 for (int s = -1; s <= 1; s += 2)
                 {
                     var pet = Part(MeshKit.Leaf(0.6f, 0.35f, 0.2f, 8), 0.45f, 0f, 0f, true);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using V = Godot.Variant;
 using Ixvolor.Game.Art;
 using Ixvolor.Game.Audio;
 

@@ -1,5 +1,4 @@
 using Godot;
-using V = Godot.Variant;
 using Ixvolor.Game.Art;
 using Ixvolor.Game.Audio;
 

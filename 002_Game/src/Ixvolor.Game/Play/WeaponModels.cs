@@ -67,9 +67,8 @@ namespace Ixvolor.Game.Play
             var wood = Toon(outlinePx, vm);
             var green = Toon(outlinePx, vm, 0f, 0f, 0f, 0.9f);
             var leaf = Toon(0f, vm, doubleSided: !vm);
-            var heroFace = FaceStyle.Hero(0.93f);
-            heroFace.EyePos = new Vector2(0.22f, 0.12f); heroFace.EyeSize = new Vector2(0.15f, 0.22f); heroFace.MouthY = -0.28f;
-            var face = heroFace;
+            var face = FaceStyle.Hero(0.93f);
+            face.EyePos = new Vector2(0.22f, 0.12f); face.EyeSize = new Vector2(0.15f, 0.22f); face.MouthY = -0.28f;
             w.Muzzle = new Node3D(); w.Root.AddChild(w.Muzzle);
 
             switch (id)

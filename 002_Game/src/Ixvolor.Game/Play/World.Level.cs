@@ -177,7 +177,7 @@ namespace Ixvolor.Game.Play
         {
             var hit = GetWorld3D().DirectSpaceState.IntersectRay(
                 PhysicsRayQueryParameters3D.Create(p + Vector3.Up * from, p + Vector3.Down * 30f, 1));
-            return hit.Count > 0 ? (float)((Vector3)hit["position"]).Y : 0f;
+            return hit.Count > 0 ? ((Vector3)hit["position"]).Y : 0f;
         }
 
         public Enemy NearestEnemy(Vector3 p, float within, Enemy except = null)
@@ -403,7 +403,7 @@ namespace Ixvolor.Game.Play
                     var me = PosOf(f.Slot);
                     foreach (var (slot, place, state) in Players())
                     {
-                        if (slot == f.Slot || (int)state != (int)LifeState.Alive || place.DistanceTo(me) > 10f) continue;
+                        if (slot == f.Slot || state != LifeState.Alive || place.DistanceTo(me) > 10f) continue;
                         All(nameof(H_Fx), (int)FxEvent.RodArc, me, place, 0.4f);
                         foreach (var e in Enemies.Values.Where(e => !e.Dead && SegDist(me, place, e.AimPoint) < e.BodyRadius + 0.6f).ToList())
                         { var h = HitIn.Of(HitKind.Bolt, f.V("lightning_rod")); h.JoltPips = 1;

@@ -458,10 +458,10 @@ public partial class World : Node3D
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void H_Fx(int kind, Vector3 a, Vector3 b, float f) => PlayFx((FxEvent)(byte)kind, a, b, f);
+    private void H_Fx(int kind, Vector3 a, Vector3 b, float f) => PlayFx((FxEvent)kind, a, b, f);
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void H_Effect(int id, int kind, Vector3 pos, Vector3 dir, float duration, int owner) => ShowEffect(id, (EffectKind)(byte)kind, pos, dir, duration, owner);
+    private void H_Effect(int id, int kind, Vector3 pos, Vector3 dir, float duration, int owner) => ShowEffect(id, (EffectKind)kind, pos, dir, duration, owner);
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void H_EffectEnd(int id) => EndEffect(id);

@@ -301,12 +301,12 @@ public partial class World : Node3D
 		{
 		case FxKind.Chain:
 		{
-			All(MethodName.H_Fx, (int)Fx.Zap, at + Vector3.Up * 14f, at, 1f);
+			All(MethodName.H_Fx, Fx.Zap, at + Vector3.Up * 14f, at, 1f);
 			var first = HitIn.Of(HitKind.Chain, fx.Amount, false); first.JoltPips = fx.Pips;
 			ApplyHit(fx.Owner, from, first, Vector3.Zero, depth);
 			foreach (var n in Nearest(at, fx.Radius, fx.Count, from))
 			{
-				All(MethodName.H_Fx, (int)Fx.Zap, at, n.AimPoint, 0f);
+				All(MethodName.H_Fx, Fx.Zap, at, n.AimPoint, 0f);
 				var h = HitIn.Of(HitKind.Chain, fx.Amount * 0.6f, false); h.JoltPips = fx.Pips;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
@@ -321,16 +321,16 @@ public partial class World : Node3D
 				var n = Nearest(pos, fx.Radius, hit.Count + 1, null).FirstOrDefault(x => !hit.Contains(x));
 				if (n == null) break;
 				hit.Add(n);
-				All(MethodName.H_Fx, (int)Fx.Zap, pos, n.AimPoint, 0f);
+				All(MethodName.H_Fx, Fx.Zap, pos, n.AimPoint, 0f);
 				var h = HitIn.Of(HitKind.Bolt, fx.Amount, false); h.JoltPips = fx.Pips;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 				pos = n.AimPoint;
 			}
-			if (fx.Kind == FxKind.Discharge) All(MethodName.H_Fx, (int)Fx.Sparkle, at, Vector3.Zero, 0f);
+			if (fx.Kind == FxKind.Discharge) All(MethodName.H_Fx, Fx.Sparkle, at, Vector3.Zero, 0f);
 			break;
 		}
 		case FxKind.ChillArea:
-			All(MethodName.H_Fx, (int)Fx.Shockwave, at, Vector3.Zero, fx.Radius);
+			All(MethodName.H_Fx, Fx.Shockwave, at, Vector3.Zero, fx.Radius);
 			foreach (var n in Nearest(at, fx.Radius, 30, null))
 			{
 				var h = HitIn.Of(HitKind.Burst, n == from ? 0 : fx.Amount, false); h.ChillStacks = fx.Count;
@@ -338,7 +338,7 @@ public partial class World : Node3D
 			}
 			break;
 		case FxKind.FreezeArea:
-			All(MethodName.H_Fx, (int)Fx.Shockwave, at, Vector3.Zero, fx.Radius);
+			All(MethodName.H_Fx, Fx.Shockwave, at, Vector3.Zero, fx.Radius);
 			foreach (var n in Nearest(at, fx.Radius, 30, except: from))
 				if (n.S != null) Rules.Freeze(fx.Owner, n.S, att?.FreezeSeconds() ?? 2.0f, new HitOut());
 			break;
@@ -346,10 +346,10 @@ public partial class World : Node3D
 		{
 			var d = PosOf(fx.Owner) - from.GlobalPosition; d.Y = 0;
 			if (d.LengthSquared() > .5f) from.ApplyKnock(d.Normalized() * fx.Amount * 4.5f + Vector3.Up * 2f);
-			All(MethodName.H_Fx, (int)Fx.Bonk, at, PosOf(fx.Owner), 0f); break;
+			All(MethodName.H_Fx, Fx.Bonk, at, PosOf(fx.Owner), 0f); break;
 		}
 		case FxKind.SpreadSnag:
-			All(MethodName.H_Fx, (int)Fx.DustBurst, at, Vector3.Zero, fx.Radius);
+			All(MethodName.H_Fx, Fx.DustBurst, at, Vector3.Zero, fx.Radius);
 			foreach (var n in Nearest(at, fx.Radius, fx.Count, except: from))
 			{
 				var h = HitIn.Of(HitKind.Snag, 0f, false); h.SnagStacks = Math.Max(1, (int)fx.Amount);
@@ -359,7 +359,7 @@ public partial class World : Node3D
 		case FxKind.Burst:
 		{
 			var chill = HitIn.Of(HitKind.Burst, fx.Amount, false);
-			All(MethodName.H_Fx, (int)Fx.DustBurst, at, Vector3.Zero, fx.Radius);
+			All(MethodName.H_Fx, Fx.DustBurst, at, Vector3.Zero, fx.Radius);
 			ApplyHit(fx.Owner, from, chill, Vector3.Zero, depth);
 			foreach (var n in Nearest(at, fx.Radius, 6, from))
 			{
@@ -374,7 +374,7 @@ public partial class World : Node3D
 		case FxKind.Shrapnel:
 			foreach (var n in Nearest(at, fx.Radius, fx.Count, except: from))
 			{
-				All(MethodName.H_Fx, (int)Fx.Zap, at, n.AimPoint, 2f);
+				All(MethodName.H_Fx, Fx.Zap, at, n.AimPoint, 2f);
 				var h = HitIn.Of(HitKind.Burst, fx.Amount, false); h.ChillStacks = 2;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
@@ -397,10 +397,10 @@ public partial class World : Node3D
 			All(MethodName.H_Grant, fx.Owner, (int)Fighter.Fx.Heal, fx.Amount);
 			break;
 		case FxKind.Shatter:
-			All(MethodName.H_Fx, (int)Fx.Reveal, at, Vector3.Zero, from.BodyRadius);
+			All(MethodName.H_Fx, Fx.Reveal, at, Vector3.Zero, from.BodyRadius);
 			break;
 		case FxKind.Crush:
-			All(MethodName.H_Fx, (int)Fx.Splat, at, Vector3.Zero, from.BodyRadius);
+			All(MethodName.H_Fx, Fx.Splat, at, Vector3.Zero, from.BodyRadius);
 			break;
 		}
 	}

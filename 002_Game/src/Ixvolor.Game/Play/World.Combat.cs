@@ -128,11 +128,11 @@ public partial class World {
     int vi = 0; float t = _roomT + 1.1f;
     foreach (var grp in spawns.GroupBy(s => s.Kind == EnemyKind.Sootling)) {
       var vent = used[vi++ % used.Count];
-      All(nameof(H_Fx), 6, vent, Vector3.Zero, 1.1f);
+      All(nameof(H_Fx), (int)FxEvent.VentPuff, vent, Vector3.Zero, 1.1f);
       int k = 0;
       foreach (var s in grp) {
         var jit = new Vector3(_hostRng.Range(-1.6f, 1.6f), 0, _hostRng.Range(-1.6f, 1.6f));
-        if (s.Kind != EnemyKind.Sootling) { vent = used[vi++ % used.Count]; All(nameof(H_Fx), 6, vent, Vector3.Zero, 1.1f); }
+        if (s.Kind != EnemyKind.Sootling) { vent = used[vi++ % used.Count]; All(nameof(H_Fx), (int)FxEvent.VentPuff, vent, Vector3.Zero, 1.1f); }
         _pendingSpawns.Add((vent + jit + Vector3.Up * (s.Kind == EnemyKind.Puffer ? 2.5f : 0.4f), s.Kind, s.Elite, t + k * 0.12f));
         k++;
       }
@@ -156,14 +156,14 @@ public partial class World {
   private void SpawnBoss() {
     if (Layout == null) return;
     var kind = RoomKind == RoomKind.Boss ? EnemyKind.Chopper : EnemyKind.Kettle;
-    All(nameof(H_Fx), 7, new Vector3(0, 0, -8), Vector3.Zero, 0);
+    All(nameof(H_Fx), (int)FxEvent.BossEntrance, new Vector3(0, 0, -8), Vector3.Zero, 0);
     Boss = HostSpawn(kind, new Vector3(0, 0.2f, -Layout.Radius * 0.45f), false);
   }
 
   private void HostClear() {
     if (_clearedSent) return; _clearedSent = true;
     All(nameof(H_Cleared), RoomIndex);
-    _unlockT = RoomIndex >= 12 ? -1 : 3f;
+    _unlockT = RoomIndex >= Reel.RoomCount ? -1 : 3f;
   }
 
   private void HostKnock(int peer, int door) {
@@ -295,7 +295,7 @@ public partial class World {
       _reviveT = 0;
       float hp = Main.Profile.TalentOn("stubborn_sprout") ? 0.6f : 0.4f;
       ToAll(nameof(A_Revive), false, target.Peer, hp, NS.I.Me?.Name ?? "");
-      Fx.Burst(target.Center, 2f, 0, 2, 0.4f);
+      Fx.Burst(target.Center, 2f, Fx.Star, 2, 0.4f);
       Main.Profile.Bump("revives", 1);
     }
   }

@@ -217,7 +217,7 @@ public partial class World : Node3D
         RoomKind kind = via.Next;
         if (index == 1) kind = RoomKind.Clearing;
         ulong seed = R.Of((long)ReelSeed, index, 7).NextU64();
-        _doorsOut = index < 12 ? Reel.DoorsFrom(index, R.Of((long)ReelSeed, index, 11)) : new List<DoorOption>();
+        _doorsOut = index < Reel.RoomCount ? Reel.DoorsFrom(index, R.Of((long)ReelSeed, index, 11)) : new List<DoorOption>();
         int players = Math.Max(1, Session.I.Count);
         _roomT = 0; _wave = 0; _waveT = 0;
         _wavesStarted = false; _wavesDone = false; _clearedSent = false;

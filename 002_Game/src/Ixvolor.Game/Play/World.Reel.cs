@@ -253,7 +253,7 @@ public partial class World : Node3D
                 Sfx.At("discharge", a, -2f);
                 break;
             case FxEvent.Shatter:
-                Fx.Burst(a, 2.4f + f, 3, size: 0.4f); Fx.Burst(a, 2.8f + f, 0, size: 0.25f);
+                Fx.Burst(a, 2.4f + f, 3, size: 0.4f); Fx.Burst(a, 2.8f + f, Fx.Star, size: 0.25f);
                 Fx.Word(a + Vector3.Up, "SHATTER!", 0.9f);
                 Sfx.At("shatter", a);
                 break;

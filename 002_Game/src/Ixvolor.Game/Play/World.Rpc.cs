@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Ixvolor.Core;
+using Ixvolor.Core.Combat;
 using Ixvolor.Game.Art;
 using Ixvolor.Game.Audio;
 using Ixvolor.Game.Net;
@@ -56,8 +57,8 @@ namespace Ixvolor.Game.Play
             if (slot != MySlot || Local == null) return;
             switch (kind)
             {
-                case 0: Local.Shield = Mathf.Max(Local.Shield, amount); _shieldT = 6; Fx.Burst(Local.Center, 1.6f, 3, 0, 0.4f); Sfx.Play("frost_shield", -4, 1f, 0.05f, 30); break;
-                case 1: Local.Heal(amount); break;
+                case (int)Fighter.Fx.Shield: Local.Shield = Mathf.Max(Local.Shield, amount); _shieldT = 6; Fx.Burst(Local.Center, 1.6f, 3, 0, 0.4f); Sfx.Play("frost_shield", -4, 1f, 0.05f, 30); break;
+                case (int)Fighter.Fx.Heal: Local.Heal(amount); break;
             }
         }
 
@@ -192,7 +193,7 @@ namespace Ixvolor.Game.Play
                 Local.Revive(hpFrac);
                 Main.I.Hud?.Toast($"{by} fanned you back up!");
             }
-            if (Avatars.TryGetValue(target, out var a)) Fx.Burst(a.Center, 2, 0, 2, 0.4f);
+            if (Avatars.TryGetValue(target, out var a)) Fx.Burst(a.Center, 2, Fx.Star, 2, 0.4f);
         }
 
         // Squash the given peer's rig for everyone.

@@ -333,24 +333,24 @@ public partial class World
                 new(0, 0), new(.8f, 0), new(.6f, .3f), new(.5f, 1.2f), new(.7f, 1.4f), new(0, 1.42f)], 12, 1, 1),
                 Mats.Toon(2f, false, 0, 0, 0, .8f), .6f, _hollow.Root);
             plinth.GlobalPosition = at;
-            var fx = patrons[i] is Patron.Thunder or Patron.Frost
+            var built = patrons[i] is Patron.Thunder or Patron.Frost
                 || info.Built.Contains(patrons[i] == Patron.Bramble ? "bramble_shrine" : "hive_shrine");
-            var pyre = info.Built.Contains($"gild_{patrons[i].ToString().ToLowerInvariant()}");
-            if (fx)
+            var gilded = info.Built.Contains($"gild_{patrons[i].ToString().ToLowerInvariant()}");
+            if (built)
             {
                 var statue = ShrineStatue(patrons[i]);
                 _hollow.Root.AddChild(statue);
                 statue.GlobalPosition = at + Vector3.Up * 1.45f;
-                if (pyre) plinth.TrueColor(new Color(.95f, .78f, .3f)).Grey(.85f);
+                if (gilded) plinth.TrueColor(new Color(.95f, .78f, .3f)).Grey(.85f);
             }
-            var hv = new Label3D
+            var label = new Label3D
             {
-                Text = Names.Short(patrons[i]) + (fx ? "" : " (unbuilt)"),
+                Text = Names.Short(patrons[i]) + (built ? "" : " (unbuilt)"),
                 Font = Kit.Hand, FontSize = 44, PixelSize = .008f, OutlineSize = 10,
                 OutlineModulate = Kit.Ink, Billboard = BaseMaterial3D.BillboardModeEnum.Enabled,
                 Position = new Vector3(0, 3.2f, 0),
             };
-            plinth.AddChild(hv);
+            plinth.AddChild(label);
         }
         Station(_hollow.Root, shrines.Origin, "Consider the Patrons (favoured Patron)",
             5.0f, _ => Main.I.Hud?.OpenShrines());

@@ -129,11 +129,11 @@ public partial class World : Node3D
         Profile p = Main.Profile;
         if (p.Stat("reels") == 0) return new[] { "hello" };
         var keys = new List<string>();
-        if (LastRun.Item1) // the room that just ended speaks first (the hub exists to close the loop)
-        { keys.Add(LastRun.Item2 ? "after_win" : "after_wipe");
-            if (!LastRun.Item2 && LastRun.Item3.Contains("Kettle")) keys.Add("died_kettle");
-            if (!LastRun.Item2 && LastRun.Item3.Contains("Chopper")) keys.Add("died_chopper");
-            if (!LastRun.Item2 && p.Stat("rooms") < 6) keys.Add("died_early");
+        if (LastRun.JustEnded) // the room that just ended speaks first (the hub exists to close the loop)
+        { keys.Add(LastRun.Won ? "after_win" : "after_wipe");
+            if (!LastRun.Won && LastRun.HurtBy.Contains("Kettle")) keys.Add("died_kettle");
+            if (!LastRun.Won && LastRun.HurtBy.Contains("Chopper")) keys.Add("died_chopper");
+            if (!LastRun.Won && p.Stat("rooms") < 6) keys.Add("died_early");
             if (p.Stat("reels") == 1) keys.Add("first_death");
             LastRun = default; return keys; }
         keys.AddRange(new[] { "hello", "pond", "lore", "rich", "almanac", "many_downs", "gentle", "party", "idle" });

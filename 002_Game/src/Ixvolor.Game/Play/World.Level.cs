@@ -339,7 +339,7 @@ namespace Ixvolor.Game.Play
                     // A trap waits for the first thing close, snares it, and hurts it.
                     case EffectKind.Trap:
                         var tgt = EnemiesNear(fx.Pos, fx.Radius).FirstOrDefault(x => !x.Flying
-                            && (!fx.Cooldowns.TryGetValue(x.Id, out float _t) || _t <= 0));
+                            && (!fx.Cooldowns.TryGetValue(x.Id, out float cooldown) || cooldown <= 0));
                         if (tgt != null)
                         {
                             fx.Cooldowns[tgt.Id] = 99;                                          // this one's done with it
@@ -375,7 +375,7 @@ namespace Ixvolor.Game.Play
                             bool hit = fx.Kind == EffectKind.Thorns
                                 ? SegDist(fx.Pos, fx.Pos + fx.Dir, e.GlobalPosition) < fx.Radius
                                 : Mathf.Abs(new Vector2(e.GlobalPosition.X - fx.Pos.X, e.GlobalPosition.Z - fx.Pos.Z).Length() - fx.Radius) < 0.9f;
-                            if (!hit || (fx.Cooldowns.TryGetValue(e.Id, out float it) && it > 0)) continue;
+                            if (!hit || (fx.Cooldowns.TryGetValue(e.Id, out float cooldown) && cooldown > 0)) continue;
                             fx.Cooldowns[e.Id] = 1f;
                             var h = HitIn.Of(HitKind.Snag, fx.Amount); h.SnagStacks = 2;
                             ApplyHit(fx.Owner, e, h, Vector3.Zero, depth: 1);
@@ -394,10 +394,10 @@ namespace Ixvolor.Game.Play
             }
 
             // Lightning Rod: an arc to every standing teammate within reach, striking what lies between.
-            _kinshipT -= dt;
-            if (_kinshipT <= 0)
+            _lightningRodT -= dt;
+            if (_lightningRodT <= 0)
             {
-                _kinshipT = 0.4f;
+                _lightningRodT = 0.4f;
                 foreach (var f in Rules.Fighters) if (f != null && f.Has("lightning_rod"))
                 {
                     var me = PosOf(f.Slot);

@@ -282,8 +282,8 @@ public partial class World : Node3D
     }
     private void ClearSmogNear(Vector3 at, float r)
     {
-        foreach (Puddle z in _puddles.ToList())
-            if (z.Pos.DistanceTo(at) < r && z.Burn > 0f) z.Burn = 0f;
+        foreach (Puddle p in _puddles.ToList())
+            if (p.Pos.DistanceTo(at) < r && p.Burn > 0f) p.Burn = 0f;
     }
 
     // Debounced profile write.
@@ -397,7 +397,7 @@ public partial class World : Node3D
         long t3 = Stopwatch.GetTimestamp();
         if (Main.Args.ContainsKey("bot"))
         {
-            double Ms(long a2, long b) => (b - a2) * 1000.0 / Stopwatch.Frequency;
+            double Ms(long a, long b) => (b - a) * 1000.0 / Stopwatch.Frequency;
             if (Ms(t0, t3) > 4.0) GD.Print($"[spawn] {(EnemyKind)kind} {Ms(t0, t3):0.0}ms (make {Ms(t0, t1):0.0}, enter tree {Ms(t1, t2):0.0}, init {Ms(t2, t3):0.0})");
         }
         e.OnSnapshot(pos, yaw, 0, false, 0, 1f, 0);

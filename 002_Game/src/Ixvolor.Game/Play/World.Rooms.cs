@@ -261,8 +261,8 @@ public partial class World
     private void OnEnemyKilledLocal(Vector3 pos, int dew, bool elite, bool credited, bool mine, int id)
     {
         if (Local is null) return;
-        float dpFrac = (1f + Main.Profile.Talent("deep_pockets") / 100f) * (_potluck.Contains("mushroom_pie") ? 1.15f : 1f);
-        int total = Mathf.RoundToInt(dew * dpFrac);
+        float dewMult = (1f + Main.Profile.Talent("deep_pockets") / 100f) * (_potluck.Contains("mushroom_pie") ? 1.15f : 1f);
+        int total = Mathf.RoundToInt(dew * dewMult);
         int n = Math.Clamp(total / 3, 1, 5);
         for (int i = 0; i < n; i++)
         {

@@ -26,13 +26,13 @@ public partial class World : Node3D
 	const MultiplayerPeer.TransferModeEnum Reliable = MultiplayerPeer.TransferModeEnum.Reliable;
 	const MultiplayerPeer.TransferModeEnum Unreliable = MultiplayerPeer.TransferModeEnum.Unreliable;
 
-	float _kinshipT, _snagAccum;
+	float _lightningRodT, _snagAccum;
 	double _snapT, _stateSendT;
 
 	KnockVote _hollowVote;
 	HollowLayout _hollow;
 	float _colorReturn;
-	public static (bool, bool, string) LastRun;
+	public static (bool JustEnded, bool Won, string HurtBy) LastRun;
 	Node3D _blanket;
 	Station? _clock;
 	KnockVote _vote;

@@ -10,7 +10,6 @@ using Ixvolor.Core.Run;
 using Ixvolor.Game.Art;
 using Ixvolor.Game.Audio;
 using Ixvolor.Game.Net;
-using NS = Ixvolor.Game.Net.Session;
 
 namespace Ixvolor.Game.Play;
 
@@ -72,7 +71,7 @@ public partial class World {
       HostClear();
     } else if (!_clearedSent && RoomKind is RoomKind.MiniBoss or RoomKind.Boss) {
       if (Boss == null && _roomT > 3.5f) SpawnBoss();
-      else if (Boss != null && (Boss.Dead || !Godot.GodotObject.IsInstanceValid(Boss))) {
+      else if (Boss != null && (Boss.Dead || !GodotObject.IsInstanceValid(Boss))) {
         if (Enemies.Values.All(x => x.Dead)) {
           if (RoomKind == RoomKind.Boss) {
             if (!_ending) { _ending = true; _endT = 4.5f;
@@ -113,7 +112,7 @@ public partial class World {
   }
   private List<int> LivingPeers() {
     var l = new List<int>();
-    if (Local != null && Local.Life != LifeState.Ghost) l.Add(NS.MyId);
+    if (Local != null && Local.Life != LifeState.Ghost) l.Add(Session.MyId);
     foreach (var a in Avatars.Values) if (a.Life != LifeState.Ghost) l.Add(a.Peer);
     return l;
   }
@@ -143,7 +142,7 @@ public partial class World {
     int id = _nextId++;
     var def = Ixvolor.Core.Content.Enemies.Get(kind);
     bool boss = kind is EnemyKind.Kettle or EnemyKind.Chopper;
-    int peers = Math.Max(1, NS.I.Count);
+    int peers = Math.Max(1, Session.I.Count);
     float hp = def.Hp * (boss ? Scaling.BossHp(peers) : Scaling.Hp(peers)) * (elite ? 2.4f : 1f) * VowHpMult;
     All(nameof(H_Spawn), id, (int)kind, pos, elite, hp, Mathf.Atan2(pos.X, pos.Z));
     var e = Enemies[id];
@@ -151,7 +150,7 @@ public partial class World {
     return e;
   }
 
-  private float VowHpMult => 1f + NS.I.SmogLevel * 0.15f;
+  private float VowHpMult => 1f + Session.I.SmogLevel * 0.15f;
 
   private void SpawnBoss() {
     if (Layout == null) return;
@@ -180,7 +179,7 @@ public partial class World {
     _knockSendT -= 1f / 60f;
     if (_knockSendT > 0 && v.Running && v.Knocks.Count > 0 && !_forceKnockSend) return;
     _knockSendT = 0.25f; _forceKnockSend = false;
-    All(nameof(H_Knocks), System.Text.Json.JsonSerializer.Serialize(v.Knocks, Session.Json), v.Clock, v.Running);
+    All(nameof(H_Knocks), JsonSerializer.Serialize(v.Knocks, Session.Json), v.Clock, v.Running);
   }
 
   public void BossPhase(int phase, string title) {
@@ -294,7 +293,7 @@ public partial class World {
     if (_reviveT >= 1f) {
       _reviveT = 0;
       float hp = Main.Profile.TalentOn("stubborn_sprout") ? 0.6f : 0.4f;
-      ToAll(nameof(A_Revive), false, target.Peer, hp, NS.I.Me?.Name ?? "");
+      ToAll(nameof(A_Revive), false, target.Peer, hp, Session.I.Me?.Name ?? "");
       Fx.Burst(target.Center, 2f, Fx.Star, 2, 0.4f);
       Main.Profile.Bump("revives", 1);
     }

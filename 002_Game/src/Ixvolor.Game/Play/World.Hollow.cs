@@ -72,7 +72,7 @@ public partial class World
 
     /// <summary>What the host tells everyone about the Hollow: what's built,
     /// and what is put on show.</summary>
-    public Ixvolor.Game.Scenery.HollowInfo MyHollowInfo()
+    public HollowInfo MyHollowInfo()
     {
         var p = Main.Profile;
         return new HollowInfo

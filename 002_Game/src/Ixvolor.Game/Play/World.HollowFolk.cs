@@ -12,7 +12,6 @@ using Ixvolor.Game.Audio;
 using Ixvolor.Game.Net;
 using Ixvolor.Game.Scenery;
 using Ixvolor.Game.Ui;
-using R = Ixvolor.Core.Rng;
 
 namespace Ixvolor.Game.Play;
 
@@ -105,7 +104,7 @@ public partial class World : Node3D
         cupN.SetInstanceShaderParameter("pattern", 5f); Paint.TrueColor(cupN, new(0.75f,0.45f,0.6f));
         var bill = Props.Mesh(MeshKit.Lathe(new() { new(.18f,-.02f), new(.21f,0), new(.18f,.02f) }, 14), Mats.Toon(1.4f), 0.1f, face); bill.Position = new Vector3(0.28f, 0.22f, -0.72f); bill.RotationDegrees = new Vector3(90, 0, 0);
         var bill2 = Props.Mesh(MeshKit.Lathe(new() { new(.18f,-.02f), new(.21f,0), new(.18f,.02f) }, 14), Mats.Toon(1.4f), 0.1f, face); bill2.Position = new Vector3(-0.28f, 0.22f, -0.72f); bill2.RotationDegrees = new Vector3(90, 0, 0);
-        t.Greetings = new[] { Lines.PickHub(Lines.Granny, Main.Profile, "granny", GrannyKeys(), R.Of((long)Time.GetTicksUsec())) };
+        t.Greetings = new[] { Lines.PickHub(Lines.Granny, Main.Profile, "granny", GrannyKeys(), Rng.Of((long)Time.GetTicksUsec())) };
         return t;
     }
 
@@ -120,7 +119,7 @@ public partial class World : Node3D
         visor.Position = new Vector3(0.1f, 1.33f, -0.33f); visor.RotationDegrees = new Vector3(90,0,0);
         Props.Mesh(new BoxMesh { Size = new Vector3(0.7f, 0.6f, 0.05f) }, Mats.Toon(1.6f), 0.7f, rig).Position = new Vector3(0f, 0.62f, -0.42f);
         g.Face = rig.HeadMesh;
-        g.Greetings = new[] { Lines.PickHub(Lines.Gaffer, Main.Profile, "gaffer", GafferKeys(), R.Of((long)Time.GetTicksUsec() + 9)) };
+        g.Greetings = new[] { Lines.PickHub(Lines.Gaffer, Main.Profile, "gaffer", GafferKeys(), Rng.Of((long)Time.GetTicksUsec() + 9)) };
         return g;
     }
 
@@ -154,7 +153,7 @@ public partial class World : Node3D
     public void GafferSays(string key)
     {
         if (Gaffer == null || !GodotObject.IsInstanceValid(Gaffer)) return;
-        Gaffer.Say(Lines.PickHub(Lines.Gaffer, Main.Profile, "gaffer", new[] { key }, R.Of((long)Time.GetTicksUsec())));
+        Gaffer.Say(Lines.PickHub(Lines.Gaffer, Main.Profile, "gaffer", new[] { key }, Rng.Of((long)Time.GetTicksUsec())));
     }
 
     private void HollowHostTick(float dt)
@@ -175,7 +174,7 @@ public partial class World : Node3D
 
     private void HostLobby(int peer, int what) { }
 
-    public System.Nullable<Vector3> OtherTarget(Enemy e, Vector3 not)
+    public Vector3? OtherTarget(Enemy e, Vector3 not)
     {
         var c = new List<Vector3>();
         if (Local != null && Local.Life == LifeState.Alive && Local.GlobalPosition.DistanceTo(not) > 2f) c.Add(Local.GlobalPosition);
@@ -199,7 +198,7 @@ public partial class World : Node3D
         RunCheckpoint cp = ResumeNext ? Main.Profile.Checkpoint : null;
         ResumeNext = false;
         ReelSeed = cp?.ReelSeed ?? Time.GetTicksUsec() ^ (ulong)(Main.Profile.Stat("reels") * 7919);
-        _hostRng = R.Of((long)ReelSeed, 1);
+        _hostRng = Rng.Of((long)ReelSeed, 1);
         Session.I.SetInRun(true);
         var dishes = new List<string>();
         foreach (PlayerInfo p in Session.I.Players.Values.OrderBy(p => p.Slot))
@@ -216,8 +215,8 @@ public partial class World : Node3D
     {
         RoomKind kind = via.Next;
         if (index == 1) kind = RoomKind.Clearing;
-        ulong seed = R.Of((long)ReelSeed, index, 7).NextU64();
-        _doorsOut = index < Reel.RoomCount ? Reel.DoorsFrom(index, R.Of((long)ReelSeed, index, 11)) : new List<DoorOption>();
+        ulong seed = Rng.Of((long)ReelSeed, index, 7).NextU64();
+        _doorsOut = index < Reel.RoomCount ? Reel.DoorsFrom(index, Rng.Of((long)ReelSeed, index, 11)) : new List<DoorOption>();
         int players = Math.Max(1, Session.I.Count);
         _roomT = 0; _wave = 0; _waveT = 0;
         _wavesStarted = false; _wavesDone = false; _clearedSent = false;
@@ -225,7 +224,7 @@ public partial class World : Node3D
         _shopsOpen.Clear(); _pendingSpawns.Clear();
         _ending = false; Boss = null;
         _vote = new KnockVote(_doorsOut.Any(d => d.Sign == DoorSign.Boss) ? 20f : KnockVote.TempoSeconds(Session.I.Tempo));
-        _waves = Reel.IsCombat(kind) ? Reel.Waves(index, kind == RoomKind.ThickSmog, players, R.Of((long)ReelSeed, index, 13)) : new List<List<Spawn>>();
+        _waves = Reel.IsCombat(kind) ? Reel.Waves(index, kind == RoomKind.ThickSmog, players, Rng.Of((long)ReelSeed, index, 13)) : new List<List<Spawn>>();
         All(nameof(H_EnterRoom), index, (int)kind, (long)seed, JsonSerializer.Serialize(via, Session.Json), JsonSerializer.Serialize(_doorsOut, Session.Json), players);
         if (index == 1) All(nameof(H_Radio), Lines.PickMurk(Main.Profile, "reel_start", _hostRng));
         if (kind == RoomKind.Boss) All(nameof(H_Radio), Lines.PickMurk(Main.Profile, "boss", _hostRng));

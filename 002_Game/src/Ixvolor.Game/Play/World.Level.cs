@@ -128,7 +128,7 @@ namespace Ixvolor.Game.Play
                 var a = new Avatar { Name = $"Avatar{peer}" };
                 Entities.AddChild(a);
                 a.Setup(peer, pi.Slot, pi.Name, pi.Kin, pi.ShownPattern, pi.Outfit, pi.Weapon, pi.Variety);
-                a.Snap(Layout != null ? (Layout.Spawns.ElementAtOrDefault(pi.Slot)) : new Vector3(pi.Slot * 2, 0, 0), 0f);
+                a.Snap(Layout != null ? Layout.Spawns.ElementAtOrDefault(pi.Slot) : new Vector3(pi.Slot * 2, 0, 0), 0f);
                 Avatars[peer] = a;
             }
             PartySize = Session.I.Count;
@@ -200,7 +200,7 @@ namespace Ixvolor.Game.Play
             {
                 float d = e.AimPoint.DistanceTo(center);
                 float mult = Mathf.Lerp(1f, 0.55f, Mathf.Clamp(d / Mathf.Max(radius, 0.1f), 0f, 1f));
-                var dir = (e.AimPoint - center); dir.Y = 0; if (dir.LengthSquared() <= 0.01f) dir = Vector3.Forward; else dir = dir.Normalized();
+                var dir = e.AimPoint - center; dir.Y = 0; if (dir.LengthSquared() <= 0.01f) dir = Vector3.Forward; else dir = dir.Normalized();
                 LocalHit(e, dmg * mult, kind, heavy, e.AimPoint, dir, knock, knockUp, false);
             }
         }

@@ -98,8 +98,8 @@ public partial class World : Node3D
         LogMetrics();
 
         Main.I.Hud?.EndCard(won, Satchel, goals, Local?.LastHurtBy ?? "", Main.Settings.PlaytestNumbers ? Metrics.Summary() : "");
-        Audio.Music.I?.Stop();
-        Audio.Music.I?.Sting(won ? "victory" : "the_end", 0f);
+        Music.I?.Stop();
+        Music.I?.Sting(won ? "victory" : "the_end", 0f);
         Main.I.Hud?.CloseShops();
     }
 

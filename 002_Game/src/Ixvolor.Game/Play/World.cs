@@ -110,7 +110,7 @@ public partial class World : Node3D
 
 	void HostSetBuild(int slot, string json)
 	{
-		var b = JsonSerializer.Deserialize<Build>(json, Net.Session.Json);
+		var b = JsonSerializer.Deserialize<Build>(json, Session.Json);
 		if (b == null) return;
 		(Rules.Fighters[slot] ??= new Fighter { Slot = slot }).Build = b;
 	}
@@ -119,8 +119,8 @@ public partial class World : Node3D
 	public void PublishBuild()
 	{
 		if (IsHost) (Rules.Fighters[MySlot] ??= new Fighter { Slot = MySlot }).Build = Satchel.Build;
-		else ToHost(MethodName.C_Build, JsonSerializer.Serialize(Satchel.Build, Net.Session.Json));
-		Net.Session.I.UpdateMe(p => { p.Patrons = Satchel.Build.Patrons().ToList(); p.Boons = Satchel.Build.Boons.Count; });
+		else ToHost(MethodName.C_Build, JsonSerializer.Serialize(Satchel.Build, Session.Json));
+		Session.I.UpdateMe(p => { p.Patrons = Satchel.Build.Patrons().ToList(); p.Boons = Satchel.Build.Boons.Count; });
 	}
 
 	Vector3 PosOf(int slot)
@@ -232,7 +232,7 @@ public partial class World : Node3D
 		if (e.S == null || e.Dead) return;
 		var o = Rules.Hit(slot, e.S, h);
 		if (o.Damage > 0) { e.HurtCount++; if (slot == MySlot && h.Kind is not (HitKind.Primary or HitKind.Alt or HitKind.Bonk or HitKind.Pound) && o.Damage >= 1f)
-					{ Art.Fx.Damage(e.AimPoint + Vector3.Up * 0.4f, o.Damage, o.Crit, true); } }
+					{ Fx.Damage(e.AimPoint + Vector3.Up * 0.4f, o.Damage, o.Crit, true); } }
 		if (knock.LengthSquared() > .01f) e.ApplyKnock(knock);
 		if (o.Froze) Stat(slot, "freezes");
 		if (o.Discharged) Stat(slot, "discharges");
@@ -310,7 +310,7 @@ public partial class World : Node3D
 				var h = HitIn.Of(HitKind.Chain, fx.Amount * 0.6f, false); h.JoltPips = fx.Pips;
 				ApplyHit(fx.Owner, n, h, Vector3.Zero, depth);
 			}
-			Ixvolor.Game.Audio.Sfx.At("thunder", at, 0f, 1f, .06f, 40f, 25); break;
+			Sfx.At("thunder", at, 0f, 1f, .06f, 40f, 25); break;
 		}
 		case FxKind.Bolt or FxKind.Discharge:
 		{
@@ -447,11 +447,11 @@ public partial class World : Node3D
 			{
 				var h = HitIn.Of(HitKind.Bee, b.Damage, false); h.CarriesAllySnag = b.AllySnag;
 				ApplyHit(b.Owner, t, h, Vector3.Zero, 1);
-				Ixvolor.Game.Audio.Sfx.At("sting", b.Pos, -10, 1, .06f, 40f, 25);
+				Sfx.At("sting", b.Pos, -10, 1, .06f, 40f, 25);
 				b.Stings--; b.Target = -1; b.Vel = -b.Vel * .5f + Vector3.Up * 4;
 				if (b.Stings <= 0) _bees.RemoveAt(i);
 			}
 		}
-		if (!Net.Session.Online) RenderBeesLocally();
+		if (!Session.Online) RenderBeesLocally();
 	}
 }

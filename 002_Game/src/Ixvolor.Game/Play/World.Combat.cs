@@ -95,7 +95,7 @@ public partial class World {
       if (_vote.Running) BroadcastKnocks();
       if (pick >= 0) { _pendingDoor = pick; _goT = 1.3f; All(nameof(H_Go), pick, _vote.ByHook && !_vote.Knocks.Keys.ToHashSet().SetEquals(LivingPeers())); }
     }
-    if (_goT > 0) { _goT -= dt; if (_goT <= 0 && _pendingDoor >= 0) { var ch = _doorsOut[_pendingDoor]; HostStartRoom(RoomIndex + 1, ch); } }
+    if (_goT > 0) { _goT -= dt; if (_goT <= 0 && _pendingDoor >= 0) HostStartRoom(RoomIndex + 1, _doorsOut[_pendingDoor]); }
 
     // wipe
     if (!_ending && PartyWiped()) {

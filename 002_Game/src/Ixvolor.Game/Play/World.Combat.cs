@@ -315,9 +315,9 @@ public partial class World {
       Fx.Burst(point, crit ? 1.1f : 0.6f, Fx.Star, 0, 0.16f);
       var rp = point + Vector3.Up * 0.3f;
       float shown = dmg * (crit ? 2 : 1);
-      var bee = e as Beetle;
-      Fx.Damage(rp, shown * (bee != null ? bee.ArmourMult(dir) : 1), crit, true);
-      if (bee != null && bee.ArmourMult(dir) < 1f && _localRng.Float() < 0.3f) {
+      var beetle = e as Beetle;
+      Fx.Damage(rp, shown * (beetle != null ? beetle.ArmourMult(dir) : 1), crit, true);
+      if (beetle != null && beetle.ArmourMult(dir) < 1f && _localRng.Float() < 0.3f) {
         Fx.Word(point + Vector3.Up * 0.5f, "PING!", 0.5f, null, 0.7f);
         Sfx.At("ping_metal", point, -6, 1, 0.06f);
       } else Sfx.Play(kind == HitKind.Bonk ? "bonk" : "hit", -10, 1, 0.1f);

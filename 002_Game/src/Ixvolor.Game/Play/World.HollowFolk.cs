@@ -102,8 +102,8 @@ public partial class World : Node3D
         var cupM = new ShaderMaterial { Shader = Mats.Load("toon_pattern") }; cupM.NextPass = Mats.Outline(2.2f);
         var cupN = Props.Mesh(cup, cupM, 0.75f, body); cupN.Position = Vector3.Up*1.45f;
         cupN.SetInstanceShaderParameter("pattern", 5f); Paint.TrueColor(cupN, new(0.75f,0.45f,0.6f));
-        var bill = Props.Mesh(MeshKit.Lathe(new() { new(.18f,-.02f), new(.21f,0), new(.18f,.02f) }, 14), Mats.Toon(1.4f), 0.1f, face); bill.Position = new Vector3(0.28f, 0.22f, -0.72f); bill.RotationDegrees = new Vector3(90, 0, 0);
-        var bill2 = Props.Mesh(MeshKit.Lathe(new() { new(.18f,-.02f), new(.21f,0), new(.18f,.02f) }, 14), Mats.Toon(1.4f), 0.1f, face); bill2.Position = new Vector3(-0.28f, 0.22f, -0.72f); bill2.RotationDegrees = new Vector3(90, 0, 0);
+        var ring = Props.Mesh(MeshKit.Lathe(new() { new(.18f,-.02f), new(.21f,0), new(.18f,.02f) }, 14), Mats.Toon(1.4f), 0.1f, face); ring.Position = new Vector3(0.28f, 0.22f, -0.72f); ring.RotationDegrees = new Vector3(90, 0, 0);
+        var ring2 = Props.Mesh(MeshKit.Lathe(new() { new(.18f,-.02f), new(.21f,0), new(.18f,.02f) }, 14), Mats.Toon(1.4f), 0.1f, face); ring2.Position = new Vector3(-0.28f, 0.22f, -0.72f); ring2.RotationDegrees = new Vector3(90, 0, 0);
         t.Greetings = new[] { Lines.PickHub(Lines.Granny, Main.Profile, "granny", GrannyKeys(), Rng.Of((long)Time.GetTicksUsec())) };
         return t;
     }

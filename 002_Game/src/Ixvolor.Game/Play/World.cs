@@ -173,8 +173,8 @@ public partial class World : Node3D
 			foreach (var h in Rules.Fighters)
 			{
 				if (h == null || !h.Has("hedge_kin")) continue;
-				var hp = PosOf(h.Slot);
-				if (Players().Any(p => p.Life == LifeState.Alive && p.Pos.DistanceTo(a) < f + 1.2f && p.Pos.DistanceTo(hp) < 12f) && e.S != null)
+				var holderPos = PosOf(h.Slot);
+				if (Players().Any(p => p.Life == LifeState.Alive && p.Pos.DistanceTo(a) < f + 1.2f && p.Pos.DistanceTo(holderPos) < 12f) && e.S != null)
 				{
 					var k = HitIn.Of(HitKind.Snag, h.V("hedge_kin"), false);
 					k.SnagStacks = (int)h.V2("hedge_kin");
@@ -358,9 +358,9 @@ public partial class World : Node3D
 			break;
 		case FxKind.Burst:
 		{
-			var chill = HitIn.Of(HitKind.Burst, fx.Amount, false);
+			var burst = HitIn.Of(HitKind.Burst, fx.Amount, false);
 			All(MethodName.H_Fx, Fx.DustBurst, at, Vector3.Zero, fx.Radius);
-			ApplyHit(fx.Owner, from, chill, Vector3.Zero, depth);
+			ApplyHit(fx.Owner, from, burst, Vector3.Zero, depth);
 			foreach (var n in Nearest(at, fx.Radius, 6, from))
 			{
 				var h = HitIn.Of(HitKind.Snag, 0f, false); h.SnagStacks = fx.Count;
